@@ -1,0 +1,3 @@
+namespace pridevio.Licensing;
+
+public sealed record LicenseAuditEntry(DateTime OccurredAtUtc, string Event, string Details);

@@ -1,0 +1,5 @@
+namespace pridevio;
+
+public sealed partial class MainWindow
+    {
+    }

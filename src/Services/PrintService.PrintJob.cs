@@ -1,0 +1,7 @@
+namespace pridevio.Services
+{
+    public sealed partial class PrintService
+    {
+        private readonly partial record struct PrintJob;
+    }
+}

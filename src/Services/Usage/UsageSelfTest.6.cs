@@ -1,0 +1,7 @@
+#nullable enable
+
+namespace pridevio.Services.Usage;
+
+internal static partial class UsageSelfTest
+{
+}
