@@ -16,6 +16,16 @@ public static class Program
     [global::System.STAThreadAttribute]
     static void Main(string[] args)
     {
+        // Unpackaged: the Windows App SDK runtime is found through the bootstrapper before any
+        // WinRT type is touched.
+        if (!global::Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.TryInitialize(
+                global::Microsoft.WindowsAppSDK.Release.MajorMinor, global::Microsoft.WindowsAppSDK.Release.VersionTag,
+                new global::Microsoft.Windows.ApplicationModel.DynamicDependency.PackageVersion(global::Microsoft.WindowsAppSDK.Runtime.Version.UInt64),
+                global::Microsoft.Windows.ApplicationModel.DynamicDependency.Bootstrap.InitializeOptions.OnNoMatch_ShowUI, out int hr))
+        {
+            Environment.Exit(hr);
+            return;
+        }
         global::WinRT.ComWrappersSupport.InitializeComWrappers();
         global::Microsoft.UI.Xaml.Application.Start((p) => {
             var context = new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());

@@ -9,7 +9,7 @@ public sealed record LicenseBackendResult
     public bool Revoked { get; init; }
     public string Message { get; init; } = string.Empty;
     public string? FailureCode { get; init; }
-    public License? License { get; init; }
+    public License? License { get; set; }
 
     public DateTime? ExpiresAt => License?.ExpiresAt;
 

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using pridevio.Models;
 
 namespace pridevio.Licensing;
@@ -20,6 +21,8 @@ public sealed class LicenseCache
         SavedAtUtc = source.SavedAtUtc;
         OfflineChecksum = source.OfflineChecksum;
         MinimumSupportedVersion = source.MinimumSupportedVersion;
+        KeyRejectedKind = source.KeyRejectedKind;
+        KeyRejectedMessage = source.KeyRejectedMessage;
     }
 
     public License? License { get; set; }
@@ -33,4 +36,15 @@ public sealed class LicenseCache
     public string? OfflineChecksum { get; set; }
 
     public string? MinimumSupportedVersion { get; set; }
+
+    /// <summary>
+    /// Вердикт сервера о самом ключе (Revoked или Invalid): держится без связи и после перезапуска,
+    /// пока сервер не ответит иначе. Без вердикта поле не пишется, и файл остаётся в формате 1.5.1.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public LicenseStateKind? KeyRejectedKind { get; set; }
+
+    /// <summary>Текст вердикта, который показывается вместо стандартного.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? KeyRejectedMessage { get; set; }
 }

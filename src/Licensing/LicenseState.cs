@@ -53,11 +53,11 @@ public sealed class LicenseState
     public static LicenseState ActiveOnline(string message, DateTime? expiresAt, DateTime? lastChecked) =>
         new(LicenseStateKind.ActiveOnline, message, expiresAt, lastChecked);
 
-    public static LicenseState ActiveOffline(string message, DateTime? expiresAt, DateTime? lastChecked, bool requiresAttention) =>
-        new(LicenseStateKind.ActiveOffline, message, expiresAt, lastChecked, requiresAttention);
+    public static LicenseState ActiveOffline(string message, DateTime? expiresAt, DateTime? lastChecked, bool hasRequiredOnlineCheck = false) =>
+        new(LicenseStateKind.ActiveOffline, message, expiresAt, lastChecked, hasRequiredOnlineCheck);
 
-    public static LicenseState OfflineGrace(string message, DateTime? expiresAt, DateTime? lastChecked, bool requiresAttention) =>
-        new(LicenseStateKind.OfflineGrace, message, expiresAt, lastChecked, requiresAttention);
+    public static LicenseState OfflineGrace(string message, DateTime? expiresAt, DateTime? lastChecked, bool hasRequiredOnlineCheck) =>
+        new(LicenseStateKind.OfflineGrace, message, expiresAt, lastChecked, hasRequiredOnlineCheck);
 
     public static LicenseState Expired(string message, DateTime? expiresAt) =>
         new(LicenseStateKind.Expired, message, expiresAt, null, true);

@@ -34,6 +34,10 @@ public sealed class AppSettings
     [JsonPropertyName("lastShownVersion")]
     public string? LastShownVersion { get; set; }
 
+    /// <summary>Закрытие окна сворачивает программу в трей без вопроса о выходе.</summary>
+    [JsonPropertyName("minimizeToTrayOnClose")]
+    public bool MinimizeToTrayOnClose { get; set; }
+
     /// <summary>
     /// Local time from DateTime.Now, taken when an instance is created; a value in the file
     /// replaces it.

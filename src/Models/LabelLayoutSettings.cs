@@ -155,13 +155,13 @@ public sealed class LabelLayoutSettings
                 marks |= LabelEditMarksOf(element);
 
                 // Each valid edit marks whether its variant has a QR code.
-                marks |= parsed.HasQr ? LabelEditMarks.QrVariant : LabelEditMarks.PlainVariant;
+                marks |= parsed.HasQr ? LabelEditMarks.VariantsWithQr : LabelEditMarks.VariantsWithoutQr;
 
                 if (ReferenceEquals(element, LabelElement.Date))
                 {
                     marks |= string.Equals(parsed.Date, "side", StringComparison.Ordinal)
-                        ? LabelEditMarks.DateSideVariant
-                        : LabelEditMarks.DateBelowVariant;
+                        ? LabelEditMarks.DateSide
+                        : LabelEditMarks.DateBottom;
                 }
 
                 // The number placement flag is raised only for QR variants; plain variants leave
@@ -169,8 +169,8 @@ public sealed class LabelLayoutSettings
                 if (ReferenceEquals(element, LabelElement.Number) && parsed.HasQr)
                 {
                     marks |= string.Equals(parsed.Number, "beside", StringComparison.Ordinal)
-                        ? LabelEditMarks.NumberBesideVariant
-                        : LabelEditMarks.NumberBelowVariant;
+                        ? LabelEditMarks.NumberBesideQr
+                        : LabelEditMarks.NumberAboveQr;
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace pridevio.Services
     {
         // Process start time (monotonic) for the uptime field.
         static readonly long s_startedTicks = Environment.TickCount64;
-        static Timer s_timer;
+        static System.Threading.Timer s_timer;
         static Func<string> s_describe;
         static int s_running; // ticks never overlap even when a callback is slow
 
@@ -25,7 +25,7 @@ namespace pridevio.Services
                 return;
 
             s_describe = describe;
-            s_timer = new Timer(_ => Tick(), null, Logging.PulseInterval, Logging.PulseInterval);
+            s_timer = new System.Threading.Timer(_ => Tick(), null, Logging.PulseInterval, Logging.PulseInterval);
         }
 
         public static void Stop()

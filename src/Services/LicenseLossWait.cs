@@ -289,8 +289,6 @@ internal sealed class LicenseLossWait
         switch (kind)
         {
             case LicenseStateKind.Expired:
-            case LicenseStateKind.ExpiredOnline:
-            case LicenseStateKind.ExpiredGrace:
                 _resumeMonitoring |= wasMonitoring;
                 break;
         }
@@ -305,10 +303,10 @@ internal sealed class LicenseLossWait
     /// </summary>
     public LicenseResumePlan TakeResumePlan(ProfileType profile, bool confirmedOnline)
     {
-        var monitoringEligible = profile is ProfileType.Standard
-            or ProfileType.Genie
-            or ProfileType.FineArts
-            or ProfileType.NewBloom;
+        var monitoringEligible = profile is ProfileType.Wildberries
+            or ProfileType.Ozon
+            or ProfileType.YandexMarket
+            or ProfileType.Avito;
         var plan = new LicenseResumePlan(
             _resumeMonitoring && monitoringEligible && confirmedOnline,
             _resumeCapture && profile == ProfileType.Manual);

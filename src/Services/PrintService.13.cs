@@ -19,8 +19,6 @@ namespace pridevio.Services;
 
 public sealed partial class PrintService
 {
-    private readonly record struct LabelLine(string Text, float Top, float Height);
-
     /// <summary>
     /// An order number together with its mark. The mark goes beside or above the number,
     /// whichever lets the pair print larger; its printed height is kept between 2 and 6 mm.
@@ -105,13 +103,6 @@ public sealed partial class PrintService
 
         public float Fit(RectangleF box, float cap) => Fit(box, cap, out _, out _);
     }
-
-    private readonly record struct QrLayout(
-        RectangleF Area,
-        RectangleF? NumberBox,
-        RectangleF SiteBand,
-        AcceptanceDateBox? Date,
-        float PlaceBottom = float.NaN);
 
     private readonly record struct QrDecision(
         float Fit,

@@ -16,11 +16,7 @@ namespace pridevio.Services;
 
 public sealed partial class PrintService
 {
-    private readonly record struct LabelThreadState(
-        LabelScene Scene, LabelVariantKey? Variant, EditOutcome Outcome,
-        RectangleF? EditWindow, bool ReadOnly, bool QrDrawn, Rectangle? QrRect,
-        bool Shifted, bool QrLogOff, bool QrLogHold, DiagFields QrLogHeld,
-        bool Collect, LabelElement Hide, LabelElement Only)
+    private readonly partial record struct LabelThreadState
     {
         /// <summary>
         /// Assigns every captured value back to its t_ field, so state saved before rendering one

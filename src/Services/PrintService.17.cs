@@ -14,16 +14,6 @@ namespace pridevio.Services;
 /// <summary>ラベル印刷。</summary>
 public sealed partial class PrintService
 {
-    /// <summary>バリアントごとの集計（例示・範囲・件数）。</summary>
-    internal sealed record VariantSummary(
-        LabelVariantKey Variant,
-        IReadOnlyList<string> Examples,
-        IReadOnlyList<(int Start, int End)> Ranges,
-        int Count,
-        int Checked,
-        bool Rare,
-        bool NoQrNote);
-
     /// <summary>プリンタ名・解像度・余白。</summary>
     internal sealed record PrinterPageInfo(
         string PrinterName,
@@ -96,7 +86,7 @@ public sealed partial class PrintService
     }
 
     /// <summary>反映の結果。</summary>
-    internal sealed record EditOutcome(
+    internal sealed partial record EditOutcome(
         LabelVariantKey Variant,
         int Applied,
         string? Clamp,

@@ -17,7 +17,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using pridevio.Helpers;
 using pridevio.Models;
-using pridevio.Print;
 using Image = System.Drawing.Image;
 using QrCode = pridevio.Helpers.QrCode;
 

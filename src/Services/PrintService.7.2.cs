@@ -4,8 +4,6 @@ namespace pridevio.Services;
 
 public sealed partial class PrintService
 {
-    private readonly record struct TsplNumberLayout(float FontSize, FontStyle FontStyle, RectangleF NumberRect, AcceptanceDateBox? Date, SiteTextPlan SitePlan);
-
     private readonly struct TsplProbe(Bitmap bitmap, int[] pixels, int width, int height) : IDisposable
     {
         public Bitmap Bitmap { get; } = bitmap;
@@ -48,8 +46,6 @@ public sealed partial class PrintService
     private readonly record struct LabelOptions(string QrPayload, string? AcceptanceText = null, NumberTone Tone = NumberTone.Black, bool SideDate = false);
 
     private readonly record struct PrintedLabel(string Number, string QrPayload, DateTime AcceptedAt);
-
-    private sealed partial record SiteInk(string Text, RectangleF Ink);
 
     private readonly record struct SiteTextPlan(float Height, float BandY, float BandHeight);
 

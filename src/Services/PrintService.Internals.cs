@@ -7,7 +7,6 @@
  * channel, updates usage statistics and can write a PRINT diagnostic event; the static fields hold
  * caches, formats, backoff tables and printer-name hints.
  */
-using static pridevio.Models.DeviceCap;
 
 
 using System.Buffers.Binary;
@@ -406,8 +405,8 @@ public sealed partial class PrintService
     /// </summary>
     private static readonly AsyncFileLogger s_performanceLog = AsyncFileLogger.ForFile(
     Path.Combine(AppSettings.AppDataFolder, "print_performance.log"),
-    maxFileSizeBytes: 5L * 1024 * 1024,
-    maxArchives: 3);
+    maxBytes: 5L * 1024 * 1024,
+    keepHistory: 3);
 
     private static readonly TimeSpan DriverAnswersTtl = TimeSpan.FromMinutes(1);
     private static readonly object s_driverAnswersLock = new();

@@ -3,7 +3,6 @@
  * first-to-last ranges and counts per variant key, and a sample tying one number to its QR flag,
  * source and variant.
  */
-using Microsoft.Extensions.Logging;
 using pridevio.Models;
 using pridevio.Helpers;
 using System.Drawing.Drawing2D;

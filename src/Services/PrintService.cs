@@ -23,7 +23,6 @@ using GdiGraphicsPath = System.Drawing.Drawing2D.GraphicsPath;
 using GdiSmoothingMode = System.Drawing.Drawing2D.SmoothingMode;
 using GdiStringFormat = System.Drawing.StringFormat;
 using GdiTextRenderingHint = System.Drawing.Text.TextRenderingHint;
-using Pvz123QrBarcode = pridevio.Helpers.QrBarcode;
 using pridevio.Helpers;
 using pridevio.Models;
 

@@ -10,7 +10,7 @@
 using System.IO;
 using System.Text.Json;
 using pridevio.Helpers;
-using pridevio.Helpers.Messages;
+using static pridevio.Helpers.Messages;
 using pridevio.Models;
 
 namespace pridevio.Services;
@@ -411,8 +411,8 @@ public sealed class SettingsService
 
         // При Rotate180 прежний сдвиг переносится в кадр с обратным знаком.
         var frame = printer.Rotate180
-            ? LabelFrame.Create(-x, -y)
-            : LabelFrame.Create(x, y);
+            ? LabelFrame.Create(-x, -y, 100)
+            : LabelFrame.Create(x, y, 100);
         printer.LabelLayouts = layouts.With(key, current.WithFrame(frame, printer.PrinterName));
         return true;
     }

@@ -55,7 +55,7 @@ public static class TrialNotice
         LicenseStateKind kind,
         DateTime? stateExpiresAt,
         DateTime nowUtc,
-        int? shownDaysLeft)
+        int? shownDaysLeft = null)
     {
         // A null license and a non-trial license both land here, so only trial licenses ever
         // produce a notice.
@@ -69,8 +69,8 @@ public static class TrialNotice
         DateTime? expiresAt = (stateExpiresAt ?? license.ExpiresAt) is { } raw
             ? ToUtc(raw)
             : null;
-        // Offline is grouped with Trial and Active, so the countdown continues in that state too.
-        bool trialActive = kind is LicenseStateKind.Trial or LicenseStateKind.Active or LicenseStateKind.Offline;
+        // The offline states are grouped with ActiveOnline, so the countdown continues in them too.
+        bool trialActive = kind is LicenseStateKind.ActiveOnline or LicenseStateKind.ActiveOffline or LicenseStateKind.OfflineGrace;
         if (trialActive)
         {
             // Without a known expiry there is nothing to count down, so nothing is shown even

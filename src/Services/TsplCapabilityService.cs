@@ -6,7 +6,6 @@
  * cached entry, and LastResultFor reports the latest verdict as a short code. Both dictionaries
  * key on the trimmed printer name and ignore case.
  */
-using pridevio.Helpers.Messages;
 using System.Collections.Concurrent;
 using System.Text;
 

@@ -54,7 +54,7 @@ public static class WbSectionSniffer
         foreach (var m in ReturnsMarkers)
             if (lower.Contains(m, StringComparison.Ordinal)) { matched = m; return WbSection.Returns; }
         foreach (var m in DeliveryMarkers)
-            if (lower.Contains(m, StringComparison.Ordinal)) { matched = m; return WbSection.Delivery; }
+            if (lower.Contains(m, StringComparison.Ordinal)) { matched = m; return WbSection.Issue; }
 
         return WbSection.Unknown;
     }

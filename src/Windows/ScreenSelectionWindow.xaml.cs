@@ -69,10 +69,10 @@ public sealed partial class ScreenSelectionWindow : Window
     private static partial bool SetLayeredWindowAttributes(
         nint hwnd, uint crKey, byte bAlpha, uint dwFlags);
 
-    [LibraryImport("user32.dll")]
+    [LibraryImport("user32.dll", EntryPoint = "SetWindowLongW")]
     private static partial int SetWindowLong(nint hwnd, int index, int newStyle);
 
-    [LibraryImport("user32.dll")]
+    [LibraryImport("user32.dll", EntryPoint = "GetWindowLongW")]
     private static partial int GetWindowLong(nint hwnd, int index);
 
     [LibraryImport("user32.dll")]

@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using pridevio.Helpers;
-using pridevio.Helpers.Constants;
 using pridevio.Licensing;
 using pridevio.Models;
 using AppEventsConstants = pridevio.Helpers.Constants.AppEvents;
@@ -1063,7 +1062,7 @@ internal static class AppEventsSelfTest
             if (shown.Count < 6) shown.Add(name + ": " + got);
         }
         // With PaymentPrefillParam null, the payment link carries only src=app.
-        var hookInert = Site.PaymentPrefillParam == null
+        var hookInert = Constants.Site.PaymentPrefillParam == null
             && SiteLinks.PaymentUrl() == "https://welnozo.ru/dashboard/billing?src=app";
         // Build adds the first name/value pair, and adds the second pair only on the billing path:
         // a space in that value becomes %20, while on the register path the second pair is left

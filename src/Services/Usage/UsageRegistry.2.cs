@@ -1353,6 +1353,7 @@ namespace pridevio.Services.Usage
             Excluded("yandexMonitorSettings.autoStart", "не используется с 1.4.0"),
             Excluded("avitoMonitorSettings.autoStart", "1.6.0: той же формы, что у Ozon и Яндекса, не используется"),
             Excluded("lastShownVersion", "служебное"),
+            Excluded("minimizeToTrayOnClose", "служебное: закрытие окна сворачивает в трей"),
             Excluded("printPauseCodes", "служебное: 1.6.0 — коды «Пауза» и «Старт» после обновления напечатаны "
                 + "(pending / done)"),
             Excluded("usageTouched", "идёт как usage.touched (только известные ключи)"),
