@@ -673,6 +673,7 @@ namespace pridevio
 
             _ui?.TryEnqueue(() =>
             {
+#if OTHER_HEADER_BUTTON // header status button of another window variant; its controls and types are not in this program (README)
                 try
                 {
                     var btn = SettingsButton;
@@ -913,6 +914,18 @@ namespace pridevio
                     }
                 }
                 catch (Exception) { }
+#else
+                // The footer licence button names what it does now, the trial line and its
+                // reminder follow the snapshot, and a lost licence stops the work.
+                LicenseManageButtonText.Text = GetString(_isLicensed ? "MainWindow_LicenseEnter.Text" : "MainWindow_LicenseProtected.Text");
+                ShowLicenseStatus(snapshot.State.Message, InferLicenseSeverity(snapshot.State.Message));
+                ApplyTrialNotice(snapshot);
+                if (IsLicenseLostState(snapshot.State.Kind))
+                {
+                    StopAllMonitorsForLicenseLoss(snapshot.State.Kind);
+                }
+                UpdateControlButtonState();
+#endif
             });
         }
     }

@@ -14,9 +14,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using pridevio.Models;
-using pridevio.Native;
 using pridevio.Services;
-using pridevio.Services.ParamCode;
 using pridevio.Services.Usage;
 using System;
 using System.Threading.Tasks;
@@ -224,25 +222,26 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // The deferral holds the close open while the dialog is awaited. The finally block
-        // completes it on every path, including the early return below.
-        var deferral = args.GetDeferral();
+        if (_closeConfirmed)
+        {
+            return;
+        }
+
+        // The close is cancelled while the dialog is awaited; a confirmed close closes the
+        // window again, and _closeConfirmed lets that second close through.
+        args.Cancel = true;
         try
         {
-            if (_closeConfirmed)
-            {
-                return;
-            }
 
             var message = GetString("CloseConfirm_Message");
             // The printing-specific message replaces the base one only when the base message has
             // no '[' or ']' and a print job is running.
-            if (!message.Contains('[') && !message.Contains(']') && _printService.IsPrinting)
+            if (!message.Contains('[') && !message.Contains(']') && _printService.QueuedJobs > 0)
             {
                 message = GetString("CloseConfirm_WithPrinting");
             }
 
-            var confirmed = await DialogHelper.ShowConfirmAsync(
+            var confirmed = await DialogHelper.ShowConfirmationAsync(
                 GetString("CloseConfirm_Title"),
                 message,
                 Content.XamlRoot,
@@ -255,14 +254,14 @@ public sealed partial class MainWindow : Window
                 _closeConfirmed = true;
                 DiagLog.Event("APP.EXIT", "reason=close-confirm stage=requested");
                 DiagSession.MarkCleanExit();
-                return;
+                Close();
             }
-
-            args.Cancel = true;
         }
-        finally
+        catch (Exception)
         {
-            deferral.Complete();
+            // If the dialog cannot be shown, the window closes.
+            _closeConfirmed = true;
+            Close();
         }
     }
 
@@ -383,7 +382,7 @@ public sealed partial class MainWindow : Window
         LogSettingChange(UsageRegistry.LabelWidth.DiagName!, configured, text);
     }
 
-    private static void LogDialog(string dialog, string action, string detail)
+    private static void LogDialog(string dialog, string action, string? detail = null)
     {
         if (!DiagLog.Enabled)
         {

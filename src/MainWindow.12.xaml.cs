@@ -163,29 +163,29 @@ namespace pridevio
                     FocusContentBeforeLicenseDialog(false);
                     // With no snapshot, kind takes the enum's default value.
                     LicenseStateKind kind = _currentLicenseSnapshot?.State.Kind ?? default;
-                    LicenseLossDialogExit exit = LicenseLossDialogExit.Closed;
+                    LicenseLossDialogExit exit = LicenseLossDialogExit.Close;
 
                     // Expired trials and licences get the conversion dialog. Every other state
                     // goes straight to the activation dialog.
-                    if (kind is LicenseStateKind.TrialExpired or LicenseStateKind.Expired)
+                    if (kind is LicenseStateKind.Expired)
                     {
                         LogDialog("license-conversion", "shown", kind.ToString());
-                        exit = await ShowBlockingConversionDialogAsync(
+                        exit = await ShowLicenseLostDialogAsync(
                             kind,
-                            _currentLicenseSnapshot?.State.Message,
-                            _currentLicenseSnapshot?.State.ExpiresAt ?? _currentLicenseSnapshot?.License?.ExpiresAt);
+                            _currentLicenseSnapshot?.State.ExpiresAt ?? _currentLicenseSnapshot?.License?.ExpiresAt,
+                            _currentLicenseSnapshot?.State.Message);
 
                         string outcome = exit switch
                         {
                             LicenseLossDialogExit.EnterKey => "enter-key",
-                            LicenseLossDialogExit.ClosedByLicense => "auto-closed",
+                            LicenseLossDialogExit.Close => "auto-closed",
                             LicenseLossDialogExit.NotShown => "not-shown",
                             _ => "closed"
                         };
                         LogDialog("license-conversion", outcome, kind.ToString());
                         // Remembered across passes and handed to ResumeAfterLicenseRestored when
                         // the gate ends.
-                        closedByLicense = exit == LicenseLossDialogExit.ClosedByLicense;
+                        closedByLicense = exit == LicenseLossDialogExit.Close;
 
                         // Choosing to enter a key opens the activation dialog. If that dialog
                         // reports false, the pass counts as not shown.

@@ -19,12 +19,8 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.ApplicationModel.Resources;
-using pridevio.Dialogs;
 using pridevio.Models;
-using pridevio.Printing;
 using pridevio.Services;
-using pridevio.Tray;
-using pridevio.Updates;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
@@ -32,8 +28,6 @@ using Windows.Graphics.Printing;
 using Windows.System;
 using WinRT.Interop;
 using UiFontWeights = Microsoft.UI.Text.FontWeights;
-using DetectedOrderData = pridevio.Models.OzonOrderData;
-using pridevio.Ozon;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
@@ -45,7 +39,6 @@ using System.Text.Json;
 using Process = System.Diagnostics.Process;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using Windows.Devices.Scanners;
-using pridevio.Printing.BouquetReceipt;
 using pridevio.Windows.LabelEditor;
 
 namespace pridevio;
@@ -134,7 +127,7 @@ public sealed partial class MainWindow : Window
     /// Runs when the installed version is below the minimum. Any exception is caught here, so the
     /// caller's await never fails.
     /// </summary>
-    async Task RunUpdateStartupFlowAsync(UpdateInfo? info)
+    internal async Task RunUpdateStartupFlowAsync(UpdateInfo? info)
     {
         try
         {
@@ -207,8 +200,9 @@ public sealed partial class MainWindow : Window
         PrinterSettings printerSettings = _printService.Settings;
         (PrintSpeedMode actualPrintMode, string actualDetails) = _printService.ResolveActualPrintMode();
         ProfileType selectedProfile = _settingsService.Settings.SelectedProfile;
-        // Most values are copied when the editor opens. The two delegates let the editor fetch
-        // order data (empty string when none) and the actual print mode later, when it needs them.
+        // Most values are copied when the editor opens. The two delegates let the editor ask
+        // whether a test print is refused for want of a licence, and the actual print mode, later
+        // when it needs them.
         // The last argument maps the sources enabled for the selected profile to their profiles
         // and drops None.
         LabelEditorContext context = new(
@@ -225,7 +219,7 @@ public sealed partial class MainWindow : Window
             actualDetails,
             printerSettings.PrinterName?.Trim() ?? string.Empty,
             printerSettings.LabelLayouts,
-            () => ResolveOzonOrderData("ozon-label-editor") ?? string.Empty,
+            () => _isLicensed ? null : pridevio.Helpers.Messages.UiService.RequiresLicense,
             _printService.ResolveActualPrintMode,
             ExtraSourceRules.Enabled(_settingsService.Settings.ExtraSources, selectedProfile)
                 .Select(ExtraSourceRules.ProfileOf)

@@ -88,7 +88,7 @@ public sealed partial class MainWindow
     {
         // Без лицензии кнопка отвечает окном о лицензии.
         if (!EnsureLicensedOrShowMessage()) return;
-        await OpenLabelEditorAsync();
+        await ShowLabelEditor();
     }
 
     private void SaveLabelEditorResult(string setKey, LabelLayoutSettings result)

@@ -153,7 +153,7 @@ public sealed partial class MainWindow
 
     /// Profiles that support print pause.
     private static bool IsPrintPauseProfile(ProfileType profile) =>
-        profile is ProfileType.Wildberries or ProfileType.Ozon or ProfileType.Yandex or ProfileType.Avito;
+        profile is ProfileType.Wildberries or ProfileType.Ozon or ProfileType.YandexMarket or ProfileType.Avito;
 
     /// Subscribes and paints once on startup.
     private void InitPrintPause()
@@ -423,7 +423,7 @@ public sealed partial class MainWindow
         var extras = EnabledExtraSources();
         bool showAvito = profile == ProfileType.Avito
             || extras.Contains("avito", StringComparer.Ordinal);
-        bool showOzon = profile is ProfileType.Ozon or ProfileType.Yandex
+        bool showOzon = profile is ProfileType.Ozon or ProfileType.YandexMarket
             || extras.Any(mp => mp is "ozon" or "yandex");
         if (showWb)
             hints.Add((Messages.PrintPause.HintWb, false));
@@ -654,7 +654,7 @@ public sealed partial class MainWindow
     {
         // Check order decides which blocker is reported. "extension" comes first because the wait
         // loop treats it specially and suspends the deadline for it.
-        if ((profile is ProfileType.Ozon or ProfileType.Yandex or ProfileType.Avito)
+        if ((profile is ProfileType.Ozon or ProfileType.YandexMarket or ProfileType.Avito)
             && _ozonMonitorService?.ExtensionSupportsPrintPause() != true)
             return "extension";
         if (string.IsNullOrWhiteSpace(_printService.Settings.PrinterName)) return ErrorSourcePrinter;

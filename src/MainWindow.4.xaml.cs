@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
         if (RatePromptBar.IsOpen && Math.Abs(e.NewSize.Width - e.PreviousSize.Width) >= 1
             && UpdateRatePromptTexts())
         {
-            ScheduleAutoFitHeight(force: true);
+            ScheduleAutoFitHeight(shrinkToContent: true);
         }
     }
 
@@ -296,7 +296,7 @@ public sealed partial class MainWindow : Window
             if (FinishRatePrompt())
                 LogRatePrompt("dismiss", store);
         }
-        ScheduleAutoFitHeight(force: true);  // плашка ушла: аккуратно сжимаем обратно
+        ScheduleAutoFitHeight(shrinkToContent: true);  // плашка ушла: аккуратно сжимаем обратно
     }
 
     // Отвечено ⇒ плашка не возвращается; состояние сохраняется
@@ -830,7 +830,7 @@ public sealed partial class MainWindow : Window
     [System.Diagnostics.DebuggerDisableUserUnhandledExceptions]
     private static string TryGetResource(string resourceKey)
     {
-        string value = GetResourceCandidate(resourceKey);
+        string value = qs(resourceKey);
         if (!string.IsNullOrEmpty(value))
         {
             return value;
@@ -840,7 +840,7 @@ public sealed partial class MainWindow : Window
         // count as missing at each step.
         if (resourceKey.Contains('.'))
         {
-            value = GetResourceCandidate(resourceKey.Replace('.', '/'));
+            value = qs(resourceKey.Replace('.', '/'));
             if (!string.IsNullOrEmpty(value))
             {
                 return value;

@@ -23,7 +23,6 @@ using Windows.Storage.Pickers;
 using Windows.UI;
 using Windows.UI.ViewManagement;
 using WinRT.Interop;
-using numberriesCSharp;
 using pridevio.Helpers;
 using pridevio.Services;
 

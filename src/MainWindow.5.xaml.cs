@@ -123,8 +123,8 @@ public sealed partial class MainWindow : Window
                 else
                 {
                     // Auto theme, fall back to system settings.
-                    var uiSettings = new Windows.UI.ViewManagement.UISettings();
-                    var background = uiSettings.GetColorValue(Windows.UI.ViewManagement.UIColorType.Background);
+                    var uiSettings = new global::Windows.UI.ViewManagement.UISettings();
+                    var background = uiSettings.GetColorValue(global::Windows.UI.ViewManagement.UIColorType.Background);
                     // The channel sum runs from 0 to 765, and anything under 382, about half of
                     // that, counts as dark. Black sums to 0 and is dark, white sums to 765 and is
                     // light, and mid-grey 128,128,128 sums to 384 and is treated as light.
@@ -573,7 +573,7 @@ public sealed partial class MainWindow : Window
 
         // All four attached properties are set on every call, so a value from a previous layout,
         // such as a column span of 2, never lingers.
-        void Place(UIElement element, int row, int column, int span, int rowSpan)
+        void Place(FrameworkElement element, int row, int column, int span, int rowSpan)
         {
             Grid.SetRow(element, row);
             Grid.SetColumn(element, column);

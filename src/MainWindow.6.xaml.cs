@@ -182,9 +182,12 @@ public sealed partial class MainWindow : Window
         }
 
         // Monitors stop before the UI reflects the snapshot, so no new number is processed while
-        // the loss is being shown.
+        // the loss is being shown. What was running is noted first, for the resume after renewal.
         if (IsLicenseLostState(snapshot.State.Kind))
+        {
+            NoteWorkBeforeLicenseLoss(snapshot.State.Kind);
             StopAllMonitorsForLicenseLoss(snapshot.State.Kind);
+        }
 
         // Each UI step has its own try, so if `ApplyLicenseSnapshot` fails, the loss dialog and
         // the status line still run.
@@ -271,9 +274,9 @@ public sealed partial class MainWindow : Window
     /// <remarks>Also locks the data-flow bridge so no number written now reaches the label printer.</remarks>
     public async Task HandleBelowMinimumVersionAsync(UpdateInfo? info)
     {
-        // The bridge is locked before any UI is built, so the lock holds even if the dialog fails
-        // or is closed. Nothing in this method clears the flag again.
-        Services.DataFlowBridgeService.IsUpdateRequired = true;
+        // Work is stopped before any UI is built, so no number reaches the printer even if the
+        // dialog fails or is closed.
+        StopAllActiveProfiles();
 
         var panel = new StackPanel { Spacing = Constants.UI.ElementSpacingNormal, MaxWidth = 420.0 };
         panel.Children.Add(new TextBlock
@@ -310,11 +313,9 @@ public sealed partial class MainWindow : Window
             XamlRoot = Content?.XamlRoot,
         };
 
-        // `ResolveDownloadURL` is given the store URL as input. If `info` is null, or the call
-        // returns null, the store URL itself is opened.
-        openBtn.Click += (_, _) => OpenExternalUrl(info?.ResolveDownloadURL(Services.DownloadMirrors.StoreUrl)
-                                                   ?? Services.DownloadMirrors.StoreUrl);
-        // Closing only hides the dialog. `IsUpdateRequired` on the bridge stays set.
+        // The download page from the settings is opened.
+        openBtn.Click += (_, _) => OpenExternalUrl(_settingsService.Settings.ResolvedDownloadUrl);
+        // Closing only hides the dialog; the work stays stopped.
         closeBtn.Click += (_, _) => dlg.Hide();
 
         _ = await dlg.ShowAsync().AsTask();
@@ -332,28 +333,15 @@ public sealed partial class MainWindow : Window
     /// </summary>
     void StopAllMonitorsForLicenseLoss(LicenseStateKind kind)
     {
-        // A license loss stops every monitor, also while a monitor switch is under way.
+        // A license loss stops every monitor; the Start button and the tray menu follow the
+        // cleared licence flag.
         void StopAll()
         {
-            // A pending or running monitor switch is only logged, not waited for. The stop below
-            // runs regardless.
-            if ((_monitorSwitchPending || _monitorSwitchInFlight) && DiagLog.Enabled)
-            {
-                DiagLog.Event(
-                    "LICENSE.monitor_switch",
-                    new DiagFields()
-                        .Add("kind", kind.ToString())
-                        .Add("pending", _monitorSwitchPending)
-                        .Add("in_flight", _monitorSwitchInFlight));
-            }
-
-            StopMonitorsForLicenseLoss();
-
-            // Both tray controls follow `IsLicensed()` as it is at this moment, which after a hard
-            // loss normally disables them.
-            TrayControlsPanel.IsHitTestVisible = IsLicensed();
-            TrayToggleCaptureMenuItem.IsEnabled = IsLicensed();
-
+            if (DiagLog.Enabled)
+                DiagLog.Event("LICENSE.monitor_stop", new DiagFields().Add("kind", kind.ToString()));
+            RunWithTrigger("license-loss", StopAllActiveProfiles);
+            _isLicensed = false;
+            UpdateControlButtonState();
             UpdateTrayStateForCurrentProfile();
         }
 
@@ -740,7 +728,7 @@ public sealed partial class MainWindow : Window
                     DiagLog.Event("UI.DIALOG", new DiagFields()
                         .Add("dialog", "update-install").Add("action", "failed")
                         .Add("detail", updateInfo.Version)
-                        .Add("err", DiagLog.Truncate(lastError)));
+                        .Add("err", DiagLog.Truncate(lastError, 300)));
                 }
             }
         }
@@ -762,12 +750,10 @@ public sealed partial class MainWindow : Window
     {
         // `displayedVersion` is the offered version, and `FullVersionString` is the running
         // version, for the message templates.
-        var displayedVersion = UpdateInfo.DisplayVersionFor(updateInfo);
+        var displayedVersion = updateInfo.Version;
 
-        // Guard note lines take precedence over the release notes whenever there is at least one
-        // guard line.
-        var guardNotes = updateInfo.ForcedByGuard?.NoteLines ?? Array.Empty<string>();
-        var noteLines = guardNotes.Count > 0 ? guardNotes : updateInfo.ReleaseNotes;
+        // One note per line of the release notes.
+        var noteLines = (updateInfo.ReleaseNotes ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         string message;
         // The normal template gets the displayed version and the full version in that order. The
         // after-error template puts the error text first, so the two resource strings differ in
@@ -801,7 +787,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap });
         // Each note becomes its own wrapping caption line with a leading bullet. When there are no
         // notes, no notes panel is added.
-        if (noteLines.Count > 0)
+        if (noteLines.Length > 0)
         {
             var notes = new StackPanel { Spacing = Constants.UI.ElementSpacingTight };
             foreach (var note in noteLines)
@@ -1034,7 +1020,7 @@ public sealed partial class MainWindow : Window
                 DiagLog.Event("UI.DIALOG", new DiagFields()
                     .Add("dialog", "check-update").Add("action", "clicked")
                     .Add("available", isUpdateAvailable)
-                    .Add("err", DiagLog.Truncate(_updateService.LastCheckError)));
+                    .Add("err", DiagLog.Truncate(_updateService.LastCheckError, 300)));
             }
 
             if (!isUpdateAvailable)
@@ -1082,6 +1068,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async void FeedbackButton_Click(object sender, RoutedEventArgs e)
     {
+#if FEEDBACK_FLYOUT // inline feedback of another variant; Feedback, FeedbackLog and FeedbackSender are not in this program (README)
         if (!FeedbackLink.IsEnabled)
             return;
 
@@ -1186,6 +1173,12 @@ public sealed partial class MainWindow : Window
         {
             FeedbackLink.IsEnabled = true;
         }
+#else
+        // The feedback window sends the report through FeedbackService.
+        LogDialog("feedback", "shown");
+        new pridevio.Windows.FeedbackWindow().Activate();
+        await Task.CompletedTask;
+#endif
     }
     #endregion
 

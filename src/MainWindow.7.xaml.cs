@@ -39,7 +39,6 @@ using System.Management;
 using System.Text.Json;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
-using pridevio.Controls;
 using pridevio.Helpers;
 using pridevio.Models;
 using pridevio.Services;
@@ -73,7 +72,7 @@ namespace pridevio
                     // error that is not sticky, and a tray notice. The early return skips both the
                     // printer recheck and the TSPL refresh below.
                     StatusTextBlock.Text = failureStatus;
-                    SetTransientStatusError(failureStatus, sticky: false);
+                    SetTransientStatusError(failureStatus);
                     (Application.Current as App)?.TrayService?.ShowPrintError(failureStatus);
                     return;
                 }
@@ -91,11 +90,11 @@ namespace pridevio
                 }
 
                 // После успешной печати не через драйвер повторно проверяем поддержку TSPL.
-                if (item.Success && _settingsService.Settings.GetPrintMode(_settingsService.Settings.SelectedProfile) != PrintMode.Driver)
+                if (item.Success && _settingsService.Settings.GetPrintMode(_settingsService.Settings.SelectedProfile) != PrintSpeedMode.Windows)
                 {
                     // Started without being awaited, so the handler returns while the support
                     // check is still running.
-                    RefreshTsplSupportAsync();
+                    RefreshTsplSupportAsync(false);
                 }
             });
         }
@@ -520,7 +519,7 @@ namespace pridevio
             {
                 // A printer missing from the installed list is reported as not found before any
                 // WMI or spooler query runs. The name comparison ignores case.
-                if (!PrinterSettings.InstalledPrinters.Cast<string>().Any(p =>
+                if (!System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().Any(p =>
                         p.Equals(printerName, StringComparison.OrdinalIgnoreCase)))
                 {
                     return ("MainWindow_PrinterStatus_NotFound", false);
@@ -867,6 +866,7 @@ namespace pridevio
             }
         }
 
+#if OLDER_REPEAT // older copy; the preview in use is in MainWindow.14.xaml.cs (README)
         /// <summary>
         /// Shows what the capture area sees. Capture is paused for the preview and resumed in
         /// finally, through the bridge path or screen capture depending on the profile at that
@@ -975,6 +975,7 @@ namespace pridevio
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Асинхронно конвертирует Bitmap в BitmapImage для WinUI

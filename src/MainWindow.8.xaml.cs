@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Windows;
 using System.Threading.Tasks;
 using Windows.UI;
 using Microsoft.UI.Xaml;
@@ -24,8 +23,6 @@ using pridevio.Models;
 using pridevio.Services;
 using pridevio.Helpers;
 using pridevio.Services.Usage;
-using pridevio.Views;
-using pridevio.Ui;
 
 
 namespace pridevio
@@ -130,7 +127,7 @@ namespace pridevio
                 // and the method reports false for them. The caller therefore sees true only when
                 // the not-resumed notice was set below.
                 ProfileType? profile = _settingsService?.Settings.SelectedProfile;
-                if (profile is ProfileType.WildBerries or ProfileType.Ozon or ProfileType.Bridge or ProfileType.Ym)
+                if (profile is ProfileType.Wildberries or ProfileType.Ozon or ProfileType.YandexMarket or ProfileType.Avito)
                 {
                     // Defer until the activation event queue is pumping (see _bootAutoStartPending).
                     _bootAutoStartPending = true;
@@ -140,7 +137,7 @@ namespace pridevio
                     return false;
                 }
 
-                if (_settingsService?.Settings.SelectedProfile != ProfileType.PrideVio)
+                if (_settingsService?.Settings.SelectedProfile != ProfileType.Manual)
                     return false;
 
                 // For the remaining profile no capture starts automatically. When capture had been
@@ -743,12 +740,12 @@ namespace pridevio
                 OrientationComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = GetString("MainWindow_Orientation_Portrait"),
-                    Tag = nameof(LabelOrientation.Portrait)
+                    Tag = "Portrait"
                 });
                 OrientationComboBox.Items.Add(new ComboBoxItem
                 {
                     Content = GetString("MainWindow_Orientation_Landscape"),
-                    Tag = nameof(LabelOrientation.Landscape)
+                    Tag = "Landscape"
                 });
             }
             finally
@@ -764,8 +761,8 @@ namespace pridevio
             try
             {
                 var target = _printService.Settings.IsLandscape
-                    ? nameof(LabelOrientation.Landscape)
-                    : nameof(LabelOrientation.Portrait);
+                    ? "Landscape"
+                    : "Portrait";
                 foreach (var raw in OrientationComboBox.Items)
                 {
                     if (raw is ComboBoxItem item && string.Equals(item.Tag as string, target, StringComparison.Ordinal))
@@ -804,10 +801,10 @@ namespace pridevio
         {
             if (_isInitializing || _isLoadingOrientation) return;
             if (OrientationComboBox.SelectedItem is not ComboBoxItem item) return;
-            this.NoteSettingChange(UsageRegistry.LabelOrientation, _printService.Settings.IsLandscape, string.Equals(item.Tag as string, nameof(LabelOrientation.Landscape), StringComparison.Ordinal));
+            this.NoteSettingChange(UsageRegistry.LabelOrientation, _printService.Settings.IsLandscape, string.Equals(item.Tag as string, "Landscape", StringComparison.Ordinal));
             // Landscape is set only when the tag equals the landscape name exactly. Any other
             // item, including an unexpected tag, stores portrait.
-            _printService.Settings.IsLandscape = string.Equals(item.Tag as string, nameof(LabelOrientation.Landscape), StringComparison.Ordinal);
+            _printService.Settings.IsLandscape = string.Equals(item.Tag as string, "Landscape", StringComparison.Ordinal);
             SaveSettings();
             // The label editor row is refreshed after an orientation change, which the `Rotate180`
             // handler does not do.

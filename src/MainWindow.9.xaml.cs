@@ -31,7 +31,7 @@ using Microsoft.UI.Xaml.Media;
 using Windows.System;
 using WinRT;
 using static pridevio.Helpers.Constants;
-using pridevio.Helpers.Messages;
+using static pridevio.Helpers.Messages;
 
 namespace pridevio;
 
@@ -339,7 +339,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         else if (!automatic && !IsCaptureSupported)
             StatusTextBlock.Text = GetString("MainWindow_CaptureUnavailable");
         else if (isWb)
-            StatusTextBlock.Text = _wbMonitorService?.GetCurrentStatusText() ?? WbMonitor.StatusStopped;
+            StatusTextBlock.Text = _wbMonitorService?.GetCurrentStatusText() ?? Messages.WbMonitor.StatusStopped;
         else if (isBridge)
             StatusTextBlock.Text = _ozonMonitorService?.GetCurrentStatusText() ?? BridgeStrings.StatusBrowserNotDetected;
         else if (active)
@@ -607,6 +607,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// </summary>
     private async void ConfigureHotkeysButton_Click(object sender, RoutedEventArgs e)
     {
+#if INT_HOTKEY_MODEL // dialogs over an integer hotkey model this program does not hold (README)
         if (!EnsureLicensedOrShowMessage()) return;
 
         // Column gap between the label, key button, checkbox and Clear button, read from app
@@ -801,6 +802,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             // The log writes keys in invariant form, or an empty string when a key is 0.
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("capture", n.StartStopCapture == 0 ? string.Empty : HotKeyService.ToInvariantString(n.StartStopCapture)).Add("print", n.PrintFoundNumber).Add("reprint", n.ReprintLastNumber == 0 ? string.Empty : HotKeyService.ToInvariantString(n.ReprintLastNumber)));
         }
+#else
+        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        AskForHotKeys();
+        await Task.CompletedTask;
+#endif
     }
 
     /// <summary>
@@ -810,6 +816,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// </summary>
     private async void ConfigureStartStopHotKeyButton_Click(object sender, RoutedEventArgs e)
     {
+#if INT_HOTKEY_MODEL // dialogs over an integer hotkey model this program does not hold (README)
         if (!EnsureLicensedOrShowMessage()) return;
 
         var panel = new StackPanel { Spacing = 10 };
@@ -896,6 +903,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             SendHotkeyRegistrationUpdate();
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("capture", n.StartStopCapture == 0 ? string.Empty : HotKeyService.ToInvariantString(n.StartStopCapture)).Add("print", n.PrintFoundNumber));
         }
+#else
+        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        AskForStartStopHotKey();
+        await Task.CompletedTask;
+#endif
     }
 
     /// <summary>
@@ -904,6 +916,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// </summary>
     private async void ConfigureReprintHotKeyButton_Click(object sender, RoutedEventArgs e)
     {
+#if INT_HOTKEY_MODEL // dialogs over an integer hotkey model this program does not hold (README)
         if (!EnsureLicensedOrShowMessage()) return;
 
         var panel = new StackPanel { Spacing = 10 };
@@ -973,6 +986,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             SendHotkeyRegistrationUpdate();
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("reprint", _settingsService.Settings.HotKeySettings.ReprintLastNumber == 0 ? string.Empty : HotKeyService.ToInvariantString(_settingsService.Settings.HotKeySettings.ReprintLastNumber)));
         }
+#else
+        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        AskForHotKey();
+        await Task.CompletedTask;
+#endif
     }
 
     // Ввод диапазона печати: только цифры; ввод или вставка с другими символами отменяется.
@@ -1162,9 +1180,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetHelpText(ShelfReminderButton, enabled ? tooltip : ShelfReminderExample.Text);
     }
 
+#if OLDER_REPEAT // empty older copy; the handler is in MainWindow.14.xaml.cs (README)
     private void ShelfReminderButton_Click(object sender, RoutedEventArgs e)
     {
     }
+#endif
 
     private void ResetHelperWindowPlace()
     {

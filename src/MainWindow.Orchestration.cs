@@ -96,9 +96,9 @@ namespace pridevio
             // With no settings service it falls back to Manual, which the Wildberries test below
             // passes through unchanged.
             var profile = _settingsService is null ? ProfileType.Manual : _settingsService.Settings.SelectedProfile;
-            // Example: WildberriesPickup with extra Ozon enabled gives Ozon; the same profile
-            // without Ozon gives WildberriesPickup; an Avito profile always gives Avito.
-            return (profile is ProfileType.Wildberries or ProfileType.WildberriesPickup or ProfileType.WildberriesDelivery)
+            // Example: Wildberries with extra Ozon enabled gives Ozon; the same profile
+            // without Ozon gives Wildberries; an Avito profile always gives Avito.
+            return (profile is ProfileType.Wildberries)
                    && IsOzonPrinted()
                 ? ProfileType.Ozon
                 : profile;
@@ -124,7 +124,7 @@ namespace pridevio
 
             var profile = _settingsService.Settings.SelectedProfile;
             // У профилей Wildberries строка видна только тогда, когда действует правило Озон.
-            var isWildberries = profile is ProfileType.Wildberries or ProfileType.WildberriesPickup or ProfileType.WildberriesDelivery;
+            var isWildberries = profile is ProfileType.Wildberries;
             // Example: Ozon, Avito or Manual profiles always show the row; a Wildberries profile
             // shows it only when HyphenRuleProfile returns Ozon, that is, when extra Ozon is
             // enabled.

@@ -15,19 +15,10 @@ using Point = System.Drawing.Point;
 using Keys = System.Windows.Forms.Keys;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Win32;
-using pridevio.Enums;
 using pridevio.Helpers;
 using pridevio.Licensing;
 using pridevio.Models;
 using pridevio.Services;
-using pridevio.Services.Capture;
-using pridevio.Services.Hotkeys;
-using pridevio.Services.Localization;
-using pridevio.Services.Monitoring;
-using pridevio.Services.Print;
-using pridevio.Services.Update;
-using pridevio.Constants;
-using Settings = pridevio.Models.Settings;
 
 namespace pridevio
 {
@@ -124,46 +115,28 @@ namespace pridevio
         }
 
         /// <summary>
-        /// License gate: shows the activation dialog while the app is unlicensed.
-        /// The user can dismiss/close the dialog without a license — the window then stays open,
-        /// inactive, until they click a button that calls this method again.
+        /// License gate: while the app is unlicensed, the gate shows the conversion or activation
+        /// dialog again after each dismissal until a license is held or an update is required.
         /// </summary>
         private async Task EnforceLicenseGateAsync()
         {
             // Prevent duplicate dialogs (e.g. license-lost event + loss-wait task both firing).
-            if (_gateShown)
+            // RunLicenseGateAsync holds _licenseGateActive while it runs.
+            if (_licenseGateActive)
                 return;
 
             if (_isLicensed)
                 return;
 
-            // Cleared in finally, so the next unlicensed trigger can show the gate again after a
-            // dismissal or an exception.
-            _gateShown = true;
-            try
-            {
-                // Yields before showing anything. If a license refresh finishes in the meantime,
-                // the check below skips the dialog.
-                await Task.Yield();
-                if (_isLicensed)
-                    return;
+            // Yields before showing anything. If a license refresh finishes in the meantime,
+            // the check below skips the dialog.
+            await Task.Yield();
+            if (_isLicensed)
+                return;
 
-                FocusContentBeforeLicenseDialog();
-
-                // quiet makes the dialog return false silently when another prompt is open, and
-                // routes errors to throttled logging instead of a message box.
-                var activationResult = await ShowLicenseActivationDialogAsync(isRequired: true, quiet: true);
-                if (activationResult != true)
-                {
-                    // Dialog dismissed without activating: the app stays open but unlicensed
-                    // until the user retries.
-                    return;
-                }
-            }
-            finally
-            {
-                _gateShown = false;
-            }
+            // The gate shows the conversion dialog for an expired licence and the activation
+            // dialog otherwise, verifies between passes and resumes the work once licensed.
+            await RunLicenseGateAsync();
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "PossiblyNullReferenceException")]
@@ -247,6 +220,7 @@ namespace pridevio
             return false;
         }
 
+#if OLDER_REPEAT // older copy; the dialog that activates is in MainWindow.15.xaml.cs (README)
         [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "PossiblyNullReferenceException")]
         private async Task<bool> ShowLicenseActivationDialogAsync(bool isRequired = false, bool quiet = false)
         {
@@ -329,6 +303,7 @@ namespace pridevio
                 LogLicenseUi("prompt-activation");
             }
         }
+#endif
 
         private void ReportLicenseActivationError(Exception ex, bool quiet, bool notShown)
         {
@@ -366,7 +341,7 @@ namespace pridevio
         private async void ActivateLicenseButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
         {
             // Refreshes first, so the branch below sees the current _isLicensed value.
-            await RefreshLicenseAsync(force: true, reason: "user-license-button");
+            await RefreshLicenseAsync(showStatus: true, reason: "user-license-button");
             if (_isLicensed)
             {
                 // An already licensed user gets the optional prompt, with quiet off, so conflicts
@@ -381,7 +356,7 @@ namespace pridevio
 
         private async void RefreshLicenseButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
         {
-            await RefreshLicenseAsync(force: true, reason: "user-refresh");
+            await RefreshLicenseAsync(showStatus: true, reason: "user-refresh");
         }
 
         private void WindowWidthStates_CurrentStateChanged(object sender, Microsoft.UI.Xaml.VisualStateChangedEventArgs e)
@@ -441,10 +416,40 @@ namespace pridevio
             {
                 StopAllMonitorsForLicenseLoss(snapshot.State.Kind);
             }
+
+            // The message goes to the licence line in the footer, with the expiry below it and
+            // the badge in the severity's style.
+            RunOnUi(() =>
+            {
+                LicenseStatusText.Text = message;
+                LicenseExpiryText.Text = FormatLicenseExpiry(_currentLicenseSnapshot?.License);
+                LicenseExpiryText.ClearValue(TextBlock.ForegroundProperty);
+                LicenseStatusBadge.Style = TryGetAppResource<Microsoft.UI.Xaml.Style>(severity switch
+                {
+                    InfoBarSeverity.Error => "CriticalIconInfoBadgeStyle",
+                    InfoBarSeverity.Warning => "CautionIconInfoBadgeStyle",
+                    InfoBarSeverity.Success => "SuccessIconInfoBadgeStyle",
+                    _ => "InformationalIconInfoBadgeStyle",
+                }) ?? LicenseStatusBadge.Style;
+                LicenseStatusBadge.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+            });
         }
 
         private void HideLicenseStatus()
         {
+            RunOnUi(() =>
+            {
+                LicenseStatusText.Text = string.Empty;
+                LicenseExpiryText.Text = string.Empty;
+                LicenseStatusBadge.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+            });
+        }
+
+        /// <summary>Inline on the UI thread, queued from any other.</summary>
+        private void RunOnUi(Action action)
+        {
+            if (_ui == null || _ui.HasThreadAccess) action();
+            else _ui.TryEnqueue(() => action());
         }
 
         private static InfoBarSeverity InferLicenseSeverity(string message)
@@ -735,19 +740,19 @@ namespace pridevio
             {
                 // Each control takes a name and an optional help text. The two number boxes
                 // combine the range label with their own "from" or "to" text.
-                SetAutomationName(PrintOzonQrToggle, PrintOzonQrText.Text, PrintOzonQrExample.Text);
-                SetAutomationName(ShelfReminderButton, GetString("MainWindow_HelperButtonA11yName"), null);
-                SetAutomationName(IgnoreHyphenToggle, IgnoreHyphenText.Text, IgnoreHyphenExample.Text);
-                SetAutomationName(MinPrintNumberBox, PrintRangeLabel.Text + " " + PrintRangeFromText.Text, PrintRangeHint.Text);
-                SetAutomationName(MaxPrintNumberBox, PrintRangeLabel.Text + " " + PrintRangeToText.Text, PrintRangeHint.Text);
-                SetAutomationName(PrinterComboBox, PrinterTitle.Text, null);
-                SetAutomationName(PrintSpeedModeComboBox, PrintSpeedModeLabel.Text, null);
-                SetAutomationName(PrinterSettingsButton, PrinterSettingsButtonTextBlock.Text, null);
-                SetAutomationName(TestPrintButton, TestPrintButtonTextBlock.Text, null);
-                SetAutomationName(SizePresetComboBox, GetString("TeachingTip_LabelSize.Title"), null);
-                SetAutomationName(OrientationComboBox, GetString("MainWindow_OrientationLabel"), null);
-                SetAutomationName(Rotate180ComboBox, GetString("MainWindow_Rotate180"), null);
-                SetAutomationName(PreviewCaptureButton, PreviewCaptureButtonTextBlock.Text, null);
+                SetAutomationText(PrintOzonQrToggle, PrintOzonQrText.Text, PrintOzonQrExample.Text);
+                SetAutomationText(ShelfReminderButton, GetString("MainWindow_HelperButtonA11yName"), null);
+                SetAutomationText(IgnoreHyphenToggle, IgnoreHyphenText.Text, IgnoreHyphenExample.Text);
+                SetAutomationText(MinPrintNumberBox, PrintRangeLabel.Text + " " + PrintRangeFromText.Text, PrintRangeHint.Text);
+                SetAutomationText(MaxPrintNumberBox, PrintRangeLabel.Text + " " + PrintRangeToText.Text, PrintRangeHint.Text);
+                SetAutomationText(PrinterComboBox, PrinterTitle.Text, null);
+                SetAutomationText(PrintSpeedModeComboBox, PrintSpeedModeLabel.Text, null);
+                SetAutomationText(PrinterSettingsButton, PrinterSettingsButtonTextBlock.Text, null);
+                SetAutomationText(TestPrintButton, TestPrintButtonTextBlock.Text, null);
+                SetAutomationText(SizePresetComboBox, GetString("TeachingTip_LabelSize.Title"), null);
+                SetAutomationText(OrientationComboBox, GetString("MainWindow_OrientationLabel"), null);
+                SetAutomationText(Rotate180ComboBox, GetString("MainWindow_Rotate180"), null);
+                SetAutomationText(PreviewCaptureButton, PreviewCaptureButtonTextBlock.Text, null);
             }
             catch (Exception)
             {

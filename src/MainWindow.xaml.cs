@@ -124,7 +124,7 @@ namespace pridevio
         private nint _pauseBadgeMonitorWindow;
         private bool _pauseCodesPrinting;
         private int _rateCalmChecks;
-        private ExtensionStore? _rateStore;
+        private ExtensionStore _rateStore;
         private Action<string>? _rateLabelHook;
 
         /// <summary>

@@ -7,18 +7,18 @@ public static class Constants
 {
     public static class AppEvents
     {
-        public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
-        public static readonly TimeSpan StartupRetryDelay = TimeSpan.FromSeconds(30);
+        public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(5);
+        public static readonly TimeSpan StartupRetryDelay = TimeSpan.FromSeconds(60);
         /// <summary>Событие, не доставленное за 7 суток, отбрасывается.</summary>
         public static readonly TimeSpan MaxAge = TimeSpan.FromDays(7);
-        public static readonly TimeSpan MaxRetryAfter = TimeSpan.FromHours(1);
+        public static readonly TimeSpan MaxRetryAfter = TimeSpan.FromDays(1);
         /// <summary>Смещения 14 попыток доставки от первой записи события.</summary>
         public static readonly TimeSpan[] AttemptOffsets =
         {
             TimeSpan.Zero, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(15),
-            TimeSpan.FromMinutes(30), TimeSpan.FromHours(1), TimeSpan.FromHours(2), TimeSpan.FromHours(4),
-            TimeSpan.FromHours(8), TimeSpan.FromHours(12), TimeSpan.FromDays(1), TimeSpan.FromDays(2),
-            TimeSpan.FromDays(4), TimeSpan.FromDays(6),
+            TimeSpan.FromHours(1), TimeSpan.FromHours(3), TimeSpan.FromHours(6), TimeSpan.FromHours(12),
+            TimeSpan.FromDays(1), TimeSpan.FromDays(2), TimeSpan.FromDays(3), TimeSpan.FromDays(4),
+            TimeSpan.FromDays(5), TimeSpan.FromDays(6),
         };
         /// <summary>Источники печати, которые не считаются первой настоящей печатью.</summary>
         public static readonly string[] FirstPrintIgnoredSources = { "test", "wizard-test", "editor-test" };

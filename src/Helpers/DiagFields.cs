@@ -21,6 +21,8 @@ public sealed class DiagFields
 
     public DiagFields Add(string key, double value) => Append(key, value.ToString("0.###", CultureInfo.InvariantCulture));
 
+    public DiagFields Add(string key, double? value) => value.HasValue ? Add(key, value.Value) : this;
+
     /// <summary>Добавляет уже готовые пары «k=v k=v»; null ничего не добавляет.</summary>
     public DiagFields AddPairs(string? preformatted)
     {

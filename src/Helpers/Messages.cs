@@ -43,7 +43,7 @@ public static class Messages
     /// reaches the caller (TryGetString or SetLanguage) and the field stays null.
     /// </summary>
     private static ResourceManager ResourceManager
-        => _resourceManager ??= new ResourceManager();
+        => _resourceManager ??= OperatingSystem.IsWindows() ? new ResourceManager() : throw new PlatformNotSupportedException();
 
     /// <summary>
     /// Caching matters here: if a new context were created per lookup, the Language qualifier set

@@ -172,12 +172,43 @@ public sealed class WindowSubclass : IDisposable
         _endSessionHandler = onEndSession;
     }
 
+    /// <summary>
+    /// Registers the handler for the end of a user drag or resize of the window frame.
+    /// </summary>
+    /// <param name="handler">The action to execute when the move/size loop ends.</param>
+    public void RegisterSizeMoveEndedHandler(Action handler)
+    {
+        ArgumentNullException.ThrowIfNull(handler);
+        _sizeMoveEndedHandler = handler;
+    }
+
+    /// <summary>
+    /// True between WM_ENTERSIZEMOVE and WM_EXITSIZEMOVE, while the user drags or resizes the frame.
+    /// </summary>
+    public bool IsInSizeMove { get; private set; }
+
+    private const uint WM_ENTERSIZEMOVE = 0x0231;
+    private const uint WM_EXITSIZEMOVE = 0x0232;
+    private Action? _sizeMoveEndedHandler;
     private Action? _maximizeHandler;
     private Action? _queryEndSessionHandler;
     private Action<bool>? _endSessionHandler;
 
     private nint WindowProc(nint hWnd, uint msg, nint wParam, nint lParam)
     {
+        if (msg == WM_ENTERSIZEMOVE)
+        {
+            IsInSizeMove = true;
+        }
+        else if (msg == WM_EXITSIZEMOVE)
+        {
+            IsInSizeMove = false;
+            if (_sizeMoveEndedHandler != null)
+            {
+                DispatcherQueueHelper.TryEnqueue(DispatcherQueue.GetForCurrentThread(), _sizeMoveEndedHandler, "Size-move handler error");
+            }
+        }
+
         if (msg == WM_QUERYENDSESSION && _queryEndSessionHandler is not null)
         {
             try

@@ -47,6 +47,34 @@ public sealed class SupabaseLicenseBackend : ILicenseBackend
 
         [JsonPropertyName("user")]
         public UserInfo? User { get; set; }
+
+        // Read as raw JSON: a value of the wrong type counts as missing without failing the answer.
+        [JsonPropertyName("isTrial")]
+        public JsonElement? IsTrial { get; set; }
+
+        [JsonPropertyName("priceMonthly")]
+        public JsonElement? PriceMonthly { get; set; }
+
+        [JsonPropertyName("priceYearly")]
+        public JsonElement? PriceYearly { get; set; }
+    }
+
+    /// <summary>
+    /// Разбор тела ответа license_validate так же, как в запросе: признак пробного ключа и цены.
+    /// </summary>
+    internal static (bool parsed, bool valid, bool? isTrial, int? monthly, int? yearly) ReadValidateBodyForSelfTest(string body)
+    {
+        try
+        {
+            var response = JsonSerializer.Deserialize<LicenseResponse>(body, SerializerOptions);
+            return response is null
+                ? (false, false, null, null, null)
+                : (true, response.Valid, TrialPrices.ReadFlag(response.IsTrial), TrialPrices.Read(response.PriceMonthly), TrialPrices.Read(response.PriceYearly));
+        }
+        catch (JsonException)
+        {
+            return (false, false, null, null, null);
+        }
     }
 
     public SupabaseLicenseBackend()
@@ -240,7 +268,10 @@ public sealed class SupabaseLicenseBackend : ILicenseBackend
             DurationDays = daysLeft ?? 0,
             IsActive = response.Valid && !response.Revoked,
             LastOnlineCheck = DateTime.UtcNow,
-            User = response.User
+            User = response.User,
+            IsTrial = TrialPrices.ReadFlag(response.IsTrial),
+            PriceMonthlyRub = TrialPrices.Read(response.PriceMonthly),
+            PriceYearlyRub = TrialPrices.Read(response.PriceYearly)
         };
 
         return new UsageV2Attempt(new LicenseBackendResult
@@ -403,7 +434,7 @@ public sealed class SupabaseLicenseBackend : ILicenseBackend
     {
         var message = ResolveSupabaseMessage(ex);
         int code = (int)ex.StatusCode;
-        var failureCode = code == 408 || code >= 500 || string.IsNullOrWhiteSpace(ex.SupabaseCode)
+        var failureCode = code == 408 || code == 429 || code >= 500 || string.IsNullOrWhiteSpace(ex.SupabaseCode)
             ? ex.StatusCodeTag
             : ex.SupabaseCode;
         

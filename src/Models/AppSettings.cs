@@ -38,6 +38,17 @@ public sealed class AppSettings
     [JsonPropertyName("minimizeToTrayOnClose")]
     public bool MinimizeToTrayOnClose { get; set; }
 
+    /// <summary>Адрес сведений о последней версии (JSON UpdateInfo), который читает UpdateService.</summary>
+    [JsonPropertyName("updateUrl")]
+    public string UpdateUrl { get; set; } = "https://site.example/update/latest.json";
+
+    /// <summary>Страница загрузки на сайте; пусто — страница по умолчанию.</summary>
+    [JsonPropertyName("downloadPageUrl")]
+    public string? DownloadPageUrl { get; set; }
+
+    [JsonIgnore]
+    public string ResolvedDownloadUrl => string.IsNullOrWhiteSpace(DownloadPageUrl) ? "https://site.example/download" : DownloadPageUrl!;
+
     /// <summary>
     /// Local time from DateTime.Now, taken when an instance is created; a value in the file
     /// replaces it.

@@ -36,8 +36,8 @@ public static class ImagePreprocessor
     /// Backwards-compatible wrapper: returns just the processed bitmap.
     /// Null when the preprocessing pipeline cannot return valid pixels.
     /// </summary>
-    public static Bitmap? PreprocessForOcr(Bitmap source, int scaleFactor = 3, int padding = 30)
-        => Preprocess(source, scaleFactor, padding)?.Image;
+    public static Bitmap? PreprocessForOcr(Bitmap source, int scale = 3, int borderPadding = 30)
+        => Preprocess(source, scale, borderPadding)?.Image;
 
     /// <summary>
     /// Full preprocess pipeline: grayscale, upscale, pad, threshold, polarity

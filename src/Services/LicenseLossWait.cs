@@ -279,16 +279,17 @@ internal sealed class LicenseLossWait
     }
 
     /// <summary>
-    /// Remember what was running when the license was lost. Only expiry losses qualify
-    /// for resuming monitoring; capture is remembered for any loss.
+    /// Remember what was running when the license was lost. Only losses that keep the key
+    /// (expiry or revocation) qualify for resuming monitoring; capture is remembered for any loss.
     /// </summary>
     public void NoteLoss(LicenseStateKind kind, bool wasMonitoring, bool wasCapturing)
     {
-        // Only expiry kinds remember monitoring. Flags are ORed, so they build up over repeated
-        // losses until taken or reset.
+        // Only kinds that keep the key remember monitoring. Flags are ORed, so they build up over
+        // repeated losses until taken or reset.
         switch (kind)
         {
             case LicenseStateKind.Expired:
+            case LicenseStateKind.Revoked:
                 _resumeMonitoring |= wasMonitoring;
                 break;
         }

@@ -273,10 +273,10 @@ public sealed class LicenseService : IDisposable
         Notify(_snapshot);
 
         // A failed subscription is ignored; clock changes are then noticed only by the periodic
-        // checks.
+        // checks. SystemEvents exists on Windows only (elsewhere its window thread fails).
         try
         {
-            SystemEvents.TimeChanged += OnSystemTimeChanged;
+            if (OperatingSystem.IsWindows()) SystemEvents.TimeChanged += OnSystemTimeChanged;
         }
         catch
         {
@@ -1813,7 +1813,7 @@ public sealed class LicenseService : IDisposable
         _disposed = true;
         try
         {
-            SystemEvents.TimeChanged -= OnSystemTimeChanged;
+            if (OperatingSystem.IsWindows()) SystemEvents.TimeChanged -= OnSystemTimeChanged;
         }
         catch (Exception)
         {

@@ -42,7 +42,7 @@ namespace pridevio.Services
                  && !LicenseLossWait.ShouldClose(Snap(KeyA, LicenseState.OfflineGrace("x", at, DateTime.UtcNow, true), "online-failed"), KeyA), "офлайн-режим и запас без связи — не закрывают");
             // Key A is cached as expired one day ago; a successful activation of key B must report
             // ActiveOnline and still leave A's window open, because the keys differ.
-            using (var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), licensed: true, LicenseStateKind.Expired)))
+            using (var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired)))
             {
                 rig.Backend.NextActivate(Valid(KeyB, at));
                 var swapped = await rig.Service.ActivateAsync(KeyB);
@@ -55,7 +55,7 @@ namespace pridevio.Services
             {
                 // Each failure code gets a fresh Rig, so the save counter and the event flag never
                 // carry over between iterations.
-                using var rigB = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), licensed: true, prev));
+                using var rigB = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), active: true, prev));
                 var manual = false;
                 rigB.Service.ManualActivationSucceeded += (_, _) => manual = true;
                 rigB.Backend.NextActivate(new LicenseBackendResult { Success = false, IsValid = false, FailureCode = code, Message = "Too many requests" });
@@ -93,12 +93,12 @@ namespace pridevio.Services
             r.Check(LicenseLossWait.AutoStartBlocked(true, true, false, false), "окно ещё открыто, ключ уже «действует» — автозапуск всё равно ждёт (раньше стартовал за окном)");
             r.Check(!LicenseLossWait.AutoStartBlocked(true, false, false, false), "окно закрылось, ключ действует — автозапуск идёт");
             r.Check(LicenseLossWait.AutoStartBlocked(true, false, true, false) && LicenseLossWait.AutoStartBlocked(true, false, false, true), "обязательное обновление и версия ниже порога — по-прежнему ждём");
-            // CanStartWork must allow work only for (true, licensed: false); both calls with
-            // licensed: true have to refuse.
-            r.Check(!LicenseLossWait.CanStartWork(false, licensed: true), "F9/трей при открытом окне и истёкшем ключе — ничего");
-            r.Check(!LicenseLossWait.CanStartWork(true, licensed: true), "F9/трей при открытом окне и «действующем» офлайн ключе — ничего");
-            r.Check(!LicenseLossWait.CanStartWork(false, licensed: false), "без лицензии — ничего, как раньше");
-            r.Check(LicenseLossWait.CanStartWork(true, licensed: false), "окна нет, ключ действует — работа запускается");
+            // CanStartWork must allow work only for (true, licenseGateActive: false); both calls with
+            // licenseGateActive: true have to refuse.
+            r.Check(!LicenseLossWait.CanStartWork(false, licenseGateActive: true), "F9/трей при открытом окне и истёкшем ключе — ничего");
+            r.Check(!LicenseLossWait.CanStartWork(true, licenseGateActive: true), "F9/трей при открытом окне и «действующем» офлайн ключе — ничего");
+            r.Check(!LicenseLossWait.CanStartWork(false, licenseGateActive: false), "без лицензии — ничего, как раньше");
+            r.Check(LicenseLossWait.CanStartWork(true, licenseGateActive: false), "окна нет, ключ действует — работа запускается");
         }
 
         private static void Schedule(Report r)
@@ -168,26 +168,26 @@ namespace pridevio.Services
         }
 
         /// <summary>
-        /// Plan takes the profile, the kind of loss, what was running and whether area capture is
-        /// enabled. Only a loss that left the key in place (Expired or Revoked) may resume.
-        /// NotActivated, a switch to the Manual profile or disabled area capture yields a plan with
-        /// both flags false.
+        /// ResumePlanAfterLoss takes the profile, the kind of loss, what was running and whether the
+        /// renewal was confirmed online. Only a loss that left the key in place (Expired or Revoked)
+        /// may resume. NotActivated, a switch to the Manual profile or no online confirmation yields
+        /// a plan with both flags false.
         /// </summary>
         private static void Resume(Report r)
         {
-            r.Check(LicenseResume.Plan(ProfileType.Wildberries, LicenseStateKind.Expired, wasMonitoring: true, wasAreaCapture: false, areaCaptureEnabled: true)
+            r.Check(ResumePlanAfterLoss(ProfileType.Wildberries, LicenseStateKind.Expired, monitoring: true, capturing: false, confirmed: true)
                 == new LicenseResumePlan(true, false), "WB шёл — после окна продолжает");
-            r.Check(LicenseResume.Plan(ProfileType.Ozon, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(true, false), "Ozon шёл — продолжает");
-            r.Check(LicenseResume.Plan(ProfileType.YandexMarket, LicenseStateKind.Revoked, true, false, true) == new LicenseResumePlan(true, false), "Яндекс Маркет шёл (ключ был отозван) — продолжает");
-            r.Check(LicenseResume.Plan(ProfileType.Avito, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(true, false), "Авито шёл — продолжает");
+            r.Check(ResumePlanAfterLoss(ProfileType.Ozon, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(true, false), "Ozon шёл — продолжает");
+            r.Check(ResumePlanAfterLoss(ProfileType.YandexMarket, LicenseStateKind.Revoked, true, false, true) == new LicenseResumePlan(true, false), "Яндекс Маркет шёл (ключ был отозван) — продолжает");
+            r.Check(ResumePlanAfterLoss(ProfileType.Avito, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(true, false), "Авито шёл — продолжает");
             // Area capture that was running is never restarted automatically; it sets only the
             // second flag of the plan.
-            r.Check(LicenseResume.Plan(ProfileType.Manual, LicenseStateKind.Expired, wasMonitoring: false, wasAreaCapture: true, areaCaptureEnabled: true)
+            r.Check(ResumePlanAfterLoss(ProfileType.Manual, LicenseStateKind.Expired, monitoring: false, capturing: true, confirmed: true)
                 == new LicenseResumePlan(false, true), "«Выбрать область» шла — сама не стартует, статус «Захват остановлен — нажмите «Запустить»»");
-            r.Check(LicenseResume.Plan(ProfileType.Wildberries, LicenseStateKind.Expired, false, false, true) == new LicenseResumePlan(false, false), "WB не шёл — сам не стартует");
-            r.Check(LicenseResume.Plan(ProfileType.Ozon, LicenseStateKind.NotActivated, true, false, true) == new LicenseResumePlan(false, false), "сброс или отвязка ключа — работа сама не продолжается");
-            r.Check(LicenseResume.Plan(ProfileType.Manual, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(false, false), "профиль сменили на «Выбрать область» — мониторинг не стартует");
-            r.Check(LicenseResume.Plan(ProfileType.Ozon, LicenseStateKind.Revoked, true, false, false) == new LicenseResumePlan(false, false),
+            r.Check(ResumePlanAfterLoss(ProfileType.Wildberries, LicenseStateKind.Expired, false, false, true) == new LicenseResumePlan(false, false), "WB не шёл — сам не стартует");
+            r.Check(ResumePlanAfterLoss(ProfileType.Ozon, LicenseStateKind.NotActivated, true, false, true) == new LicenseResumePlan(false, false), "сброс или отвязка ключа — работа сама не продолжается");
+            r.Check(ResumePlanAfterLoss(ProfileType.Manual, LicenseStateKind.Expired, true, false, true) == new LicenseResumePlan(false, false), "профиль сменили на «Выбрать область» — мониторинг не стартует");
+            r.Check(ResumePlanAfterLoss(ProfileType.Ozon, LicenseStateKind.Revoked, true, false, false) == new LicenseResumePlan(false, false),
                 "«Ввести новый ключ» при отозванном ключе без связи (офлайн «действует») — мониторинг сам не стартует");
             var at = DateTime.UtcNow.AddDays(30);
             // Confirmation depends on the state kind and the check tag, not on the key, so a new
@@ -200,15 +200,15 @@ namespace pridevio.Services
             // NoteLoss records what was running, and TakeResumePlan consumes it: a second call
             // with the same arguments must no longer start monitoring.
             var once = new LicenseLossWait();
-            once.NoteLoss(LicenseStateKind.Expired, wasMonitoring: true, wasAreaCapture: false);
-            var plan = once.TakeResumePlan(ProfileType.Ozon, areaCaptureEnabled: true);
+            once.NoteLoss(LicenseStateKind.Expired, wasMonitoring: true, wasCapturing: false);
+            var plan = once.TakeResumePlan(ProfileType.Ozon, confirmedOnline: true);
             r.Check(plan.StartMonitoring && !once.TakeResumePlan(ProfileType.Ozon, true).StartMonitoring, "продолжение — один раз");
             var reset = new LicenseLossWait();
-            reset.NoteLoss(LicenseStateKind.Expired, wasMonitoring: true, wasAreaCapture: true);
+            reset.NoteLoss(LicenseStateKind.Expired, wasMonitoring: true, wasCapturing: true);
             // ResetResume discards the recorded loss, so even with both flags noted the plan comes
             // back empty.
             reset.ResetResume();
-            r.Check(reset.TakeResumePlan(ProfileType.Wildberries, areaCaptureEnabled: true) == new LicenseResumePlan(false, false), "смена профиля или сброс лицензии — продолжать нечего");
+            r.Check(reset.TakeResumePlan(ProfileType.Wildberries, confirmedOnline: true) == new LicenseResumePlan(false, false), "смена профиля или сброс лицензии — продолжать нечего");
         }
 
         /// <summary>

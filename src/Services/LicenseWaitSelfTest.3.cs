@@ -143,8 +143,8 @@ internal static partial class LicenseWaitSelfTest
         {
             // The check passes only if both the verdict and the restored snapshot are NotActive
             // and no file is left at the path.
-            r.Check(unboundVerdict.State.Kind == LicenseStateKind.NotActive
-                && restarted.Service.Snapshot.State.Kind == LicenseStateKind.NotActive
+            r.Check(unboundVerdict.State.Kind == LicenseStateKind.NotActivated
+                && restarted.Service.Snapshot.State.Kind == LicenseStateKind.NotActivated
                 && !File.Exists(unbound), "отвязан на сайте (DEVICE_UNBOUND): файл удалён, после "
                 + "перезапуска — ввод ключа (как раньше)",
                 unboundVerdict.State.Kind + " → перезапуск " + restarted.Service.Snapshot.State.Kind

@@ -53,8 +53,6 @@ internal static partial class LicenseWaitSelfTest
         License = new License { Key = key, DeviceId = Device, ExpiresAt = expiresAt, IsActive = false },
     };
 
-    private static string s_storeRoot = string.Empty;
-
     /// <summary>
     /// Names the same cache properties that LicenseCache151 declares.
     /// </summary>
@@ -203,7 +201,7 @@ internal static partial class LicenseWaitSelfTest
         /// </summary>
         public readonly ConcurrentQueue<LicenseSnapshot> Events = new();
 
-        public Rig(LicenseCache? cache)
+        public Rig(LicenseCache? cache = null)
         {
             Store = new MemoryStore(cache);
             // Builds the policy from six hours, six hours and one day.

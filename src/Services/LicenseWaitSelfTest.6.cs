@@ -26,7 +26,7 @@ internal static partial class LicenseWaitSelfTest
     /// Scenarios run one after another and share only the report; each passes a different name to
     /// StorePath.
     /// </summary>
-    public static async Task Run(Report r)
+    private static async Task ReviewAsync(Report r)
     {
         // These are three ways the second check Y can fail: a thrown HttpRequestException, an HTTP
         // 429 result, or a 401 RPC error with an expired JWT. In every case the revoked verdict

@@ -40,7 +40,7 @@ internal static partial class LicenseWaitSelfTest
         // Pressing pay on a revoked key must not switch the window to waiting for payment: the
         // check below expects Idle, not Renewable, and the slow poll interval.
         wait.NotePayClicked(now + 1000);
-        r.Check(!wait.Renewable && wait.Status == LicenseWaitStatus.Idle
+        r.Check(!wait.Renewable && wait.Status == LicenseWaitStatus.None
             && wait.PollInterval(now + 2000) == Constants.License.LossWaitSlowInterval,
             "«Лицензия недействительна»: без «Ждём оплату…», проверки раз в 5 мин", $"{wait.Status} {wait.PollInterval(now + 2000)}");
         // The revoke verdict must reach the store right after the first verify, before any

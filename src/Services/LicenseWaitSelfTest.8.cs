@@ -23,14 +23,14 @@ internal static partial class LicenseWaitSelfTest
     /// Each using block disposes its rig before the next scenario builds a new one, so the
     /// scenarios run strictly one after another.
     /// </summary>
-    public static async Task RunAsync(Report r)
+    private static async Task StaleAnswersAsync(Report r)
     {
         // 1. Фоновая проверка ещё ждёт сервер, а более свежая уже получила «действует».
         //    Поздний ответ фоновой проверки не должен отменить более свежий ответ.
         {
             // Key A is cached as Expired with a server check recorded and an expiry one day ago,
             // so an applied Valid answer visibly changes the state.
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired));
             // RunContinuationsAsynchronously makes the waiting check resume separately instead of
             // inline inside the later SetResult call.
             var late = new TaskCompletionSource<LicenseBackendResult>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -62,7 +62,7 @@ internal static partial class LicenseWaitSelfTest
 
         // 2. Поздний сбой связи не портит итог, полученный более свежей проверкой.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired));
             var late = new TaskCompletionSource<LicenseBackendResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             rig.Backend.Next(_ => late.Task);
             rig.Backend.Next(Valid(KeyA, DateTime.UtcNow.AddDays(30)));
@@ -80,7 +80,7 @@ internal static partial class LicenseWaitSelfTest
         // 3. Два последовательных запроса не смешиваются: оба ответа разобраны, итог —
         //    по второму.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired));
             // Each check here awaits its answer before the next one starts, so Rejected goes to
             // the first and Valid to the second, giving Expired and then ActiveOnline.
             rig.Backend.Next(Rejected(KeyA, DateTime.UtcNow.AddDays(-1)));
@@ -93,7 +93,7 @@ internal static partial class LicenseWaitSelfTest
 
         // 4. Сброс лицензии во время ожидания сервера: ответ «действует» её не вернёт.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), serverChecked: true, LicenseStateKind.ActiveOnline));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), active: true, LicenseStateKind.ActiveOnline));
             var late = new TaskCompletionSource<LicenseBackendResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             rig.Backend.Next(_ => late.Task);
             var timer = rig.Service.VerifyAsync("timer");
@@ -109,7 +109,7 @@ internal static partial class LicenseWaitSelfTest
         // 5. Активация нового ключа во время ожидания проверки: поздний «срок истёк» по
         //    прежнему ключу её не перекрывает.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired));
             var late = new TaskCompletionSource<LicenseBackendResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             rig.Backend.Next(_ => late.Task);
             var timer = rig.Service.VerifyAsync("timer");
@@ -131,7 +131,7 @@ internal static partial class LicenseWaitSelfTest
         // 6. Сброс и активация во время сборки запроса проверки: её ответ не возвращает
         //    прежний ключ ни в память, ни в файл.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), serverChecked: true, LicenseStateKind.ActiveOnline));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), active: true, LicenseStateKind.ActiveOnline));
             // The hook runs a reset from inside the check after the cache has been copied, so the
             // request carries key A while the licence is already cleared.
             rig.Service.SelfTestAfterCacheCopy = () => rig.Service.ResetAsync();
@@ -146,7 +146,7 @@ internal static partial class LicenseWaitSelfTest
                 $"{rig.Service.Snapshot.State.Kind}, файл {(rig.Store.Current == null ? "удалён" : "есть")}");
         }
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired));
             // The activation answer must be queued before the hook fires, because the hook
             // activates key B in the middle of the check.
             rig.Backend.NextActivate(Valid(KeyB, DateTime.UtcNow.AddDays(30)));
@@ -164,7 +164,7 @@ internal static partial class LicenseWaitSelfTest
 
         // 6b. Сброс во время записи принятого ответа: после сброса файла нет.
         {
-            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), serverChecked: true, LicenseStateKind.ActiveOnline));
+            using var rig = new Rig(Cache(KeyA, DateTime.UtcNow.AddDays(20), active: true, LicenseStateKind.ActiveOnline));
             var saving = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var release = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             // The save hook signals that writing has started and then blocks until release is set,
@@ -195,8 +195,8 @@ internal static partial class LicenseWaitSelfTest
             // Expired and A answers Valid. When it is false the cache is ActiveOnline and A
             // answers revoked, so the expected end state always differs from the cached one.
             using var rig = new Rig(tinted
-                ? Cache(KeyA, DateTime.UtcNow.AddDays(-1), serverChecked: true, LicenseStateKind.Expired)
-                : Cache(KeyA, DateTime.UtcNow.AddDays(20), serverChecked: true, LicenseStateKind.ActiveOnline));
+                ? Cache(KeyA, DateTime.UtcNow.AddDays(-1), active: true, LicenseStateKind.Expired)
+                : Cache(KeyA, DateTime.UtcNow.AddDays(20), active: true, LicenseStateKind.ActiveOnline));
             var launched = new TaskCompletionSource<LicenseBackendResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             rig.Backend.Next(_ => launched.Task);
             if (failure == "обрыв")

@@ -40,9 +40,9 @@ internal static partial class LicenseWaitSelfTest
     /// online grace and a one-day revalidate cooldown.
     /// </summary>
     private static LicensePolicy TestPolicy => new LicensePolicy(
-        maxOfflineGrace: TimeSpan.FromHours(6),
-        onlineGrace: TimeSpan.FromHours(6),
-        revalidateCooldown: TimeSpan.FromDays(1));
+        TimeSpan.FromHours(6),
+        TimeSpan.FromHours(6),
+        TimeSpan.FromDays(1));
 
     private static SecureLicenseStore NewStore(string filePath)
         => new SecureLicenseStore(filePath, () => StoreMachineKey);
@@ -97,18 +97,18 @@ internal static partial class LicenseWaitSelfTest
             ("A. Срок истёк → оплата → сервер подтвердил ключ", ExpiredPaidAsync),
             ("B. Ответ 429", RateLimitedAsync),
             ("C. Поздний устаревший ответ", StaleAnswersAsync),
-            ("D. Ключ отозван, затем нет связи", RevokedOfflineAsync),
+            ("D. Ключ отозван, затем нет связи", TestLossWaitFlowAsync),
             ("E. Другой ключ", OtherKeyAsync),
-            ("F. Пробный ключ", TrialAsync),
-            ("G. Запуск с Windows при истёкшем ключе; F9 и трей при открытом окне", AutostartAsync),
-            ("H. Расписание проверок окна", PollScheduleAsync),
-            ("I. Срок ключа в UTC", UtcAsync),
-            ("J. Работа после окна", AfterWaitAsync),
-            ("K. Ключ отозван: обрыв связи и перезапуск программы (файл лицензии)", RevokedRestartAsync),
+            ("F. Пробный ключ", CheckTrialPaymentAsync),
+            ("G. Запуск с Windows при истёкшем ключе; F9 и трей при открытом окне", rep => { WorkGates(rep); return Task.CompletedTask; }),
+            ("H. Расписание проверок окна", rep => { Schedule(rep); return Task.CompletedTask; }),
+            ("I. Срок ключа в UTC", CheckExpiryClockAsync),
+            ("J. Работа после окна", rep => { Resume(rep); return Task.CompletedTask; }),
+            ("K. Ключ отозван: обрыв связи и перезапуск программы (файл лицензии)", TestNoBypassAndPersistAsync),
             ("L. Какие ответы сервера держатся без связи", VerdictKindsAsync),
             ("M. Действующий и истёкший ключ без связи — как раньше", OfflineAsBeforeAsync),
-            ("N. Ввод ключа после «отозван»", NewKeyAfterRevokedAsync),
-            ("O. Итог без ответа сервера по копии кэша до свежего вердикта", StaleCopyAsync),
+            ("N. Ввод ключа после «отозван»", KeyEntryAfterRevokedAsync),
+            ("O. Итог без ответа сервера по копии кэша до свежего вердикта", CheckLateAnswersAsync),
             ("P. Файл лицензии и 1.5.1", rep => CompatP15Async(rep, outDir)),
             ("Q. Проверка: гонки после ручной активации, часы, пробный ключ, предел офлайна", ReviewAsync),
         };

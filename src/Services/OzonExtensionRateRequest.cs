@@ -14,7 +14,7 @@ internal sealed record OzonExtensionRateRequest(
     string Url,
 
     /// <summary>Абсолютный путь к браузеру по умолчанию (chrome.exe / msedge.exe / …).</summary>
-    string ExecutablePath,
+    string? ExecutablePath = null,
 
     /// <summary>Директория профиля браузера.</summary>
-    string ProfileDirectory);
+    string? ProfileDirectory = null);

@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using pridevio.Helpers;
-using pridevio.Helpers.Messages;
+using static pridevio.Helpers.Messages;
 using pridevio.Models;
 
 namespace pridevio.Services

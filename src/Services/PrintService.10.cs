@@ -218,7 +218,7 @@ namespace pridevio.Services
             scene!.Record(new SceneElement(LabelElement.Site, new SceneShape(RectangleF.Inflate(autoInk, pad, pad), auto, pad),
                 size =>
                 {
-                    if (size * inkHeight > autoHeight + 1e-3f)
+                    if (size / InkReferenceEmSize * autoHeight > autoHeight + 1e-3f)
                     {
                         return null;
                     }
@@ -511,7 +511,7 @@ namespace pridevio.Services
                 // inline inside TrySetResult on the thread that executes the job.
                 var tcs = new TaskCompletionSource<ServiceLabelResult>(TaskCreationOptions.RunContinuationsAsynchronously);
                 _printQueue.Add(new PrintJob(label.Caption, Stopwatch.GetTimestamp(),
-                    label.Source, label.Reference, label.QrText, DateTime.Now, label.Caption)
+                    label.Source, label.Reference, label.QrText, DateTime.Now, label.Caption, false)
                 {
                     Service = label,
                     ServiceDone = tcs
@@ -541,7 +541,7 @@ namespace pridevio.Services
             }
             catch (Exception ex)
             {
-                execution = new PrintExecutionResult(false, ex.Message, Route: "WINDOWS_GDI");
+                execution = new PrintExecutionResult(false, ex.Message, Mode: "WINDOWS_GDI");
             }
             LogServiceLabelResult(label, execution, waitMs, GetElapsedMilliseconds(started));
             job.ServiceDone?.TrySetResult(new ServiceLabelResult(execution.Success, execution.Error));
@@ -599,7 +599,7 @@ namespace pridevio.Services
                 PrintSpeedMode mode = ResolveCurrentPrintSpeedMode();
                 string printer = _cfg.PrinterName?.Trim() ?? string.Empty;
                 string? code = null;
-                if (mode != PrintSpeedMode.WindowsGdi
+                if (mode != PrintSpeedMode.Windows
                     && !string.IsNullOrWhiteSpace(printer) && !IsPdfPrinter(printer))
                 {
                     route = mode == PrintSpeedMode.CodeTspl ? "TSPL_CODE" : "TSPL_BITMAP";
@@ -635,11 +635,11 @@ namespace pridevio.Services
                 EndDriverPrint(jobId);
                 LogPrintPerformance(eventData, "WINDOWS_GDI", print.ElapsedMilliseconds, queueWaitMs, fallback: fallback);
                 return new PrintExecutionResult(true, string.Empty,
-                    Route: "WINDOWS_GDI", DriverFallback: fallback);
+                    Mode: "WINDOWS_GDI", Fallback: fallback);
             }
             catch (Exception ex)
             {
-                return new PrintExecutionResult(false, ex.Message, Route: route, DriverFallback: fallback);
+                return new PrintExecutionResult(false, ex.Message, Mode: route, Fallback: fallback);
             }
             finally
             {

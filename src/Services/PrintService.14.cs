@@ -164,14 +164,14 @@ public sealed partial class PrintService
         public string? FrameSkip { get; init; }         // why one element kind never got a cache entry this run (or null)
         public string? FrameQr { get; init; }           // QR branch-gate summary, clamped- vs raw-derived side by side
         public string? FrameClamp { get; init; }        // Math.Clamp activity on raw vs effective QR geometry for the surviving key
-        public int EditsApplied { get; init; }          // how many edits landed (out-of-range edits are dropped)
-        public string? EditClamp { get; init; }         // per-edit clamped-vs-proposed comparison (out-of-range handling)
-        public string? EditSkip { get; init; }          // why an edit producing identical dots was not absorbed into variantKey
-        public double ElapsedMs { get; init; }
+        public int EditsApplied { get; set; }          // how many edits landed (out-of-range edits are dropped)
+        public string? EditClamp { get; set; }         // per-edit clamped-vs-proposed comparison (out-of-range handling)
+        public string? EditSkip { get; set; }          // why an edit producing identical dots was not absorbed into variantKey
+        public double ElapsedMs { get; set; }
         // ---- visible-ink bounds ----
         // The matching surface for hit-checking. The Image frames above are the registration rectangles
         // the printer expanded, not the drawn glyphs. These carry the elements' SourceRect.
-        public RectangleF? NumberOnlyInkMm { get; init; } // number-only pass only
-        public RectangleF? MarkInkMm { get; init; }       // mark pass only
+        public RectangleF? NumberOnlyInkMm { get; set; } // number-only pass only
+        public RectangleF? MarkInkMm { get; set; }       // mark pass only
     }
 }

@@ -199,6 +199,10 @@ public sealed partial class PrintService
             }
         }
 
+        // An edited size step scales the automatic layout down from there.
+        if (plan.CappedSize is { } capped)
+            scale *= capped / InkReferenceEmSize;
+
         var text = PrinterSettings.WebsiteText;
         using var family = ResolveSiteFontFamily();
         using var format = (StringFormat)StringFormat.GenericTypographic.Clone();
@@ -556,7 +560,7 @@ public sealed partial class PrintService
         }
     }
 
-    private static RectangleF PlaceTsplNumber(string text, ref Font font, RectangleF rect, StringFormat format, int widthDots, int heightDots, float siteTop, float? dateLimit)
+    private static RectangleF PlaceTsplNumber(string text, ref Font font, RectangleF rect, StringFormat format, int widthDots, int heightDots, float siteTop, float? dateLimit = null)
     {
         // Each pass recomputes the drop from the original rect; only a width shrink starts a new
         // pass.

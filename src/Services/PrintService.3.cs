@@ -340,7 +340,7 @@ namespace pridevio.Services
         /// </summary>
         private static (Font Font, RectangleF Rect) PlaceGdiNumber(Graphics g,
             string text, Font font, RectangleF rect, StringFormat format,
-            float paperWidth, float labelHeightMm, float siteTop, float? dateLimit)
+            float paperWidth, float labelHeightMm, float siteTop, float? dateLimit = null)
         {
             float perUnit = MeasureDevicePerUnit(g);
             float unitsPerDot = perUnit > 0f ? 1f / perUnit : 0f;
@@ -475,7 +475,7 @@ namespace pridevio.Services
             if (date is not null && dateFree)
             {
                 var above = PlaceDateAboveSite(g, siteRect, plan, unitsPerMm,
-                                               siteRect.Width, siteReserveTop, stacked: false);
+                                               siteRect.Width, siteReserveTop, false);
                 if (above is { } box2)
                 {
                     // With the date above the site band, the number room runs from a guard of at
@@ -589,9 +589,9 @@ namespace pridevio.Services
         };
 
         /// <summary>
-        /// Grey numbers print at density 6 and 8 cm/s, black ones at density 4 and 12 cm/s.
+        /// Grey numbers print at speed 6 and density 8, black ones at speed 4 and density 12.
         /// </summary>
-        private static (int Density, int SpeedCmPerSec) ResolveTsplJobSettings(int density) =>
+        private static (int Speed, int Density) ResolveTsplJobSettings(int density) =>
             ResolveNumberTone(density) == NumberTone.Grey ? (6, 8) : (4, 12);
 
         private int ResolveTsplDensity() =>
@@ -766,7 +766,7 @@ namespace pridevio.Services
             // kept 0.5 mm clear of it.
             RectangleF dateBand = new RectangleF(siteRect.X, siteRect.Y,
                 Math.Max(0f, area.X - 0.5f * unitsPerMm - siteRect.X), siteRect.Height);
-            AcceptanceDateBox? space = PlaceDateAboveSite(g, dateBand, plan, unitsPerMm, siteRect.Width, labelHeightMm, stacked: true);
+            AcceptanceDateBox? space = PlaceDateAboveSite(g, dateBand, plan, unitsPerMm, siteRect.Width, labelHeightMm, true);
             // Trial dates must leave the number room reaching limitRef, the QR top less 0.5 mm or
             // the stacked date's limit, whichever is higher up.
             float limitRef = space is { } spaceBox ? Math.Min(area.Y - half, spaceBox.NumberLimit) : area.Y - half;
@@ -775,7 +775,7 @@ namespace pridevio.Services
             AcceptanceDateBox? Fitting(float d, bool two)
             {
                 var fitted = PlaceDateAt(g, dateBand, plan, unitsPerMm, siteRect.Width, labelHeightMm,
-                                         stacked: true, d, twoDigits: two);
+                                         true, d, two);
                 return fitted is { } box && box.NumberLimit >= limitRef - 0.01f ? box : null;
             }
             // The second item of PlanQrDateDigits is the digit size for the final column; NaN

@@ -118,7 +118,7 @@ public sealed partial class PrintService
     }
 
     private static float MeasureGdiProfileHeight(Graphics g, string coreNumber, float paperWidth, float paperHeight,
-        FontStyle style, float? preferredPt)
+        FontStyle style, float? preferredPt = null)
     {
         string numberText = coreNumber.Replace('-', '\u2011');
         int digits = coreNumber.Count(char.IsDigit);
@@ -576,7 +576,7 @@ public sealed partial class PrintService
                 sideDate.quiet = 2 * q / legacy.devicePerUnit;
                 sideDate.colRight = Math.Min(legacy.box.Right, clampRight);
                 AcceptanceDateBox? flatDate = PlaceDateAboveSite(g, siteRect, plan, unitsPerMm, siteRect.Width,
-                    legacy.labelHeightMm, allowPartial: false);
+                    legacy.labelHeightMm, false);
                 sideDate.flatOk = flatDate is { } fd && sideQr.FitsAbove(fd.NumberLimit);
                 sideDate.flatFit = sideDate.flatOk
                     ? legacy.NumberFit(sideQr.TextAbove(flatDate!.Value.NumberLimit))

@@ -27,7 +27,7 @@ public sealed partial class PrintService
         if (result.Success)
         {
             _lastChannel = result.Mode.StartsWith("TSPL", StringComparison.Ordinal)
-                ? "tspl" : result.Fallback != null || ResolveCurrentPrintSpeedMode() != PrintSpeedMode.Speed ? "fallback" : "gdi";
+                ? "tspl" : result.Fallback != null || ResolveCurrentPrintSpeedMode() != PrintSpeedMode.Windows ? "fallback" : "gdi";
             UsagePrintStats.Shared.RecordSuccess(_lastChannel);
         }
         else
@@ -75,7 +75,7 @@ public sealed partial class PrintService
     }
 
     public static void LogPrintSkipped(string source, string reference, string number,
-        string reason, string detail)
+        string reason, string detail = null)
     {
         DiagCounters.Skip();
         if (!DiagLog.Enabled) return;
@@ -310,7 +310,7 @@ public sealed partial class PrintService
         var (fittedFont, placedRect) = PlaceGdiNumber(
             gfx, printableNumber, fontNum, numberRect, numberFormat,
             digitAreaRight, paperHeight / unitsPerMm, siteBand.Top,
-            datePlacement is { Vertical: true } v ? v.NumberLimit : (float?)null);
+            datePlacement is { Vertical: false } v ? v.NumberLimit : (float?)null);
         fontNum = fittedFont;
         numberRect = placedRect;
         numberRect.Offset(numberOffset, 0f);

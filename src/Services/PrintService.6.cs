@@ -680,7 +680,7 @@ public sealed partial class PrintService
         }
 
         (fontNum, numberRect) = PlaceGdiNumber(g, printableNumber, fontNum, numberRect, numberFormat,
-            numberLeft, paperHeight / unitsPerMillimetre, siteRectangle.Top, sideDate?.Vertical == true ? sideDate.Value.NumberLimit : null);
+            numberLeft, paperHeight / unitsPerMillimetre, siteRectangle.Top, sideDate?.Vertical == false ? sideDate.Value.NumberLimit : null);
         // Moves the placed number right by numberMarkDip, zero unless the side-column check set
         // it.
         numberRect.Offset(numberMarkDip, 0f);

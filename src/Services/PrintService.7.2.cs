@@ -47,7 +47,11 @@ public sealed partial class PrintService
 
     private readonly record struct PrintedLabel(string Number, string QrPayload, DateTime AcceptedAt);
 
-    private readonly record struct SiteTextPlan(float Height, float BandY, float BandHeight);
+    private readonly record struct SiteTextPlan(float Height, float BandY, float BandHeight)
+    {
+        /// <summary>Size step (percent of the automatic scale) an edit caps the site text at.</summary>
+        public int? CappedSize { get; init; }
+    }
 
     private readonly record struct SiteTextLayout(float Scale, float ShiftX, float ShiftY, SiteSlashes Slash, RectangleF Ink, bool PrinterDots);
 }

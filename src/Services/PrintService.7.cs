@@ -570,6 +570,8 @@ public sealed partial class PrintService
                 LogPrintResult(job.Source, job.Reference, job.Number, result, waitMs, GetElapsedMilliseconds(start), job.RawNumber, job.QrPayload);
                 RememberPrinted(job);
                 Finish(job.Number, result.Success, result.Error);
+                if (result.Success)
+                    LabelSentToPrinter?.Invoke(job.Source);
             }
         }
     }
@@ -647,8 +649,7 @@ public sealed partial class PrintService
             }
 
             LabelSet draft = job.Draft ?? LabelSet.Empty;
-            LabelGeometry jobGeometry = geometry;
-            jobGeometry.Set = draft.IsEmpty ? null : draft;
+            LabelGeometry jobGeometry = geometry with { Set = draft.IsEmpty ? null : draft };
             PrintExecutionResult result = ExecutePrint(job.Number, waitMs, job.SideDate, job.QrPayload, job.AcceptedAt, jobGeometry);
             LogPrintResult(job.Source, job.Reference, job.Number, result, waitMs, GetElapsedMilliseconds(start), job.RawNumber, job.QrPayload);
             job.Done?.TrySetResult(new EditorTestResult(result.Success, result.Error));

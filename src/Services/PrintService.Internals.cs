@@ -33,7 +33,7 @@ public sealed partial class PrintService
     /// the shifted area and delegates all drawing to DrawServiceLabelBody, while timing the whole
     /// call.
     /// </summary>
-    private void RenderServiceLabelPage(PrintPageEventArgs e, Models.ServiceLabel label, LabelGeometry job)
+    private void RenderServiceLabelPage(PrintPageEventArgs e, ServiceLabel label, LabelGeometry job)
     {
         if (e.Graphics is null) throw new InvalidOperationException("Graphics context is null");
         var renderStart = Stopwatch.GetTimestamp();
@@ -117,7 +117,7 @@ public sealed partial class PrintService
     /// Draws the service-label body (caption + note + QR) inside <paramref name="area"/>. The QR is
     /// stamped on integer device pixels with anti-aliasing off; the text is drawn as vector paths.
     /// </summary>
-    internal static void DrawServiceLabelBody(Drawing.Graphics g, RectangleF area, float unitsPerMm, float devicePerUnit, Models.ServiceLabel label)
+    internal static void DrawServiceLabelBody(Drawing.Graphics g, RectangleF area, float unitsPerMm, float devicePerUnit, ServiceLabel label)
     {
         // ~1 mm safety inset; the whole area is used when the inset would leave nothing.
         var inset = 1f * unitsPerMm;
@@ -277,7 +277,7 @@ public sealed partial class PrintService
     /// The counter and the usage statistics are updated on every call. The diagnostic event is
     /// built only when diagnostic logging is enabled.
     /// </summary>
-    private void LogServiceLabelResult(Models.ServiceLabel label, PrintExecutionResult result, long queueWaitMs, long printMs)
+    private void LogServiceLabelResult(ServiceLabel label, PrintExecutionResult result, long queueWaitMs, long printMs)
     {
         DiagCounters.Label(result.Success);
         if (result.Success)
@@ -286,7 +286,7 @@ public sealed partial class PrintService
             // a fallback was recorded or the current speed mode is not Safe, and as "gdi" only in
             // the remaining case.
             var channel = result.Mode.StartsWith("TSPL", StringComparison.Ordinal) ? "tspl"
-                : (result.Fallback is not null || ResolveCurrentPrintSpeedMode() != Models.PrintSpeedMode.Safe) ? "fallback" : "gdi";
+                : (result.Fallback is not null || ResolveCurrentPrintSpeedMode() != Models.PrintSpeedMode.Windows) ? "fallback" : "gdi";
             _lastChannel = channel;
             Usage.UsagePrintStats.Shared.RecordSuccess(channel, MeasureLabelMs(channel, result.Steps), result.Steps.GdiStartMs, result.Steps.GdiEndMs);
         }

@@ -7,7 +7,7 @@ namespace pridevio.Services
     public sealed partial class PrintService
     {
         private readonly record struct LabelGeometry(bool Landscape, bool Rotate180, int WidthMm, int HeightMm,
-                                                      pridevio.Models.LabelSet Set, int SettingsWidthMm, int SettingsHeightMm)
+                                                      pridevio.Models.LabelSet Set, int SettingsWidthMm = 0, int SettingsHeightMm = 0)
         {
             /// <summary>
             /// HasFrame and HasEdits are false when Set is null, because the property patterns fail

@@ -1,7 +1,9 @@
 /*
  * Members of PrintService that stand only in the older repeats kept out of the build
  * (PrintService.18.cs, PrintService.2.2.cs, PrintService.11.cs): the TSPL plain-number renderer,
- * the prefixed/QR label renderers for both paths and the GDI frame values. Copied unchanged.
+ * the prefixed/QR label renderers for both paths and the GDI frame values. Copied as they stand;
+ * the plain TSPL number now also takes part in the label scene (variant, measure, applied edit),
+ * as the GDI body does.
  */
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -78,6 +80,7 @@ public sealed partial class PrintService
             g.Clear(Color.White);
         g.SmoothingMode = SmoothingMode.HighSpeed;
         g.TextRenderingHint = TextRenderingHint.SystemDefault;
+        BeginLabelDrawing();
 
         var cell = CellNumber.Parse(number);
         if (cell.HasPrefix || options.QrPayload != null)
@@ -107,8 +110,31 @@ public sealed partial class PrintService
             s_tsplNumberLayoutCache.Set(key, layout);
         }
 
-        using (var font = CreateTsplBitmapFont(NumberFontFamily, layout.FontSize, layout.FontStyle))
-            g.DrawString(printable, font, Brushes.Black, layout.NumberRect, format);
+        NoteVariant("noqr", "free", VariantDate(layout.Date));
+        if (DrawingSuppressed && !Measuring)
+            return bitmap;
+        if (t_scene is { Mode: LabelSceneMode.Measure } scene)
+        {
+            RecordTsplNumber(scene, printable, layout, widthDots);
+            DrawSiteBand(g, site.Item1, layout.SitePlan, RawDotsPerMillimetre, false);
+            if (layout.Date is { } measuredDate)
+                DrawAcceptanceDate(g, options.AcceptanceText, measuredDate, RawDotsPerMillimetre);
+            return bitmap;
+        }
+
+        // Правка номера из редактора заменяет размер шрифта и прямоугольник.
+        var fontSize = layout.FontSize;
+        var drawRect = layout.NumberRect;
+        if (t_scene?.Applied(LabelElement.Number) is { Shape.State: NumberPlace place } edit)
+        {
+            fontSize = place.FontSize;
+            drawRect = place.Rect;
+            drawRect.Offset(edit.Dx, edit.Dy);
+        }
+
+        if (!DrawingHidden(LabelElement.Number))
+            using (var font = CreateTsplBitmapFont(NumberFontFamily, fontSize, layout.FontStyle))
+                g.DrawString(printable, font, Brushes.Black, drawRect, format);
 
         if (options.Tone == NumberTone.Grey)
         {

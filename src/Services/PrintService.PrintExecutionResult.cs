@@ -9,7 +9,7 @@ namespace pridevio.Services
         /// Only Success and Error are required; Mode defaults to an empty string and every other
         /// field to its default.
         /// </summary>
-        private readonly record struct PrintExecutionResult(
+        private record struct PrintExecutionResult(
             bool Success,
             string Error,
             string Mode          = "",

@@ -221,6 +221,7 @@ public sealed partial class PrintService
     internal bool TryGetPrinterInfo(string printerName, out PrinterDriverInfo info)
     {
         info = default;
+        ForgetStalePrinterInfo();
         var name = printerName?.Trim() ?? string.Empty;
         if (name.Length == 0)
         {
@@ -416,7 +417,7 @@ public sealed partial class PrintService
         var profile = ResolveProfile();
         if (!TryPrepareNumber(
                 number,
-                logQueueDecision: true,
+                applyFilters: true,
                 profile,
                 false,
                 out var cleanNumber,
@@ -505,16 +506,17 @@ public sealed partial class PrintService
     /// A job from the configured profile gets no mark. A job from another profile is prefixed with
     /// that marketplace's mark, so it can be told apart on the label.
     /// </summary>
-    public void PrintNumberAsync(string number, string source, string reference, string shipmentBarcode, DateTime? acceptedAt, ProfileType sourceProfile)
+    public Task PrintNumberAsync(string number, string source, string reference, string shipmentBarcode, DateTime? acceptedAt, ProfileType sourceProfile)
     {
         var configured = ResolveProfile();
         var mark = sourceProfile == configured
             ? null
             : ExtraSourceRules.MarkOf(ExtraSourceRules.MarketplaceOf(sourceProfile));
         EnqueueLabel(number, source, reference, Constants.OzonQr.ShipmentQrPayload(shipmentBarcode), acceptedAt, sourceProfile, mark);
+        return Task.CompletedTask;
     }
 
-    public void PrintTestNumberAsync(string number)
+    public Task PrintTestNumberAsync(string number)
     {
         // Test prints may target a different candidate printer, so cached
         // driver answers are dropped first.
@@ -523,6 +525,7 @@ public sealed partial class PrintService
         // Queued through the normal job path with the configured profile and no mark. A test QR
         // payload is attached only when ResolveTestQrPayload returns one.
         EnqueueLabel(number, "test", string.Empty, ResolveTestQrPayload(profile), null, profile, null);
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -601,7 +604,7 @@ public sealed partial class PrintService
     {
         // A marked number counts as a second marketplace. It skips the numeric range filter but is
         // still trimmed and hyphen-truncated.
-        if (!TryPrepareNumber(number, logQueueDecision: true, profile, mark != null, out var cleaned, source, reference))
+        if (!TryPrepareNumber(number, applyFilters: true, profile, mark != null, out var cleaned, source, reference))
             return;
 
         var job = new PrintJob(
@@ -611,8 +614,8 @@ public sealed partial class PrintService
             reference,
             qrPayload,
             acceptedAt ?? DateTime.Now,
-            rawNumber: number.Trim(),
-            sideDate: AllowsSideDate(profile));
+            RawNumber: number.Trim(),
+            SideDate: AllowsSideDate(profile));
         _printQueue.Add(job);
     }
 
@@ -733,7 +736,7 @@ public sealed partial class PrintService
                 preserved = preserved[..preserved.IndexOf('-')];
             }
 
-            cell.Core = preserved;
+            cell = cell with { Core = preserved };
             return (true, cell.Full, null);
         }
 
@@ -754,11 +757,11 @@ public sealed partial class PrintService
 
         // Writing the truncated core back into cell makes Full rebuild the label with that
         // shortened core.
-        cell.Core = cleaned;
+        cell = cell with { Core = cleaned };
         var labelNumber = cell.Full;
 
         // KGT-coded cells are outside the numeric range filter.
-        if (CellNumber.IsKgtCode(cleaned))
+        if (cell.IsKgt)
         {
             return (true, labelNumber, null);
         }
@@ -1000,7 +1003,21 @@ public sealed partial class PrintService
                 }
             }
 
-            var image = BuildTsplImage(number, options, job, canvasWidthDots, canvasHeightDots, out x, out y, out widthBytes, out height);
+            // With a scene the label is measured first and then replayed with the resolved edits,
+            // clamped to the canvas.
+            byte[] image = null;
+            int ix = 0, iy = 0, iwb = 0, ih = 0;
+            void Render() => image = BuildTsplImage(number, options, job, canvasWidthDots, canvasHeightDots, out ix, out iy, out iwb, out ih);
+            if (scene != null)
+            {
+                scene.Clamp = new RectangleF(0f, 0f, canvasWidthDots, canvasHeightDots);
+                RunLabelScene(scene, RawDotsPerMillimetre, () => 1f, Render, null);
+            }
+            else
+            {
+                Render();
+            }
+            (x, y, widthBytes, height) = (ix, iy, iwb, ih);
             // Layout variant and edit outcome are read from thread-static fields set during
             // rendering. They must be read here, on the same thread and before the scene is
             // closed.

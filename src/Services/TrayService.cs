@@ -5,8 +5,8 @@
  * with capture, licence and print-pause state. The paused icon is drawn once from the normal icon
  * and reused. Dispose hides the icon and releases the icons and the menu.
  */
-using pridevio.Helpers.Constants;
-using pridevio.Helpers.Messages;
+using static pridevio.Helpers.Constants;
+using static pridevio.Helpers.Messages;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -74,7 +74,7 @@ public sealed class TrayService : IDisposable
         _startItem = new ToolStripMenuItem(UiService.Start, null, (_, _) => _window.StartCaptureFromTray());
         _stopItem = new ToolStripMenuItem(UiService.Stop, null, (_, _) => _window.StopCaptureFromTray());
         // Hidden until SetPrintPause(true) shows it.
-        _printPauseItem = new ToolStripMenuItem(PrintPause.TrayStart, null, (_, _) => _window.ResumePrintPauseFromTray()) { Visible = false };
+        _printPauseItem = new ToolStripMenuItem(Helpers.Messages.PrintPause.TrayStart, null, (_, _) => _window.ResumePrintPauseFromTray()) { Visible = false };
         _settingsItem = new ToolStripMenuItem(UiService.Settings, null, (_, _) => _window.ShowFromTray());
         var separator = new ToolStripSeparator();
         _exitItem = new ToolStripMenuItem(UiService.Exit, null, (_, _) => ExitApplication());
@@ -117,7 +117,7 @@ public sealed class TrayService : IDisposable
         _stopItem.Text = UiService.Stop;
         _settingsItem.Text = UiService.Settings;
         _exitItem.Text = UiService.Exit;
-        _printPauseItem.Text = PrintPause.TrayStart;
+        _printPauseItem.Text = Helpers.Messages.PrintPause.TrayStart;
         // Reapplying the current pause state refreshes the tray tooltip, which the item updates
         // above do not cover.
         SetPrintPause(_printPaused);
@@ -163,7 +163,7 @@ public sealed class TrayService : IDisposable
         try
         {
             _printPauseItem.Visible = paused;
-            _tray.Text = paused ? PrintPause.TrayTooltip : "Welnozo";
+            _tray.Text = paused ? Helpers.Messages.PrintPause.TrayTooltip : "Welnozo";
             // Built on the first pause only; if building fails it stays null and is retried on the
             // next pause, with the normal icon shown meanwhile.
             if (paused && _pausedIcon == null)

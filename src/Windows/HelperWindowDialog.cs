@@ -11,7 +11,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using pridevio.Helpers;
-using pridevio.Helpers.Constants;
+using static pridevio.Helpers.Constants;
 using pridevio.Models;
 using System;
 using System.Collections.Generic;

@@ -258,6 +258,7 @@ public sealed partial class LicenseActivationDialog : ContentDialog
             var snapshot = await _licenseService.ActivateAsync(licenseKey);
 
             Result = snapshot;
+            _currentSnapshot = snapshot;
 
             if (snapshot.State.IsLicensed)
             {

@@ -95,7 +95,8 @@ internal sealed class UsageBackgroundLookup
         {
             _found = true;
             _key = key;
-            _value = value;
+            // A search for a caller's own path that found a database reports that own path.
+            _value = key.Length > 0 && value != null ? key : value;
             _foundAt = _clock();
             _running = null;
         }

@@ -62,6 +62,9 @@ public sealed record UsageEnvironment
     // The last browser channel (chrome/edge/brave/…) this app recorded opening.
     public string? LastChannel { get; init; }
 
+    // Whether the selected printer is the Windows default ("same"/"other"/"none"/"unknown").
+    public string? WindowsDefaultPrinter { get; init; }
+
     // The print success/error counters.
     public UsagePrintSnapshot Print { get; init; } = UsagePrintSnapshot.Empty;
 

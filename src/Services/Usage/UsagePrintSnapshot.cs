@@ -15,6 +15,11 @@ public sealed record UsagePrintSnapshot(
 {
     public string? RawError { get; init; }
 
+    public int? GdiAvgMs { get; init; }
+    public int? GdiStartAvgMs { get; init; }
+    public int? GdiEndAvgMs { get; init; }
+    public int? TsplAvgMs { get; init; }
+
     public static UsagePrintSnapshot Empty { get; } =
         new(Printed: 0, Tspl: 0, Gdi: 0, Fallback: 0, Failed: 0, LastError: null, LastErrorAtUtc: null);
 }

@@ -93,10 +93,10 @@ public sealed class UsagePrintStats
 
     private static void AddTime(ref long micros, ref long timed, double? ms)
     {
-        // Null values, negative values and values above int.MaxValue ms are skipped without
+        // Null values, NaN, negative values and values above int.MaxValue ms are skipped without
         // counting a label, so they never skew the average. Example: 12.3456 ms adds 12346
         // microseconds and one timed label.
-        if (ms is not { } value || value < 0 || value > int.MaxValue)
+        if (ms is not { } value || double.IsNaN(value) || value < 0 || value > int.MaxValue)
         {
             return;
         }
@@ -105,7 +105,7 @@ public sealed class UsagePrintStats
         Interlocked.Increment(ref timed);
     }
 
-    public void RecordFailure(string? error, string? number, string? rawNumber, string? qrPayload)
+    public void RecordFailure(string? error, string? number, string? rawNumber = null, string? qrPayload = null)
     {
         Interlocked.Increment(ref _failed);
         // The whole failure is published as one immutable record, so a reader never pairs one

@@ -20,6 +20,9 @@ public static class UsagePrinterFacts
     /// label, so <see cref="LooksLikeHostAddress"/> is checked here too.
     /// </para>
     /// </remarks>
+    public static IReadOnlyList<string> WindowsDefaultValues { get; } =
+        new[] { "same", "other", "none", "unknown" };
+
     public static string? PortClass(string? port)
     {
         if (string.IsNullOrWhiteSpace(port))

@@ -183,12 +183,12 @@ namespace pridevio.Services.Usage
         };
 
         /// <summary>
-        /// Collapses PrintSpeedMode to two codes. Only TsplFast yields "fast"; every other mode
-        /// reports as "windows". This keeps the result inside PrintMode.Values whatever mode is
-        /// stored.
+        /// Collapses PrintSpeedMode to two codes. Only BitmapTspl ("Быстрая печать") yields "fast";
+        /// every other mode reports as "windows". This keeps the result inside PrintMode.Values
+        /// whatever mode is stored.
         /// </summary>
         public static string PrintModeCode(PrintSpeedMode mode) =>
-            mode == PrintSpeedMode.TsplFast ? "fast" : "windows";
+            mode == PrintSpeedMode.BitmapTspl ? "fast" : "windows";
 
         /// <summary>
         /// Reports the preset id only when PrinterSettings.IsKnownSizePresetId accepts it. Any
@@ -1358,6 +1358,8 @@ namespace pridevio.Services.Usage
                 + "(pending / done)"),
             Excluded("usageTouched", "идёт как usage.touched (только известные ключи)"),
             Excluded("usageTouchedSince", "служебное: с какой версии ведётся touched"),
+            Excluded("updateUrl", "служебное: адрес сведений о новой версии"),
+            Excluded("downloadPageUrl", "служебное: страница загрузки на сайте"),
         };
 
         /// <summary>Записи с DropOrder больше нуля, по возрастанию DropOrder.</summary>
@@ -1413,7 +1415,7 @@ namespace pridevio.Services.Usage
 
                 // Settings-backed kinds must name at least one path so that the completeness walk
                 // can match them to model leaves.
-                if (e.Kind is UsageKind.Top or UsageKind.Ui or UsageKind.Hidden && e.Paths.Count == 0)
+                if (e.Kind is UsageKind.Ui or UsageKind.PerProfile or UsageKind.Hidden && e.Paths.Count == 0)
                 {
                     problems.Add($"реестр: у {e.Id} нет пути в settings.json");
                 }

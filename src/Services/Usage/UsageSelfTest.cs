@@ -26,7 +26,7 @@ internal static partial class UsageSelfTest
     /// registry entries whose kind is the enum's zero value.
     /// </summary>
     private static readonly string[] s_topKeys =
-        { "app", "profile", "autoPrint", "extVersion", "extBrowser",
+        { "profile", "autoPrint", "extVersion", "extBrowser",
           "sizeDropped", "pendingMarkerBytes", "pendingSince", "sizesHistory" };
 
     /// <summary>
@@ -34,25 +34,25 @@ internal static partial class UsageSelfTest
     /// SequenceEqual, so a reordered registry fails just as a missing key does.
     /// </summary>
     private static readonly string[] s_settingsKeys =
-        { "filter", "filter.beforeDash", "filter.endAfter", "filter.inName", "label.size",
-          "label.cols", "label.rows", "label.pitch", "label.shiftX", "label.shiftY",
-          "label.scale", "label.edits",
-          "scan.mergeGapMm", "autofill.before", "autofill.after", "submit.key",
-          "highlight.MarkColor", "barcode.printUnder", "extraSources" };
+        { "print.mode", "label.size", "label.w", "label.h", "label.orientation",
+          "label.rotate180", "label.shiftX", "label.shiftY",
+          "label.scale", "label.edits", "label.date", "print.tone", "print.density",
+          "filter.range.from", "filter.range.to", "filter.beforeDash", "qr.enabled",
+          "extraSources", "hotkeys.startStop", "hotkeys.reprint", "capture.area" };
 
     /// <summary>
     /// Expected printer-section key names, compared in order with the registry's Printer entries.
     /// </summary>
     private static readonly string[] s_printerKeys =
-        { "name", "portName", "assumedModel", "dpi", "source", "virtual", "xpsSuffix",
-          "driverType", "windowsDefault" };
+        { "selected", "driver", "port", "virtual", "fastProbe", "lastChannel", "windowsDefault",
+          "name", "portName" };
 
     /// <summary>
     /// Expected print-section key names, compared in order with the registry's Print entries.
     /// </summary>
     private static readonly string[] s_printKeys =
-        { "mode", "lastError", "density", "shift", "splitVertical",
-          "startDelayMs", "endDelayMs", "readTimeoutMs",
+        { "printed", "tspl", "gdi", "fallback", "failed",
+          "lastError", "lastErrorAt",
           "gdiAvgMs", "gdiStartAvgMs", "gdiEndAvgMs", "tsplAvgMs" };
 
     private static readonly string[] s_pathsKeys = { "app", "wbDb", "wbDbSet" };
@@ -61,29 +61,29 @@ internal static partial class UsageSelfTest
     /// set, they must also be exactly the Open-type entries.
     /// </summary>
     private static readonly string[] s_openIds =
-        { "printer.lastError", "print.lastError", "env.ozonDb", "env.ozonVenv", "env.bootstrap", "path.pendingLine" };
+        { "print:lastError", "paths:wbDbSet", "paths:app", "paths:wbDb", "printer:portName", "printer:name" };
     /// <summary>
     /// Expected environment key names, compared in order with the registry's Env entries.
     /// </summary>
     private static readonly string[] s_envKeys =
-        { "browserOs", "browserProtocol", "browserName", "browserVersion", "browserSource", "driverType",
-          "driverVersion", "driverDate", "appPresenceDetected", "extVersionDetected", "extCommandKnown" };
+        { "ui.theme", "ui.lang", "arch", "autostart", "diag", "dpi",
+          "monitors", "onboarded", "launches", "wbPointVer", "extYandex" };
     /// <summary>
-    /// Expected hidden names in registry order. Some names, such as label.shiftX, also appear among
-    /// the settings keys, because the two lists are compared against different kinds.
+    /// Expected hidden names in registry order.
     /// </summary>
     private static readonly string[] s_hiddenNames =
-        { "label.shiftX", "label.shiftY", "label.scale", "pendingQueue", "orderUid", "settingsExists",
-          "settingsModel", "abUrl", "abUrlSeq", "printJobsRaw", "printJobsLoad", "profileAll", "printAll",
-          "sizesHistoryRaw", "sizesHistory", "sizesHistoryLoad", "wbDbExists" };
+        { "copies", "font.bold", "font.size", "capture.useOcr", "capture.intervalMs", "capture.minDisappearanceFrames",
+          "capture.changeThreshold", "capture.stopThreshold", "capture.framesAboveStop", "capture.framesBelowResume",
+          "capture.minDupChange", "capture.minDupIntervalMs", "capture.postPrintIgnoreMs",
+          "wb.pollIntervalMs", "wb.scanWaitMs", "wb.minScanLength", "wb.dbPath" };
     /// <summary>
     /// Journal names that must all appear among the registry's distinct DiagName values. The count
     /// must also match, so no extra names are allowed.
     /// </summary>
     private static readonly string[] s_diagNames =
-        { "filter.endAfter", "filter.beforeDash", "filter.inName", "extensionMode", "url.platform", "barcode.profile",
-          "barcode.anchor", "labelMm", "printerModel", "printerAssumed", "printerSource", "autoPrint", "profileAll",
-          "printAll" };
+        { "filter_ignore_hyphen", "filter_max", "filter_min", "filter_print_ozon_qr", "hotkey_reprint", "hotkey_start_stop",
+          "label_custom_mm", "label_preset", "landscape", "print_acceptance_time", "print_mode", "printer", "rotate180",
+          "tspl_density" };
     private const string TrapsOnlyMarker = "traps-only.txt";
 
     /// <summary>

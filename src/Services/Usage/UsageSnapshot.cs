@@ -8,4 +8,4 @@ using System.Text.Json.Nodes;
 
 namespace pridevio.Services.Usage;
 
-public sealed record UsageSnapshot(JsonObject Usage, string Hash, int Bytes, IReadOnlyList<string> Errors);
+public sealed record UsageSnapshot(JsonObject? Usage, string Hash, int Bytes, IReadOnlyList<string> Errors);

@@ -291,7 +291,7 @@ public sealed partial class LabelEditorView
         var notes = new List<string>(2);
         // In GDI fallback mode, ModeReason "fallback" picks the fallback note and any other reason
         // picks the GDI note.
-        if (_ctx.Mode == RenderMode.GdiFallback) notes.Add(string.Equals(_ctx.ModeReason, "fallback", StringComparison.Ordinal) ? T("LabelEditor_NoteFallback") : T("LabelEditor_NoteGdi"));
+        if (_ctx.Mode == PrintSpeedMode.Windows) notes.Add(string.Equals(_ctx.ModeReason, "fallback", StringComparison.Ordinal) ? T("LabelEditor_NoteFallback") : T("LabelEditor_NoteGdi"));
         if (_ctx.Landscape || _ctx.Rotate180) notes.Add(T("LabelEditor_NoteRotated"));
         NoteText.Text = string.Join(" ", notes);
         NoteText.Visibility = notes.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -555,7 +555,7 @@ public sealed partial class LabelEditorView
 
         if (_gesture is { Started: true })
         {
-            GestureEnd(cancel: false);
+            GestureEnd(commit: true);
             ReleaseCapture();
             return;
         }
@@ -584,7 +584,7 @@ public sealed partial class LabelEditorView
         if (_saving) return;
 
         // An open gesture is ended with cancel true before the question or the close.
-        if (_gesture is not null) GestureEnd(cancel: true);
+        if (_gesture is not null) GestureEnd(commit: false);
 
         // An unsaved session asks before it throws the work away.
         // A session with nothing in it closes at once.
@@ -600,7 +600,7 @@ public sealed partial class LabelEditorView
         // once.
         if (_session is null || _saving || _done.Task.IsCompleted) return;
 
-        if (_gesture is not null) GestureEnd(cancel: true);
+        if (_gesture is not null) GestureEnd(commit: false);
 
         if (!IsSettled)
         {

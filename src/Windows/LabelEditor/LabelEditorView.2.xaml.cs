@@ -14,9 +14,8 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using pridevio.Models;
 using pridevio.Services;
-using pridevio.Services.PrintService;
+using static pridevio.Services.PrintService;
 using Windows.Graphics.Imaging;
-using pridevio.UI;
 
 namespace pridevio.Windows.LabelEditor;
 

@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.Win32;
 using pridevio.Models;
-using pridevio.Resources;
 using pridevio.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;

@@ -20,8 +20,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using pridevio.Models;
 using pridevio.Services;
-using pridevio.Services.PrintService;
-using pridevio.Windows.MainWindow;
+using static pridevio.Services.PrintService;
 
 namespace pridevio.Windows.LabelEditor;
 
@@ -62,7 +61,7 @@ public sealed partial class LabelEditorView
                 // Example: Size 120 over Size0 100 gives 1.2, so a box 100 wide at x 50 becomes
                 // 120 wide at x 40.
                 var s = (double)g.Size / g.Size0;
-                var cx = fx + fw / 2, cy = fy + fh / 2;
+                double cx = fx + fw / 2, cy = fy + fh / 2;
                 fw *= s; fh *= s;
                 fx = cx - fw / 2; fy = cy - fh / 2;
             }
@@ -94,7 +93,7 @@ public sealed partial class LabelEditorView
                 else if (g.Kind == GestureKind.ElementSize)
                 {
                     var s = SizeRatio(g);
-                    var cx = ex + ew / 2, cy = ey + eh / 2;
+                    double cx = ex + ew / 2, cy = ey + eh / 2;
                     ew *= s; eh *= s;
                     ex = cx - ew / 2; ey = cy - eh / 2;
                 }
@@ -351,12 +350,12 @@ public sealed partial class LabelEditorView
         // Handles take priority over elements. nw and se get the northwest–southeast resize
         // cursor, and every other key the opposite diagonal.
         if (HandleBox(_result) is (var hx, var hy, var hw, var hh) &&
-            EditorGeometry.HitHandle(hx, hy, hw, hh, x, y) is { } key)
+            EditorGeometry.HitHandle(hx, hy, hw, hh, x, y, 32) is { } key)
         {
             LabelEditorCanvas.SetCursor(key is "nw" or "se" ? InputSystemCursorShape.SizeNorthwestSoutheast : InputSystemCursorShape.SizeNortheastSouthwest);
             return;
         }
-        var hit = EditorGeometry.HitTest(HitBoxes(_result), x, y);
+        var hit = EditorGeometry.HitTest(HitBoxes(_result), x, y, 32);
         // The frame and the selected element show the move cursor; another element shows the hand to select it.
         if (_selected is null) LabelEditorCanvas.SetCursor(InputSystemCursorShape.SizeAll);
         else if (hit is not null && string.Equals(hit, _selected.Name, StringComparison.Ordinal))
@@ -375,8 +374,8 @@ public sealed partial class LabelEditorView
     {
         if (_result is not { } r || _session is null || _gesture is not null || QuestionOpen) return;
         var g = new Gesture { X0 = x, Y0 = y, X = x, Y = y };
-        string? handle = HandleBox(r) is (var hx, var hy, var hw, var hh) ? EditorGeometry.HitHandle(hx, hy, hw, hh, x, y) : null;
-        var hit = EditorGeometry.HitTest(HitBoxes(r), x, y);
+        string? handle = HandleBox(r) is (var hx, var hy, var hw, var hh) ? EditorGeometry.HitHandle(hx, hy, hw, hh, x, y, 32) : null;
+        var hit = EditorGeometry.HitTest(HitBoxes(r), x, y, 32);
         if (handle is not null)
         {
             g.Kind = _selected is null ? GestureKind.FrameSize : GestureKind.ElementSize;

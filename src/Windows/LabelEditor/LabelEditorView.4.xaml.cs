@@ -27,12 +27,6 @@ namespace pridevio.Windows.LabelEditor;
 /// selected, else the selected element.</summary>
 public sealed partial class LabelEditorView : UserControl
 {
-    /// <summary>
-    /// UI-thread dispatcher; the background renders in LoadSprites and ScheduleOtherSettle post
-    /// their results through it, so fields and controls are only touched on the UI thread.
-    /// </summary>
-    readonly DispatcherQueue _dq;
-
     /// <summary>Move from the pixel layer; does nothing without a gesture in progress.</summary>
     internal void GestureMove(double x, double y, bool ctrl, bool shift)
     {
@@ -183,8 +177,8 @@ public sealed partial class LabelEditorView : UserControl
         FinishGesture(g, commit);
 
         // other-variant settle parked until the gesture ended
-        if (_othersRetry is { } r && r.E is { } e)
-            ScheduleOtherSettle(r.V, e);
+        if (_othersRetry is { } r && r.Element is { } e)
+            ScheduleOtherSettle(r.Key, e);
         if (_modeRecheckPending) RecheckPrintMode();
     }
 

@@ -108,7 +108,7 @@ public sealed partial class LabelEditorView
         UpdateBottom();
         if (changed)
         {
-            SearchVariantsAsync(selectedOnly: false);
+            SearchVariantsAsync(false);
         }
     }
 
@@ -127,8 +127,8 @@ public sealed partial class LabelEditorView
             draft = draft.WithEdit(other, element, edit);
         }
         _session.Apply(draft);
-        SettleLater(variant, element, selectedOnly: true);
-        AfterChange(relayout: false);
+        SettleLater(variant, element);
+        AfterChange(frameChanged: false);
     }
 
     /// <summary>其他变体里与这个变体改法不同的个数。</summary>
@@ -161,7 +161,7 @@ public sealed partial class LabelEditorView
         }
         ForgetOtherStop();
         _session.Apply(draft);
-        AfterChange(relayout: false);
+        AfterChange(frameChanged: false);
     }
 
     private void CopyFromSize(string key)
@@ -179,7 +179,7 @@ public sealed partial class LabelEditorView
         }
         ForgetOtherStop();
         _session.Apply(LabelSet.Create(set.Frame, set.PrinterName, edits));
-        AfterChange(relayout: true);
+        AfterChange(frameChanged: true);
     }
 
     private void ResetShiftButton_Click(object sender, RoutedEventArgs e)
@@ -193,7 +193,7 @@ public sealed partial class LabelEditorView
         var scale = _session.Draft.Frame.ScalePercent;
         ForgetOtherStop();
         _session.Apply(_session.Draft.WithFrame(LabelFrame.Create(0, 0, scale), _ctx.PrinterName));
-        AfterChange(relayout: true);
+        AfterChange(frameChanged: true);
     }
 
     /// <summary>

@@ -10,9 +10,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using pridevio.Models;
 using pridevio.Services;
-using pridevio.Services.PrintService;
-using pridevio.UI;
-using pvz123i18n;
+using static pridevio.Services.PrintService;
 
 namespace pridevio.Windows.LabelEditor;
 
@@ -66,15 +64,15 @@ public sealed partial class LabelEditorView
         ScannerCloseButton.Content = T("LabelEditor_ScannerClose");
         PrinterBar.Message = T("LabelEditor_PrinterChanged");
         ResetShiftButton.Content = T("LabelEditor_ResetShift");
-        Name(MoveLeftButton, "LabelEditor_MoveLeft");
-        Name(MoveRightButton, "LabelEditor_MoveRight");
-        Name(MoveUpButton, "LabelEditor_MoveUp");
-        Name(MoveDownButton, "LabelEditor_MoveDown");
-        Name(SmallerButton, "LabelEditor_Smaller");
-        Name(LargerButton, "LabelEditor_Larger");
-        Name(UndoButton, "LabelEditor_Undo");
-        Name(RedoButton, "LabelEditor_Redo");
-        Name(LabelEditorMoreButton, "LabelEditor_More");
+        SetNameAndTip(MoveLeftButton, "LabelEditor_MoveLeft");
+        SetNameAndTip(MoveRightButton, "LabelEditor_MoveRight");
+        SetNameAndTip(MoveUpButton, "LabelEditor_MoveUp");
+        SetNameAndTip(MoveDownButton, "LabelEditor_MoveDown");
+        SetNameAndTip(SmallerButton, "LabelEditor_Smaller");
+        SetNameAndTip(LargerButton, "LabelEditor_Larger");
+        SetNameAndTip(UndoButton, "LabelEditor_Undo");
+        SetNameAndTip(RedoButton, "LabelEditor_Redo");
+        SetNameAndTip(LabelEditorMoreButton, "LabelEditor_More");
         AutomationProperties.SetName(HelpButton, T("LabelEditor_HelpTitle"));
         AutomationProperties.SetName(LabelEditorTestPrintButton, T("LabelEditor_TestPrint"));
         AutomationProperties.SetName(LabelEditorCanvas, T("LabelEditor_CanvasA11yName"));

@@ -12,7 +12,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using pridevio.Models;
 using pridevio.Services;
-using pridevio.Services.PrintService;
+using static pridevio.Services.PrintService;
 using Windows.Graphics.Imaging;
 
 namespace pridevio.Windows.LabelEditor;

@@ -133,7 +133,7 @@ public sealed partial class LabelEditorView : UserControl
         if (_selected is not null && !_tiles[index].Variant.Allows(_selected)) _selected = null;
         _stopMessage = null;
         _wideNumber = null;
-        if (_otherStop is { } os && os.Variant == _tiles[index].Variant) _otherStop = null;
+        if (_otherStop is { } os && os.Key == _tiles[index].Variant) _otherStop = null;
         UpdateTiles();
         RequestRender();
         ScheduleThumbnails();
@@ -319,7 +319,7 @@ public sealed partial class LabelEditorView : UserControl
         if (_result is null || _session is null || _ctx is null) return false;
         var amended = false;
         // A placement drag that hit a clamp settles at the element's extreme.
-        if (_settle is { Variant: var v, Element: { } e })
+        if (_settle is { Key: var v, Element: { } e })
         {
             _settle = null;
             var draft = _session.Draft.FindEdit(v, e);

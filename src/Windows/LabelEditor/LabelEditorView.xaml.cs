@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
-using Windows.System;
 using pridevio.Helpers;
 using pridevio.Models;
 using pridevio.Services;
