@@ -118,8 +118,9 @@ public partial class App : Application
         WbMonitorService = new WbMonitorService(PrintService);
         OzonMonitorService = new OzonMonitorService(PrintService)
         {
-            ShelfTasks = new OzonShelfTasksService(),
-            PackPanel = new OzonPackPanelService(),
+            // The panels are on under the Ozon profile, as far as the shelf-reminder settings allow.
+            ShelfTasks = new OzonShelfTasksService { IsActive = () => settings.SelectedProfile == ProfileType.Ozon, SettingsProvider = () => settings.ShelfReminder },
+            PackPanel = new OzonPackPanelService { IsActive = () => settings.SelectedProfile == ProfileType.Ozon, SettingsProvider = () => settings.ShelfReminder },
         };
         UpdateService = new UpdateService(() => settings.UpdateUrl);
         AppEvents = AppEventsService.Start(settings.LaunchCount, LicenseService, PrintService);

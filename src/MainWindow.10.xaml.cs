@@ -232,7 +232,6 @@ public sealed partial class MainWindow : Window
         args.Cancel = true;
         try
         {
-
             var message = GetString("CloseConfirm_Message");
             // The printing-specific message replaces the base one only when the base message has
             // no '[' or ']' and a print job is running.

@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Modal store page for a client below the supported minimum version.</summary>
-    /// <remarks>Also locks the data-flow bridge so no number written now reaches the label printer.</remarks>
+    /// <remarks>Also stops the work so no number written now reaches the label printer.</remarks>
     public async Task HandleBelowMinimumVersionAsync(UpdateInfo? info)
     {
         // Work is stopped before any UI is built, so no number reaches the printer even if the

@@ -1,5 +1,6 @@
 /*
- * Starts the WinUI application. COM wrappers are initialised first. Application.Start then runs
+ * Starts the WinUI application. The Windows App SDK runtime is bootstrapped first (the program is
+ * unpackaged), then COM wrappers are initialised. Application.Start then runs
  * the callback on the UI thread, and that callback sets a dispatcher-based synchronization context
  * before creating App, so awaits in app code resume on the UI thread.
  */

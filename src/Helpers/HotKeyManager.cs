@@ -7,9 +7,9 @@ namespace pridevio.Helpers;
 
 /// <summary>
 /// Global hotkeys of the main window. Each RegisterHotKey call takes the next id, registers the
-/// combination with Windows for the window and routes WM_HOTKEY with that id (received by a
-/// <see cref="WindowSubclass"/> on the window) to the given action. Cleanup releases every
-/// combination and the subclass.
+/// combination with Windows for the window and routes WM_HOTKEY with that id (received by the
+/// window's <see cref="WindowSubclass"/>) to the given action. Cleanup releases every
+/// combination, and the subclass when the manager installed it.
 /// </summary>
 public static class HotKeyManager
 {
@@ -22,6 +22,7 @@ public static class HotKeyManager
     private static readonly object s_lock = new();
     private static readonly Dictionary<int, (uint KeyCode, uint Modifiers, Action Action, string Name)> s_hotKeys = [];
     private static WindowSubclass? s_subclass;
+    private static bool s_ownsSubclass;
     private static nint s_hwnd;
     private static int s_nextId = FirstId;
 
@@ -41,8 +42,15 @@ public static class HotKeyManager
         lock (s_lock)
         {
             s_hwnd = WindowNative.GetWindowHandle(window);
-            s_subclass = new WindowSubclass(window);
-            s_subclass.Install();
+            // The window's own subclass receives WM_HOTKEY when it has one; a second subclass
+            // chained on top could be removed out of order when the window closes.
+            s_subclass = WindowSubclass.InstalledOn(s_hwnd);
+            s_ownsSubclass = s_subclass is null;
+            if (s_ownsSubclass)
+            {
+                s_subclass = new WindowSubclass(window);
+                s_subclass.Install();
+            }
         }
     }
 
@@ -92,8 +100,12 @@ public static class HotKeyManager
                 s_subclass?.UnregisterHotKeyHandler(id);
             }
             s_hotKeys.Clear();
-            try { s_subclass?.Dispose(); } catch (Exception) { }
+            if (s_ownsSubclass)
+            {
+                try { s_subclass?.Dispose(); } catch (Exception) { }
+            }
             s_subclass = null;
+            s_ownsSubclass = false;
             s_hwnd = 0;
         }
     }

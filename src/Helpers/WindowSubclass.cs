@@ -87,6 +87,24 @@ public sealed class WindowSubclass : IDisposable
 
         _previousWndProc = previous;
         _installed = true;
+        lock (s_installed)
+        {
+            s_installed.TryAdd(_hwnd, this);
+        }
+    }
+
+    private static readonly Dictionary<nint, WindowSubclass> s_installed = [];
+
+    /// <summary>
+    /// The subclass installed on a window, so another part can add its handlers to it instead of
+    /// chaining a second subclass.
+    /// </summary>
+    internal static WindowSubclass? InstalledOn(nint hwnd)
+    {
+        lock (s_installed)
+        {
+            return s_installed.TryGetValue(hwnd, out var subclass) ? subclass : null;
+        }
     }
 
     /// <summary>
@@ -112,6 +130,13 @@ public sealed class WindowSubclass : IDisposable
         _hotKeyHandlers.Clear();
         _previousWndProc = nint.Zero;
         _installed = false;
+        lock (s_installed)
+        {
+            if (s_installed.TryGetValue(_hwnd, out var current) && ReferenceEquals(current, this))
+            {
+                s_installed.Remove(_hwnd);
+            }
+        }
     }
 
     /// <summary>

@@ -26,11 +26,14 @@ public sealed class CaptureService : IDisposable
     private readonly SettingsService _settingsService;
     private readonly OcrStabilizer _stabilizer = new();
     private readonly object _lock = new();
+    /// <summary>Один кадр за раз: движок OCR не потокобезопасен, а прежний цикл может дочитывать кадр.</summary>
+    private readonly object _frameLock = new();
     private CancellationTokenSource? _cts;
     private Task? _loop;
     private TesseractOcrService? _ocr;
     private string? _lastError;
     private volatile bool _isCapturing;
+    private bool _disposed;
 
     public CaptureSettings Settings { get; set; } = new();
 
@@ -212,16 +215,21 @@ public sealed class CaptureService : IDisposable
     /// </summary>
     internal void ProcessFrame(Bitmap frame)
     {
-        var ocr = _ocr ??= new TesseractOcrService();
-        using var prepared = ImagePreprocessor.Preprocess(frame);
-        if (prepared is null || prepared.LooksEmpty)
+        lock (_frameLock)
         {
-            _stabilizer.ProcessValue(null);
-            return;
-        }
+            if (_disposed)
+                return;
+            var ocr = _ocr ??= new TesseractOcrService();
+            using var prepared = ImagePreprocessor.Preprocess(frame);
+            if (prepared is null || prepared.LooksEmpty)
+            {
+                _stabilizer.ProcessValue(null);
+                return;
+            }
 
-        var (value, confidence, _) = ocr.RecognizeDigitsWithRetry(prepared.Image);
-        _stabilizer.ProcessValue(value, confidence);
+            var (value, confidence, _) = ocr.RecognizeDigitsWithRetry(prepared.Image);
+            _stabilizer.ProcessValue(value, confidence);
+        }
     }
 
     /// <summary>Число подтверждено стабилизатором: сообщаем и печатаем.</summary>
@@ -249,7 +257,11 @@ public sealed class CaptureService : IDisposable
     {
         StopCapture();
         _stabilizer.StableValueReady -= OnStableValue;
-        _ocr?.Dispose();
-        _ocr = null;
+        lock (_frameLock)
+        {
+            _disposed = true;
+            _ocr?.Dispose();
+            _ocr = null;
+        }
     }
 }

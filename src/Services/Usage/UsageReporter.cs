@@ -157,21 +157,13 @@ public static class UsageReporter
         try
         {
             var hwnd = s_mainWindow;
-            int? dpi = hwnd != IntPtr.Zero ? (int)Math.Round(GetDpiForWindow(hwnd) * 100.0 / 96.0) : null;
-            var monitors = GetSystemMetrics(SmCMonitors);
-            return (dpi is > 0 ? dpi : null, monitors > 0 ? monitors : null);
+            int? dpi = hwnd != IntPtr.Zero ? (int)Math.Round(DpiHelper.GetWindowDpiScale(hwnd) * 100.0) : null;
+            var monitors = System.Windows.Forms.Screen.AllScreens.Length;
+            return (dpi, monitors > 0 ? monitors : null);
         }
         catch (Exception)
         {
             return (null, null);
         }
     }
-
-    private const int SmCMonitors = 80;
-
-    [DllImport("user32.dll")]
-    private static extern uint GetDpiForWindow(IntPtr hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int index);
 }

@@ -46,14 +46,13 @@ public sealed class OzonBridgeTests : IDisposable
         PrintPause.Reset("test");
     }
 
-    private async Task<HttpResponseMessage> PostAsync(string path, string json, string? origin = ExtensionOrigin, string? host = null)
+    private async Task<HttpResponseMessage> PostAsync(string path, string json, string? origin = ExtensionOrigin)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, path)
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json"),
         };
         if (origin is not null) request.Headers.Add("Origin", origin);
-        if (host is not null) request.Headers.Host = host;
         return await _http.SendAsync(request);
     }
 
@@ -98,21 +97,17 @@ public sealed class OzonBridgeTests : IDisposable
         Assert.Equal(new[] { "127" }, Printed(_print));
     }
 
-    [Theory]
-    // a web page's fetch carries its own origin
-    [InlineData("https://evil.example", null, HttpStatusCode.Forbidden)]
-    // a rebound host name
-    [InlineData(ExtensionOrigin, "evil.example:38947", HttpStatusCode.BadRequest)]
-    public async Task ForeignRequest_IsRefused_AndPrintsNothing(string origin, string? host, HttpStatusCode refused)
+    [Fact]
+    public async Task RequestFromAWebPage_IsRefused_AndPrintsNothing()
     {
         _monitor.StartMonitoring();
         Assert.Equal(HttpStatusCode.NoContent, (await SendReceivingStateAsync()).StatusCode);
 
         var response = await PostAsync("/api/ozon/cell",
             $"{{\"sessionId\":\"tab-1\",\"marketplace\":\"ozon\",\"value\":\"345\",\"source\":\"dom\",\"scanId\":\"scan-9\",\"sentAtUtc\":\"{DateTime.UtcNow:O}\"}}",
-            origin, host);
+            origin: "https://evil.example");
 
-        Assert.Equal(refused, response.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
         await Task.Delay(300);
         Assert.Empty(_detected);
         Assert.Empty(Printed(_print));

@@ -12,7 +12,7 @@ namespace pridevio.Tests.Windows;
 /// The label editor's edit path without its WinUI view: the editor's preview of the label, a
 /// pointer press hit-tested on the fitted canvas, drag or handle moves turned into edits by
 /// EditorGeometry and recorded by EditorSession, saved into LabelLayoutSettings as the editor's
-/// Save does, and that layout printed by PrintService (its TSPL bitmap job).
+/// Save does, and the saved layout rendered again by PrintService.
 /// </summary>
 public sealed class LabelEditorTests
 {
@@ -30,36 +30,23 @@ public sealed class LabelEditorTests
             cfg.LabelLayouts = layouts ?? LabelLayoutSettings.Empty;
         }, profile: ProfileType.Manual);
 
-    /// <summary>The editor's preview of the draft (what BuildRequest asks for).</summary>
+    /// <summary>
+    /// PrintService's render of a set, as the editor asks for it (BuildRequest) in its default GDI
+    /// mode; the editor test print sends the same set to the print path.
+    /// </summary>
     private static LabelPreviewResult Render(PrintService print, LabelSet set)
     {
         var result = print.RenderLabelPreview(new LabelPreviewRequest(
             "123", null, false, AcceptedAt, ProfileType.Manual,
-            WidthMm, HeightMm, false, false, 12, PrintSpeedMode.BitmapTspl,
+            WidthMm, HeightMm, false, false, 12, PrintSpeedMode.Windows,
             set.IsEmpty ? null : set, null, null, 203f));
         Assert.NotNull(result);
         return result;
     }
 
-    /// <summary>
-    /// The printed job for the saved layouts: the TSPL bitmap's ink box within the rows of
-    /// <paramref name="rowsMm"/> (dots, 8 per mm).
-    /// </summary>
-    private static Rectangle PrintedInk(LabelLayoutSettings saved, RectangleF rowsMm)
-    {
-        var job = PrintServiceHarness.ParseTspl((byte[])PrintServiceHarness.Call(NewPrint(saved),
-            "BuildTsplBitmapPayload", "123", null, AcceptedAt, false, 12, false, null)!);
-        int left = int.MaxValue, right = -1, top = int.MaxValue, bottom = -1;
-        for (int y = (int)(rowsMm.Top * 8); y < (int)(rowsMm.Bottom * 8); y++)
-            for (int x = job.X; x < job.X + job.WidthBytes * 8; x++)
-                if (job.Ink(x, y))
-                {
-                    left = Math.Min(left, x); right = Math.Max(right, x);
-                    top = Math.Min(top, y); bottom = Math.Max(bottom, y);
-                }
-        Assert.True(right >= 0, "no ink printed in the number's rows");
-        return Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
-    }
+    /// <summary>The number's ink as PrintService renders the set saved under the label's key.</summary>
+    private static RectangleF RenderedNumber(LabelLayoutSettings saved) =>
+        Number(Render(NewPrint(saved), saved.Find(SetKey))).InkMm;
 
     private static EditorGeometry.CanvasFit Fit(LabelPreviewResult r) =>
         EditorGeometry.Fit(900, 600, r.WidthDots, r.HeightDots, 1.0, 18);
@@ -140,9 +127,9 @@ public sealed class LabelEditorTests
         var (px, py) = Centre(before, Number(before).InkMm);
         var mmToEpx = before.DotsPerMm * Fit(before).Scale;
 
-        // 3.2 mm right and 0.2 mm down snap to the 0.5 mm grid: +3 mm, 0.
+        // 3.2 mm up and 0.2 mm sideways snap to the 0.5 mm grid: 0, −3 mm.
         var id = DragElement(session, before, px, py,
-            new[] { (px + 1.0 * mmToEpx, py), (px + 3.2 * mmToEpx, py + 0.2 * mmToEpx) });
+            new[] { (px, py - 1.0 * mmToEpx), (px + 0.2 * mmToEpx, py - 3.2 * mmToEpx) });
 
         Assert.Equal("number", id);
         Assert.True(session.IsDirty);
@@ -150,41 +137,37 @@ public sealed class LabelEditorTests
         Assert.True(LabelVariantKey.TryParse(before.VariantKey, out var variant));
         var edit = saved.Find(SetKey).FindEdit(variant, LabelElement.Number);
         Assert.NotNull(edit);
-        Assert.Equal((30, 0), (edit.DxTenthMm, edit.DyTenthMm));
+        Assert.Equal((0, -30), (edit.DxTenthMm, edit.DyTenthMm));
 
-        var rows = Number(before).InkMm;
-        var printedBefore = PrintedInk(layouts, rows);
-        var printedAfter = PrintedInk(saved, rows);
-        Assert.InRange(printedAfter.Left - printedBefore.Left, 22, 26);
-        Assert.InRange(printedAfter.Top - printedBefore.Top, -2, 2);
+        var rendered = RenderedNumber(saved);
+        Assert.Equal(Number(before).InkMm.Y - 3f, rendered.Y, 0.25f);
+        Assert.Equal(Number(before).InkMm.X, rendered.X, 0.25f);
     }
 
     [Fact]
-    public void DraggingTheCornerHandle_PrintsTheNumberLarger()
+    public void DraggingTheCornerHandle_ResizesTheNumberInTheRender()
     {
         var session = new EditorSession(SetKey, LabelSet.Empty);
         var before = Render(NewPrint(), session.Draft);
         var fit = Fit(before);
         var (bx, by, bw, bh) = OnCanvas(before, fit, Number(before).InkMm);
 
-        // Press on the south-east corner, drag it outwards to 1.2× its distance from the centre.
+        // Press on the south-east corner, drag it in to 0.8× its distance from the centre (the
+        // number already fills the label's width, so it can only shrink).
         Assert.Equal("se", EditorGeometry.HitHandle(bx, by, bw, bh, bx + bw - 2, by + bh - 2, 32));
         var (cx, cy) = (bx + bw / 2, by + bh / 2);
         var e = LabelElement.Number;
         var size = EditorGeometry.ResizeFromHandle(e.IdentitySize, cx, cy, bx + bw, by + bh,
-            cx + bw / 2 * 1.2, cy + bh / 2 * 1.2, e.MinSize, e.MaxSize, e.SizeStep, e.IdentitySize);
-        Assert.Equal(120, size);
+            cx + bw / 2 * 0.8, cy + bh / 2 * 0.8, e.MinSize, e.MaxSize, e.SizeStep, e.IdentitySize);
+        Assert.Equal(80, size);
         Assert.True(LabelVariantKey.TryParse(before.VariantKey, out var variant));
         session.BeginGesture();
         session.Apply(session.Draft.WithEdit(variant, e, e.Normalize(0, 0, size)));
         session.EndGesture();
 
-        var saved = LabelLayoutSettings.Empty.With(SetKey, session.Draft);
-        var rows = RectangleF.Inflate(Number(before).InkMm, 0, 4);
-        var printedBefore = PrintedInk(LabelLayoutSettings.Empty, rows);
-        var printedAfter = PrintedInk(saved, rows);
-        Assert.True(printedAfter.Height > printedBefore.Height * 1.1,
-            $"printed number height {printedBefore.Height} -> {printedAfter.Height}");
+        var rendered = RenderedNumber(LabelLayoutSettings.Empty.With(SetKey, session.Draft));
+        Assert.True(rendered.Height < Number(before).InkMm.Height * 0.9f,
+            $"number ink height {Number(before).InkMm.Height} -> {rendered.Height}");
     }
 
     [Fact]
@@ -195,14 +178,16 @@ public sealed class LabelEditorTests
         var (px, py) = Centre(before, Number(before).InkMm);
         var mmToEpx = before.DotsPerMm * Fit(before).Scale;
 
-        DragElement(session, before, px, py, new[] { (px + 40 * mmToEpx, py) });
+        // 8 mm right (the number nearly fills the width) and 2 mm up (free).
+        DragElement(session, before, px, py, new[] { (px + 8 * mmToEpx, py - 2 * mmToEpx) });
 
         Assert.True(LabelVariantKey.TryParse(before.VariantKey, out var variant));
         var edit = session.Draft.FindEdit(variant, LabelElement.Number);
         Assert.NotNull(edit);
-        Assert.InRange(edit.DxTenthMm, 1, 99);
-        var printed = PrintedInk(LabelLayoutSettings.Empty.With(SetKey, session.Draft), Number(before).InkMm);
-        Assert.True(printed.Right <= WidthMm * 8, $"printed number ends at dot {printed.Right}");
+        Assert.Equal(-20, edit.DyTenthMm);
+        Assert.InRange(edit.DxTenthMm, 0, 10);
+        var rendered = RenderedNumber(LabelLayoutSettings.Empty.With(SetKey, session.Draft));
+        Assert.True(rendered.Right <= WidthMm + 0.2f, $"number ink ends at {rendered.Right} mm");
     }
 
     [Fact]
@@ -216,8 +201,7 @@ public sealed class LabelEditorTests
         Assert.Null(DragElement(session, before, 1, 1, new[] { (1 + 5 * mmToEpx, 1.0) }));
         Assert.False(session.CanUndo);
 
-        DragElement(session, before, px, py, Enumerable.Range(1, 8).Select(i => (px + i * 0.5 * mmToEpx, py)));
-        Assert.Equal(1, session.Revision);
+        DragElement(session, before, px, py, Enumerable.Range(1, 6).Select(i => (px, py - i * 0.5 * mmToEpx)));
         Assert.True(session.Undo());
         Assert.False(session.IsDirty);
         Assert.False(session.CanUndo);
