@@ -116,11 +116,14 @@ public partial class App : Application
         CaptureService = new CaptureService(PrintService, SettingsService);
         SettingsService.ApplySettings(PrintService, CaptureService);
         WbMonitorService = new WbMonitorService(PrintService);
+        // The panels are on while Ozon labels are printed (the Ozon profile or Ozon as an extra
+        // source, as the window offers the shelf reminder), as far as its settings allow.
+        Func<bool> ozonPrinted = () => settings.SelectedProfile == ProfileType.Ozon
+            || ExtraSourceRules.IsEnabled(settings.ExtraSources, settings.SelectedProfile, "ozon");
         OzonMonitorService = new OzonMonitorService(PrintService)
         {
-            // The panels are on under the Ozon profile, as far as the shelf-reminder settings allow.
-            ShelfTasks = new OzonShelfTasksService { IsActive = () => settings.SelectedProfile == ProfileType.Ozon, SettingsProvider = () => settings.ShelfReminder },
-            PackPanel = new OzonPackPanelService { IsActive = () => settings.SelectedProfile == ProfileType.Ozon, SettingsProvider = () => settings.ShelfReminder },
+            ShelfTasks = new OzonShelfTasksService { IsActive = ozonPrinted, SettingsProvider = () => settings.ShelfReminder },
+            PackPanel = new OzonPackPanelService { IsActive = ozonPrinted, SettingsProvider = () => settings.ShelfReminder },
         };
         UpdateService = new UpdateService(() => settings.UpdateUrl);
         AppEvents = AppEventsService.Start(settings.LaunchCount, LicenseService, PrintService);
@@ -132,6 +135,9 @@ public partial class App : Application
 
     private void ShowWizard()
     {
+        // The wizard is the only window: its closing must not end the event loop before the main
+        // window opens; Shutdown ends the program explicitly on both paths below.
+        DispatcherShutdownMode = DispatcherShutdownMode.OnExplicitShutdown;
         _wizardWindow = new WelcomeWizardWindow();
         // CompleteWizard marks onboarding completed and closes the wizard; closing it any other
         // way ends the program without opening the main window.

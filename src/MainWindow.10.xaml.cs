@@ -230,6 +230,8 @@ public sealed partial class MainWindow : Window
         // The close is cancelled while the dialog is awaited; a confirmed close closes the
         // window again, and _closeConfirmed lets that second close through.
         args.Cancel = true;
+        // A close from the tray menu finds the window hidden: it is shown so the question is seen.
+        if (!sender.IsVisible) BringToForeground();
         try
         {
             var message = GetString("CloseConfirm_Message");

@@ -1,7 +1,7 @@
 /*
  * Handles the license part of the main window, the interface language and the window geometry.
  * License text helpers turn snapshot data into localized lines. The gate and the activation dialog
- * share the _gateShown, _licenseRefreshRunning and _gateActivationRunning flags, so only one
+ * share the _licenseGateActive, _licenseRefreshRunning and _gateActivationRunning flags, so only one
  * prompt can be open at a time. Changing the language saves the choice, applies it, and then
  * RefreshUIStrings pushes every localized text, combo list and automation name back into the
  * controls. The sizing methods convert between effective pixels and device pixels using the

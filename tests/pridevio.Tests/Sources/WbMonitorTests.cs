@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Microsoft.Data.Sqlite;
 using pridevio.Models;
 using pridevio.Services;
+using pridevio.Tests.Printing;
 using Xunit;
 
 namespace pridevio.Tests.Sources;
@@ -22,7 +23,6 @@ public sealed class WbMonitorTests : IDisposable
     private readonly PrintService _print;
     private readonly WbMonitorService _monitor;
     private readonly ConcurrentQueue<string> _detected = new();
-    private readonly ConcurrentQueue<string> _printed = new();
     private readonly Func<(IntPtr, int)> _foreground = WbWindowLocator.ForegroundSource;
     private WbRawInputScanner? _scanner;
 
@@ -52,9 +52,8 @@ public sealed class WbMonitorTests : IDisposable
             return new NoSource();
         };
 
-        _print = new PrintService(new TsplCapabilityService(), () => PrintSpeedMode.Windows, () => new PrintFilterSettings());
-        _print.Settings.PrinterName = "pridevio-test-printer";
-        _print.PrintCompleted += (_, item) => _printed.Enqueue(item.Number);
+        // Off Windows the real constructor needs the WinUI dispatcher: the harness gives the same fields.
+        _print = PrintServiceHarness.Create(profile: ProfileType.Wildberries);
         _monitor = new WbMonitorService(_print) { Settings = new WbMonitorSettings { DbPath = _db } };
         _monitor.NumberDetected += (_, cell) => _detected.Enqueue(cell);
     }
@@ -128,10 +127,10 @@ public sealed class WbMonitorTests : IDisposable
         Scan("123456789");
         Scan("123456789");
 
-        Assert.True(WaitFor(() => _printed.Count >= 1), "no label printed");
+        Assert.True(WaitFor(() => OzonBridgeTests.Printed(_print).Length >= 1), "no label printed");
         Thread.Sleep(1500);
         Assert.Equal(new[] { "42" }, _detected.ToArray());
-        Assert.Equal(new[] { "42" }, _printed.ToArray());
+        Assert.Equal(new[] { "42" }, OzonBridgeTests.Printed(_print));
     }
 
     [Fact]
@@ -150,9 +149,9 @@ public sealed class WbMonitorTests : IDisposable
         AddAcceptance("uid-3", "323456789", 18);
         Scan("323456789");
 
-        Assert.True(WaitFor(() => _printed.Count >= 1), "no label printed after start");
+        Assert.True(WaitFor(() => OzonBridgeTests.Printed(_print).Length >= 1), "no label printed after start");
         Thread.Sleep(300);
-        Assert.Equal(new[] { "18" }, _printed.ToArray());
+        Assert.Equal(new[] { "18" }, OzonBridgeTests.Printed(_print));
         Assert.Equal(new[] { "18" }, _detected.ToArray());
     }
 
