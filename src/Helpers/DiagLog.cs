@@ -177,6 +177,7 @@ public static class DiagLog
         ProfileType.Wildberries => "wb",
         ProfileType.Ozon => "ozon",
         ProfileType.YandexMarket => "yandex",
+        ProfileType.Avito => "avito",
         ProfileType.Manual => "manual",
         _ => "none"
     };

@@ -140,7 +140,7 @@ public static class DialogHelper {
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        await DialogLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await DialogLock.WaitAsync(cancellationToken);
 
         try {
             return await PresentAsync(CreateDialog(xamlRoot, request),

@@ -421,7 +421,7 @@ public sealed class SupabaseLicenseBackend : ILicenseBackend
         {
             "License not found" => Messages.LicenseNotFound,
             "License revoked" => Messages.LicenseRevoked(null),
-            "License expired" => Messages.LicenseInvalid,
+            "License expired" => Messages.LicenseExpired,
             "License bound to another device" => Messages.LicenseDeviceMismatch,
             var msg when msg.Contains("unbound from the license") => Messages.LicenseService.DeviceUnbound,
             "OK" => Messages.LicenseValid(daysLeft),
@@ -469,7 +469,7 @@ public sealed class SupabaseLicenseBackend : ILicenseBackend
             // "License expired"
             if (serverMessage == "License expired")
             {
-                return Messages.LicenseInvalid;
+                return Messages.LicenseExpired;
             }
 
             // "License bound to another device"

@@ -582,7 +582,7 @@ namespace pridevio.Services
         }
 
         /// <summary>
-        /// Skips TSPL in WindowsGdi mode, with no printer, or for a PDF printer. CodeTspl mode
+        /// Skips TSPL in Windows mode, with no printer, or for a PDF printer. CodeTspl mode
         /// first runs a code attempt and keeps its error text, then still sends the bitmap payload.
         /// If the bitmap fails, the errors are joined with "; ", the fallback is remembered, and
         /// the job prints through PrintDocument. An exception reports the route in use at that

@@ -283,7 +283,7 @@ public sealed partial class PrintService
         if (result.Success)
         {
             // A TSPL mode means the "tspl" channel. Otherwise the result counts as "fallback" when
-            // a fallback was recorded or the current speed mode is not Safe, and as "gdi" only in
+            // a fallback was recorded or the current speed mode is not Windows, and as "gdi" only in
             // the remaining case.
             var channel = result.Mode.StartsWith("TSPL", StringComparison.Ordinal) ? "tspl"
                 : (result.Fallback is not null || ResolveCurrentPrintSpeedMode() != Models.PrintSpeedMode.Windows) ? "fallback" : "gdi";

@@ -324,7 +324,7 @@ public sealed class SupabaseService
     private static string BuildGatewayBase(string? value)
     {
         var baseValue = string.IsNullOrWhiteSpace(value)
-            ? "https://api.gateway.example"
+            ? "https://api.site.example"
             : value;
 
         baseValue = baseValue.TrimEnd('/');
