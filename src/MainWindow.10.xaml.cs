@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
                 Content.XamlRoot,
                 GetString("CloseConfirm_Confirm"),
                 GetString("CloseConfirm_Cancel"));
-            // Leaving Cancel false lets the close go on. The confirmation is recorded as a clean
+            // A confirmed close closes the window again. The confirmation is recorded as a clean
             // exit.
             if (confirmed)
             {
