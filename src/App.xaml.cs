@@ -115,7 +115,7 @@ public partial class App : Application
             () => settings.SelectedProfile);
         CaptureService = new CaptureService(PrintService, SettingsService);
         SettingsService.ApplySettings(PrintService, CaptureService);
-        WbMonitorService = new WbMonitorService(PrintService);
+        WbMonitorService = new WbMonitorService(PrintService) { Settings = settings.WbMonitorSettings };
         // The panels are on while Ozon labels are printed (the Ozon profile or Ozon as an extra
         // source, as the window offers the shelf reminder), as far as its settings allow.
         Func<bool> ozonPrinted = () => settings.SelectedProfile == ProfileType.Ozon

@@ -167,6 +167,7 @@ namespace pridevio
             InitStatusLine();
             InitPrintPause();
             InitRatePrompt();  
+            InitHelperWindow();
             Activated += MainWindow_ActivatedCommitPrintRange;
             SetupTrayIntegration();
             // MainWindow_Loaded runs once. Normally it runs when the root element is loaded. If

@@ -1197,5 +1197,17 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // The event is logged before saving, so it appears even if the save throws.
         DiagLog.Event("SHELF.SETTING", "part=place reset=1");
         SaveSettings();
+        _helperWindow?.UpdateView();
+    }
+
+    /// <summary>
+    /// Makes the helper window once and hands it both Ozon panel services; it keeps its place in
+    /// the shelf reminder settings and goes with the main window.
+    /// </summary>
+    private void InitHelperWindow()
+    {
+        _helperWindow = new pridevio.Windows.HelperWindow(_ozonMonitorService?.ShelfTasks, _ozonMonitorService?.PackPanel,
+            () => _settingsService.Settings.ShelfReminder, SaveSettings);
+        Closed += (_, _) => _helperWindow.Dispose();
     }
 }

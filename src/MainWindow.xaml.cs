@@ -116,6 +116,7 @@ namespace pridevio
         private WindowSubclass? _wndSubclass;
         private PrintPauseBadgeForm? _pauseBadge;
         private PrintPauseCodesForm? _pauseCodes;
+        private pridevio.Windows.HelperWindow? _helperWindow;
         private DispatcherQueueTimer? _pauseFollowTimer;
         private DispatcherQueueTimer? _pauseNoticeTimer;
         private DispatcherQueueTimer? _rateTimer;

@@ -7,7 +7,9 @@ namespace pridevio.Helpers;
 /// </summary>
 public static class SupabaseSecrets
 {
-    public static string GetProjectUrl() => Environment.GetEnvironmentVariable("SUPABASE_URL") ?? string.Empty;
+    /// <summary>Без SUPABASE_URL — тот же адрес-заглушку, что и у шлюза (SupabaseService).</summary>
+    public static string GetProjectUrl() =>
+        Environment.GetEnvironmentVariable("SUPABASE_URL") is { Length: > 0 } url ? url : "https://api.site.example";
 
     public static string GetAnonKey() => Environment.GetEnvironmentVariable("SUPABASE_ANON_KEY") ?? string.Empty;
 

@@ -28,7 +28,7 @@ public sealed partial class PrintService
         {
             _lastChannel = result.Mode.StartsWith("TSPL", StringComparison.Ordinal)
                 ? "tspl" : result.Fallback != null || ResolveCurrentPrintSpeedMode() != PrintSpeedMode.Windows ? "fallback" : "gdi";
-            UsagePrintStats.Shared.RecordSuccess(_lastChannel);
+            UsagePrintStats.Shared.RecordSuccess(_lastChannel, MeasureLabelMs(_lastChannel, result.Steps), result.Steps.GdiStartMs, result.Steps.GdiEndMs);
         }
         else
         {

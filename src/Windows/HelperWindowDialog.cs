@@ -61,12 +61,12 @@ public sealed partial class HelperWindowDialog : ContentDialog
         InitializeComponent();
         _resetPlace = resetPlace;
         // 기능별 숨김.
-        bool bagsEnabled = HelperWindow.BagQrEnabled;
+        bool bagsEnabled = Constants.HelperWindow.BagQrEnabled;
         // The print callback is dropped when the bag feature is off. That also collapses the print
         // row below and makes the click handler return early.
         _printBags = bagsEnabled ? printBags : null;
         BagsRow.Visibility = bagsEnabled ? Visibility.Visible : Visibility.Collapsed;
-        bool safePackEnabled = HelperWindow.SafePackQrEnabled;
+        bool safePackEnabled = Constants.HelperWindow.SafePackQrEnabled;
         SafePackRow.Visibility = safePackEnabled ? Visibility.Visible : Visibility.Collapsed;
         BagsPrintButton.Content = Messages.PrintPause.BagsPrint;
         BagsPrintRow.Visibility = _printBags == null ? Visibility.Collapsed : Visibility.Visible;

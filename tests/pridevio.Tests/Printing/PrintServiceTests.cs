@@ -1,7 +1,9 @@
 using System.Drawing;
+using System.Reflection;
 using pridevio.Helpers;
 using pridevio.Models;
 using pridevio.Services;
+using pridevio.Services.Usage;
 using Xunit;
 using static pridevio.Tests.Printing.PrintServiceHarness;
 
@@ -165,6 +167,27 @@ public class PrintServiceTests
         Assert.Null(probes.TryGetCached("TSC TE200", 40, 30));
         Assert.True(probes.TryGetCached("TSC TE200", 58, 40)!.IsSupported);
         Assert.Equal("ok", probes.LastResultFor("tsc te200"));
+    }
+
+    [Fact]
+    public void PrintedLabel_IsCountedWithItsTiming()
+    {
+        var service = Create();
+        UsagePrintStats.Shared.SeedTimes(0, 0, 0, 0);
+        var steps = Activator.CreateInstance(typeof(PrintService).GetNestedType("PrintSteps", BindingFlags.NonPublic)!)!;
+        steps.GetType().GetField("BuildMs")!.SetValue(steps, 20.0);
+        steps.GetType().GetField("PrintCallMs")!.SetValue(steps, 27.0);
+        var result = Activator.CreateInstance(typeof(PrintService).GetNestedType("PrintExecutionResult", BindingFlags.NonPublic)!,
+            true, null, "WINDOWS_GDI", null, null, null, null, null, steps,
+            Activator.CreateInstance(typeof(PrintService).GetNestedType("PrintPlacement", BindingFlags.NonPublic)!));
+        var before = UsagePrintStats.Shared.Snapshot();
+
+        Call(service, "LogPrintResult", "test", "ref", "1234", result, 0L, 0L, null, null);
+
+        // The label counts on the driver side (the service is in a TSPL mode) with build + print call.
+        var after = UsagePrintStats.Shared.Snapshot();
+        Assert.Equal(before.Fallback + 1, after.Fallback);
+        Assert.Equal(47, after.GdiAvgMs);
     }
 
     /// <summary>Looks for the symbol, at any whole-dot module size, among the job's dots.</summary>

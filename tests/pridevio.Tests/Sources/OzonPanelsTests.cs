@@ -85,4 +85,19 @@ public sealed class OzonPanelsTests : IDisposable
         Assert.Contains("\"on\":false", await PostAsync("/api/ozon/pack", report));
         Assert.False(_monitor.PackPanel.GetView().Visible);
     }
+
+    [Fact]
+    public async Task PackCodes_StandBesideThePageButtonsOnScreen()
+    {
+        // A browser at (100, 50), 8 px side borders, 80 px of frame above the page, 1.5 px per CSS px.
+        await PostAsync("/api/ozon/pack", "{\"kind\":\"bag\",\"open\":true,\"sizes\":[\"M\",\"L\"]," +
+            "\"rect\":{\"x\":200,\"y\":300,\"w\":120,\"h\":40}," +
+            "\"screen\":{\"x\":100,\"y\":50,\"ow\":1016,\"oh\":788,\"iw\":1000,\"ih\":700,\"dpr\":1.5}}");
+        var view = _monitor.PackPanel!.GetView();
+
+        var place = pridevio.Windows.HelperWindowPlace.BesideButtons(view.Buttons!.Value, view.Browser!.Value, 12);
+
+        // The buttons end at CSS x 108 + 200 + 120 and start at y 130 + 300; then the 12 px gap.
+        Assert.Equal(new System.Drawing.Point(642 + 12, 645), place);
+    }
 }

@@ -10,7 +10,11 @@ namespace pridevio.Tests.Sources;
 /// </summary>
 internal static class TesseractOnLinux
 {
-    private static readonly string[] LibDirs = { "/usr/lib/x86_64-linux-gnu", "/usr/lib64", "/usr/lib" };
+    private static readonly string[] LibDirs =
+    {
+        RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "/usr/lib/aarch64-linux-gnu" : "/usr/lib/x86_64-linux-gnu",
+        "/usr/lib64", "/usr/lib"
+    };
 
     [ModuleInitializer]
     internal static void Init()
