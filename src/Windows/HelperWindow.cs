@@ -149,8 +149,8 @@ public sealed class HelperWindow : Forms.Form
     private void Build(ShelfTasksView tasks, PackPanelView pack)
     {
         _layout.SuspendLayout();
+        // Disposing a control takes it out of the panel, so the loop runs over a copy.
         foreach (var old in _layout.Controls.Cast<Forms.Control>().ToArray()) old.Dispose();
-        _layout.Controls.Clear();
         foreach (var image in _images) image.Dispose();
         _images.Clear();
 

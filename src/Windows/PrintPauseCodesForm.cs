@@ -90,8 +90,8 @@ public sealed class PrintPauseCodesForm : Forms.Form
         _printPause.Text = print;
         _printStart.Text = print;
         _hints.SuspendLayout();
-        foreach (Forms.Control old in _hints.Controls) old.Dispose();
-        _hints.Controls.Clear();
+        // Disposing a hint takes it out of the panel, so the loop runs over a copy.
+        foreach (var old in _hints.Controls.Cast<Forms.Control>().ToArray()) old.Dispose();
         foreach (var (text, available) in hints)
         {
             _hints.Controls.Add(new Forms.Label
