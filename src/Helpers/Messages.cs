@@ -478,7 +478,7 @@ public static class Messages
             Format("UpdateService_InstallError_Format", errorMessage);
 
         public static string FileTooLarge(long actualMb, long maxMb) =>
-            $"Файл слишком большой: {actualMb}MB (максимум: {maxMb}MB)";
+            Format("UpdateService_FileTooLarge_Format", actualMb, maxMb);
 
         public static string ChecksumMismatch => GetString("UpdateService_ChecksumMismatch");
         public static string UntrustedUrl => GetString("UpdateService_UntrustedUrl");
