@@ -19,6 +19,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.ApplicationModel.Resources;
+using pridevio.Helpers;
 using pridevio.Models;
 using pridevio.Services;
 using Windows.ApplicationModel.DataTransfer;
@@ -124,8 +125,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Runs when the installed version is below the minimum. Any exception is caught here, so the
-    /// caller's await never fails.
+    /// Runs when the installed version is below the minimum. Any exception is caught, logged and
+    /// shown here, so the caller's await never fails.
     /// </summary>
     internal async Task RunUpdateStartupFlowAsync(UpdateInfo? info)
     {
@@ -179,7 +180,11 @@ public sealed partial class MainWindow : Window
                     ShowErrorMessage(GetString("MainWindow_ErrorCheckUpdate"), error);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            DiagLog.Error("UI.below-min-version", ex);
+            try { ShowErrorMessage(GetString("MainWindow_ErrorCheckUpdate"), ex.Message); } catch { }
+        }
     }
 
     /// <summary>
