@@ -114,7 +114,7 @@ namespace pridevio
                 var rawImage = await ConvertToBitmapImageAsync(capturedBitmap);
                 var processedImage = await ConvertToBitmapImageAsync(processedBitmap);
 
-                if (processedImage == null)
+                if (rawImage == null || processedImage == null)
                 {
                     await DialogHelper.ShowWarningAsync(
                         GetString("MainWindow_PreviewCaptureErrorTitle"),
