@@ -570,9 +570,9 @@ public sealed partial class MainWindow : Window
             var targetWidthEpx = Math.Min(detailedSettings.WindowWidth, screenWidthEpx);
             var targetHeightEpx = Math.Min(900, screenHeightEpx);
 
-            targetWidthEpx = Math.Clamp(targetWidthEpx, MinWidthEpx, Math.Min(MaxWidthEpx, screenWidthEpx));
+            targetWidthEpx = Math.Clamp(targetWidthEpx, Math.Min(MinWidthEpx, Math.Min(MaxWidthEpx, screenWidthEpx)), Math.Min(MaxWidthEpx, screenWidthEpx));
             var minimumHeightEpx = targetWidthEpx >= 720 ? MinHeightWideEpx : 720;
-            targetHeightEpx = Math.Clamp(targetHeightEpx, minimumHeightEpx, Math.Min(MaxHeightEpx, screenHeightEpx));
+            targetHeightEpx = Math.Clamp(targetHeightEpx, Math.Min(minimumHeightEpx, Math.Min(MaxHeightEpx, screenHeightEpx)), Math.Min(MaxHeightEpx, screenHeightEpx));
 
             var targetWidth = (int)Math.Round(targetWidthEpx * dpiScale);
             var targetHeight = (int)Math.Round(targetHeightEpx * dpiScale);
@@ -617,8 +617,8 @@ public sealed partial class MainWindow : Window
             var minHeightPhysical = (int)Math.Round(minHeightEpx * dpiScale);
             var maxHeightPhysical = (int)Math.Round(Math.Min(MaxHeightEpx, workArea.Height / dpiScale) * dpiScale);
 
-            var width = Math.Clamp(bounds.Width, minWidthPhysical, Math.Min(maxWidthPhysical, workArea.Width));
-            var height = Math.Clamp(bounds.Height, minHeightPhysical, Math.Min(maxHeightPhysical, workArea.Height));
+            var width = Math.Clamp(bounds.Width, Math.Min(minWidthPhysical, Math.Min(maxWidthPhysical, workArea.Width)), Math.Min(maxWidthPhysical, workArea.Width));
+            var height = Math.Clamp(bounds.Height, Math.Min(minHeightPhysical, Math.Min(maxHeightPhysical, workArea.Height)), Math.Min(maxHeightPhysical, workArea.Height));
             var x = Math.Clamp(bounds.X, workArea.X, workArea.X + workArea.Width - width);
             var y = Math.Clamp(bounds.Y, workArea.Y, workArea.Y + workArea.Height - height);
 
