@@ -1164,9 +1164,8 @@ public sealed partial class MainWindow : Window
                     await ShowSuccessMessage(GetString("Feedback_SavedTitle"), saved);
             }
 
-            // The input box keeps the trimmed text instead of being cleared, so the same text is
-            // there when the flyout opens again.
-            FeedbackInput.Text = FeedbackInput.Text.TrimEnd();
+            // The input box is cleared, so the flyout opens empty next time.
+            FeedbackInput.Text = string.Empty;
             FeedbackFlyout.Hide();
         }
         finally
