@@ -382,10 +382,9 @@ namespace pridevio
             // Example: with a 1200 px minimum and a 1024 px work area, the width is clamped into
             // [1024, 1024] and becomes 1024.
             int width = Math.Clamp(currentSize.Width, Math.Min(scaledMinWidth, workArea.Width), Math.Min(scaledMaxWidth, workArea.Width));
-            // The minimum height has no such cap. If scaledMinHeight is above the work-area cap,
-            // Math.Clamp throws ArgumentException, and the catch in UpdateWindowSizeIfNeeded
-            // leaves the size unchanged.
-            int height = Math.Clamp(currentSize.Height, scaledMinHeight, Math.Min(scaledMaxHeight, workArea.Height));
+            // The minimum height is capped the same way, so a minimum above the work-area cap
+            // is brought down to that cap.
+            int height = Math.Clamp(currentSize.Height, Math.Min(scaledMinHeight, Math.Min(scaledMaxHeight, workArea.Height)), Math.Min(scaledMaxHeight, workArea.Height));
 
             return new SizeInt32(width, height);
         }
@@ -920,7 +919,7 @@ namespace pridevio
                     if (fullScreenCapture != null)
                     {
                         // Конвертируем bitmap в ImageSource и показываем превью
-                        var imageSource = await Task.Run(() => ConvertToBitmapImageAsync(fullScreenCapture));
+                        var imageSource = await ConvertToBitmapImageAsync(fullScreenCapture);
 
                         // Показываем диалог с превью полного экрана
                         var dialog = new ContentDialog
