@@ -278,12 +278,15 @@ namespace pridevio
 
                 SyncPrintSpeedModeComboBox();
                 // The TSPL probe is fire-and-forget here, so loading printers never waits on the
-                // printer. Any exception in this method is swallowed and leaves the combo as far
-                // as it got.
+                // printer. Any exception in this method is logged and shown in the status line,
+                // and leaves the combo as far as it got.
                 _ = RefreshTsplSupportAsync(false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DiagLog.Error("UI.load-printers", ex);
+                StatusTextBlock.Text = FormatString("MainWindow_ErrorLoadingPrinters", ex.Message);
+                SetTransientStatusError(StatusTextBlock.Text);
             }
         }
 
