@@ -220,8 +220,8 @@ namespace pridevio;
             var maxHeightDip = Math.Min(MaxHeightEpx, workArea.Height / scale);
             var maxHeightPx = (int)Math.Round(maxHeightDip * scale);
 
-            var targetWidth = Math.Clamp(currentSize.Width, minWidthPx, Math.Min(maxWidthPx, workArea.Width));
-            var targetHeight = Math.Clamp(currentSize.Height, minHeightPx, Math.Min(maxHeightPx, workArea.Height));
+            var targetWidth = Math.Clamp(currentSize.Width, Math.Min(minWidthPx, Math.Min(maxWidthPx, workArea.Width)), Math.Min(maxWidthPx, workArea.Width));
+            var targetHeight = Math.Clamp(currentSize.Height, Math.Min(minHeightPx, Math.Min(maxHeightPx, workArea.Height)), Math.Min(maxHeightPx, workArea.Height));
 
             return new SizeInt32(targetWidth, targetHeight);
         }
@@ -363,7 +363,7 @@ namespace pridevio;
         {
             try
             {
-                var query = "SELECT WorkOffline, PrinterStatus, PortName FROM Win32_Printer WHERE Name = '" + printerName.Replace("\\", "\\\\").Replace("'", "''") + "'";
+                var query = "SELECT WorkOffline, PrinterStatus, PortName FROM Win32_Printer WHERE Name = '" + printerName.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                 using var searcher = new System.Management.ManagementObjectSearcher(query);
                 foreach (System.Management.ManagementObject obj in searcher.Get())
                 {
@@ -625,13 +625,18 @@ namespace pridevio;
                 bitmap.Save(originalMemoryStream, ImageFormat.Png);
                 originalMemoryStream.Position = 0;
 
-                var originalRandomAccessStream = new InMemoryRandomAccessStream();
+                using var originalRandomAccessStream = new InMemoryRandomAccessStream();
                 await originalRandomAccessStream.WriteAsync(originalMemoryStream.ToArray().AsBuffer());
                 originalRandomAccessStream.Seek(0);
 
                 var decoder = await BitmapDecoder.CreateAsync(originalRandomAccessStream);
-                var pixelData = await decoder.GetPixelDataAsync();
-                var softwareBitmap = SoftwareBitmap.CreateCopyFromBuffer(
+                var pixelData = await decoder.GetPixelDataAsync(
+                    BitmapPixelFormat.Bgra8,
+                    BitmapAlphaMode.Premultiplied,
+                    new BitmapTransform(),
+                    ExifOrientationMode.IgnoreExifOrientation,
+                    ColorManagementMode.DoNotColorManage);
+                using var softwareBitmap = SoftwareBitmap.CreateCopyFromBuffer(
                     pixelData.DetachPixelData().AsBuffer(),
                     BitmapPixelFormat.Bgra8,
                     (int)decoder.PixelWidth,
