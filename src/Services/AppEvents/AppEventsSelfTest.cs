@@ -221,6 +221,7 @@ internal static class AppEventsSelfTest
         var again = rig.Service.RecordActivated(KeyA);
         r.Check(pumped == 0 && !again,
             "u200: после перезапуска повторной отправки нет, второе activated не создаётся");
+        r.Check(pressed && sent == 1, "u200: первая активация принята, один запрос", $"запросов {sent}");
         r.Row("200 (поддельный HTTP)", pressed && sent == 1 && bodyOk && rec?.S == "sent"
             && pumped == 0 && !again,
             "1 запрос, sent, в файле {\"s\":\"sent\"}; после перезапуска 0 запросов");
@@ -852,6 +853,7 @@ internal static class AppEventsSelfTest
         rig.Service.OnLabelSentToPrinter("test");
         rig.Service.OnLabelSentToPrinter("editor-test");
         rig.Service.OnLabelSentToPrinter("editor-test");
+        rig.Service.LastWork.GetAwaiter().GetResult();
         var after = rig.Service.FirstPrintArmed && rig.Record("first_print") == null;
         rig.Now = T0.AddSeconds(30);
         // The first non-test label at +30 s must create a pending first_print and clear the wait.
@@ -1449,6 +1451,7 @@ internal static class AppEventsSelfTest
                 && !headers.Contains("Authorization", StringComparison.OrdinalIgnoreCase),
                 "live-200: ни Cookie, ни Authorization", headers);
             var ok = sent == 1 && bodyOk && rig.Record("activated")?.S == "sent" && contentType == "application/json";
+            r.Check(ok, "live-200: один запрос, событие sent", $"запросов {sent}");
             r.Row("200 (сервер стенда)", ok, "1 запрос POST, тело " + body + ", заголовки: " + headers);
             Collect(rig);
         }
