@@ -98,9 +98,11 @@ internal static partial class LicenseWaitSelfTest
         LicenseSnapshot offlineRevoked;
         using (var rig = new FileRig(file, null))
         {
+            rig.Backend.Next(RevokedAnswer(KeyA));
+            await rig.Service.VerifyAsync("active-recheck");
             // The `with` expression copies a valid answer for B with Revoked set, so the
-            // activation reply itself carries the revocation. No verify runs before it in this
-            // scenario.
+            // activation reply itself carries the revocation. A revoked verdict for A is received
+            // before it in this scenario.
             rig.Backend.NextActivate(Valid(KeyB, DateTime.UtcNow.AddDays(30)) with { Revoked = true });
             entered = await rig.Service.ActivateAsync(KeyB);
             rig.Backend.Next(NoConnection());
