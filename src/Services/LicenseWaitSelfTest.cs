@@ -82,7 +82,8 @@ internal static partial class LicenseWaitSelfTest
         // Records the local UTC offset, formatted like UTC+03:00, and whether the
         // LocalApplicationData path contains "sandbox" (any case), so the report shows the
         // conditions the checks ran under.
-        report.Note($"часовой пояс: UTC{TimeZoneInfo.Local.GetUtcOffset(DateTime.Now):\\+hh\\:mm}; LocalApplicationData процесса: {(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).Contains("sandbox", StringComparison.OrdinalIgnoreCase) ? "песочница стенда" : "НЕ песочница")}");
+        TimeSpan utcOffset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+        report.Note($"часовой пояс: UTC{(utcOffset < TimeSpan.Zero ? "-" : "+")}{utcOffset:hh\\:mm}; LocalApplicationData процесса: {(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).Contains("sandbox", StringComparison.OrdinalIgnoreCase) ? "песочница стенда" : "НЕ песочница")}");
         // A full path, so the store paths do not depend on the current directory; the stores tree
         // is wiped and recreated on every run.
         s_storeRoot = Path.Combine(Path.GetFullPath(outDir), "stores");
