@@ -836,9 +836,9 @@ namespace pridevio.Services
                 }
             }
 
-            if (_lastFoundCellUntilUtc <= now)
+            lock (_stateLock)
             {
-                lock (_stateLock)
+                if (_lastFoundCellUntilUtc <= now)
                 {
                     _lastFoundCell = null;
                     _lastFoundCellUntilUtc = DateTime.MinValue;
@@ -2786,7 +2786,8 @@ namespace pridevio.Services
                     return;
                 }
 
-                if (!_isMonitoring || !IsSenderReceiving(sessionId))
+                if (!_isMonitoring || (!IsSenderReceiving(sessionId) &&
+                    !(string.Equals(pendingMarketplace, MarketplaceOzon, StringComparison.Ordinal) && IsSenderFreshOzon(sessionId))))
                 {
                     return;
                 }
@@ -3308,6 +3309,11 @@ namespace pridevio.Services
 
         private bool IsSenderReceiving(string sessionId)
             => _sessions.TryGetValue(sessionId, out var s) && s.IsReceiving && DateTime.UtcNow - s.ReceivedAtUtc <= SessionTtl;
+
+        /// <summary>Отправитель — свежая сессия Ozon (приёмка подтверждена адресом страницы события).</summary>
+        private bool IsSenderFreshOzon(string sessionId)
+            => _sessions.TryGetValue(sessionId, out var s) && DateTime.UtcNow - s.ReceivedAtUtc <= SessionTtl &&
+               string.Equals(s.Marketplace, MarketplaceOzon, StringComparison.Ordinal);
 
         /// <summary>
         /// Маршрут, раздел, возраст и маркетплейс последнего состояния сессии-отправителя для лога.

@@ -98,6 +98,20 @@ public sealed class OzonBridgeTests : IDisposable
     }
 
     [Fact]
+    public async Task CellFromTheReceivingPage_IsPrinted_WhileTheTabStateSaysOtherwise()
+    {
+        _monitor.StartMonitoring();
+        Assert.Equal(HttpStatusCode.NoContent, (await PostAsync("/api/ozon/state",
+            "{\"sessionId\":\"tab-1\",\"marketplace\":\"ozon\",\"isReceiving\":false}")).StatusCode);
+
+        // no scan id: the page's address alone shows the receiving route
+        await PostAsync("/api/ozon/cell",
+            $"{{\"sessionId\":\"tab-1\",\"marketplace\":\"ozon\",\"value\":\"214\",\"source\":\"dom\",\"pageUrl\":\"https://pvz.example/receiving-v2/items\",\"sentAtUtc\":\"{DateTime.UtcNow:O}\"}}");
+
+        Assert.True(await WaitForAsync(() => Printed(_print).Contains("214"), 3000));
+    }
+
+    [Fact]
     public async Task RequestFromAWebPage_IsRefused_AndPrintsNothing()
     {
         _monitor.StartMonitoring();
