@@ -73,7 +73,7 @@ public sealed class OzonShelfTasksService
     /// <summary>
     /// GetView reports the link as lost when the last frame, probe or full, is older than this.
     /// </summary>
-    private static readonly TimeSpan LinkLostAfter = TimeSpan.FromSeconds(100);
+    private static readonly TimeSpan LinkLostAfter = TimeSpan.FromSeconds(PollSeconds + 100);
 
     /// <summary>
     /// Pulls the first 1–4 digit number before "мин" from the due text, for example 12 from "через
