@@ -16,7 +16,7 @@ namespace pridevio.Services;
 
 public sealed partial class PrintService
 {
-    private readonly partial struct PrintedLabel : IEquatable<PrintedLabel>
+    private readonly partial record struct PrintedLabel : IEquatable<PrintedLabel>
     {
         public bool Equals(PrintedLabel other)
         {
