@@ -23,10 +23,10 @@ namespace pridevio.Services
             public int FrameDyTenthMm =>
                 Set is { HasFrame: true } ? (Rotate180 ? -Set.Frame.DyTenthMm : Set.Frame.DyTenthMm) : 0;
             /// <summary>
-            /// Without a frame the scale takes the MaxFontCacheSize value.
+            /// Without a frame the scale is the neutral 100 percent.
             /// </summary>
             public int FrameScalePercent =>
-                Set is { HasFrame: true } ? Set.Frame.ScalePercent : MaxFontCacheSize;
+                Set is { HasFrame: true } ? Set.Frame.ScalePercent : 100;
             public bool HasEdits =>
                 Set is { HasEdits: true };
         }
