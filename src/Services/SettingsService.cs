@@ -57,7 +57,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Belongs to this instance, so it orders writes from this service only; serialization runs
-    /// before the lock is taken.
+    /// while the lock is held.
     /// </summary>
     private readonly object _saveLock = new();
 
@@ -142,13 +142,13 @@ public sealed class SettingsService
     private static readonly JsonSerializerOptions s_readJson = CreateReadJsonOptions();
 
     /// <summary>
-    /// If the main file is missing, this returns defaults without reading the backup. If the file
-    /// exists but fails to load, it falls back to .bak and then to a fresh object. None of these
+    /// If both the main file and its backup are missing, this returns defaults. If the main file
+    /// is missing or fails to load, it falls back to .bak and then to a fresh object. None of these
     /// fallbacks counts as a migration.
     /// </summary>
     private static (AppSettings Settings, bool MigratedLegacy) LoadOrDefault()
     {
-        if (!File.Exists(AppSettings.SettingsFilePath))
+        if (!File.Exists(AppSettings.SettingsFilePath) && !File.Exists(AppSettings.SettingsFilePath + ".bak"))
             return (CreateDefault(), false);
 
         if (TryLoadFrom(AppSettings.SettingsFilePath, out var loaded))
@@ -621,16 +621,18 @@ public sealed class SettingsService
 
     /// <summary>
     /// Normalizes monitor timings before serializing, so values outside Normalize's rules are not
-    /// written. Only the file write runs under the lock.
+    /// written. Normalization, serialization and the file write all run under the lock.
     /// </summary>
     public void Save()
     {
-        _settings.WbMonitorSettings.Normalize();
-        var jsonString = JsonSerializer.Serialize(_settings, _json);
-        // Пишем во временный файл и подменяем атомарно, сохраняя .bak: обрыв записи
-        // или одновременный Save не оставят полуфайл.
         lock (_saveLock)
+        {
+            _settings.WbMonitorSettings.Normalize();
+            var jsonString = JsonSerializer.Serialize(_settings, _json);
+            // Пишем во временный файл и подменяем атомарно, сохраняя .bak: обрыв записи
+            // или одновременный Save не оставят полуфайл.
             WriteSettingsAtomic(jsonString);
+        }
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public class SettingsServiceTests
     }
 
     [Fact]
-    public void DamagedFile_FallsBackToBak()
+    public void DamagedOrMissingFile_FallsBackToBak()
     {
         using var scope = new DataFolderScope();
         var service = new SettingsService();
@@ -44,6 +44,9 @@ public class SettingsServiceTests
 
         File.WriteAllText(AppSettings.SettingsFilePath, "{ \"printerSettings\": ");
 
+        Assert.Equal(3, new SettingsService().Settings.PrinterSettings.Copies);
+
+        File.Delete(AppSettings.SettingsFilePath); // a replace cut short leaves only the backup
         Assert.Equal(3, new SettingsService().Settings.PrinterSettings.Copies);
     }
 
