@@ -329,7 +329,7 @@ public sealed partial class TesseractOcrService : IDisposable
             return bundled;
         }
 
-        string parentRoot = Path.Combine(Directory.GetParent(baseDirectory)?.FullName ?? baseDirectory, "tessdata");
+        string parentRoot = Path.Combine(Directory.GetParent(Path.TrimEndingDirectorySeparator(baseDirectory))?.FullName ?? baseDirectory, "tessdata");
         if (Directory.Exists(parentRoot))
         {
             return parentRoot;
