@@ -245,7 +245,7 @@ public static class WbSectionSniffer
                         // Acceptance публикуется сразу; Unknown его затем не сбрасывает.
                         result = WbSection.Acceptance; matched = m;
                         if (scrTotal == null) break; // без диагностики дообход не нужен
-                        PublishSection(result, matched, hint, nodesWalked, sw);
+                        PublishSection(result, matched, hint, nodesWalked, sw, capped);
                         published = true; budget = Math.Min(BudgetMs, sw.ElapsedMilliseconds + 200);
                     }
                     else if (cls != WbSection.Unknown && result == WbSection.Unknown)
@@ -271,7 +271,7 @@ public static class WbSectionSniffer
             if (!published) { LogProbe("failed", ex.GetType().Name, ex.Message); return; }
         }
 
-        if (!published) PublishSection(result, matched, hint, nodesWalked, sw);
+        if (!published) PublishSection(result, matched, hint, nodesWalked, sw, !complete);
 
         lock (s_lock) { s_view = screenView; s_viewMarker = screenMarker; s_viewTicks = Environment.TickCount64; }
 
@@ -301,7 +301,7 @@ public static class WbSectionSniffer
 
     /// <summary>Публикует результат прохода; Unknown не сбрасывает Acceptance.</summary>
     private static void PublishSection(WbSection result, string matched, string hint,
-        int nodesWalked, Stopwatch sw)
+        int nodesWalked, Stopwatch sw, bool capped)
     {
         WbSection prevSem;
         lock (s_lock)
@@ -311,7 +311,7 @@ public static class WbSectionSniffer
             s_rawWalkStartTicks = Environment.TickCount64 - sw.ElapsedMilliseconds;
             // усечение — это не только предел УЗЛОВ
             s_rawTruncated = result == WbSection.Unknown &&
-                (sw.ElapsedMilliseconds >= BudgetMs || nodesWalked >= MaxNodes);
+                (capped || sw.ElapsedMilliseconds >= BudgetMs || nodesWalked >= MaxNodes);
             s_rawWalkMs = sw.ElapsedMilliseconds; s_rawNodes = nodesWalked;
             if (s_rawTruncated) s_truncatedWalks++;
             else { s_fullSection = result; s_fullWalkStartTicks = s_rawWalkStartTicks; }
