@@ -184,12 +184,15 @@ namespace pridevio.Windows {
         private void SubscribeThemeChanges() {
             try {
                 var dq = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
-                _uiSettings = new global::Windows.UI.ViewManagement.UISettings();
-                _uiSettings.ColorValuesChanged += (_, _) => {
+                var settings = new global::Windows.UI.ViewManagement.UISettings();
+                _uiSettings = settings;
+                global::Windows.Foundation.TypedEventHandler<global::Windows.UI.ViewManagement.UISettings, object> handler = (_, _) => {
                     dq?.TryEnqueue(() => {
                         try { ApplyThemeFromSystem(); } catch (Exception) { }
                     });
                 };
+                settings.ColorValuesChanged += handler;
+                Closed += (_, _) => settings.ColorValuesChanged -= handler;
             } catch (Exception) { }
         }
 
