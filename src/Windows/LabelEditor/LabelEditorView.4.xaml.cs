@@ -400,6 +400,8 @@ public sealed partial class LabelEditorView : UserControl
         // A running settle is cancelled and its parked retry dropped, so only the newest request
         // can apply.
         _othersCts?.Cancel();
+        _othersCts?.Dispose();
+        _othersCts = null;
         _othersBusy = false;
         _othersRetry = null;
         // A rerun keeps the current other-variant warning so it does not flicker while the rerun
