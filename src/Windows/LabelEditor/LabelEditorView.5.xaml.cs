@@ -365,7 +365,7 @@ public sealed partial class LabelEditorView
             MoreMenu.Items.Add(copy);
         }
         var variants = new MenuFlyoutSubItem { Text = T("LabelEditor_CopyFromVariant"), IsEnabled = idle };
-        foreach (var tile in _tiles)
+        foreach (var tile in _tiles.DistinctBy(t => t.Variant))
         {
             // Skips the variant being edited and variants with no edits; `source` is captured per
             // item.
