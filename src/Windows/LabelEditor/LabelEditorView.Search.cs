@@ -65,6 +65,7 @@ public sealed partial class LabelEditorView
         // Any running search is cancelled. The new token is linked to the editor's lifetime, so
         // closing the editor cancels it too.
         _searchCts?.Cancel();
+        _searchCts?.Dispose();
         var cts = CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
         _searchCts = cts;
         // Each search takes a new version; results and sweeps carrying an older number are
