@@ -173,6 +173,7 @@ public sealed partial class LabelEditorView : UserControl
         // Nothing is done without a context or session, or when there is at most one tile.
         if (_ctx is null || _session is null || _tiles.Count <= 1) return;
         _thumbCts?.Cancel();
+        _thumbCts?.Dispose();
         // The new source is linked to _life, so tearing down the view also stops the pass, and the
         // previous pass is cancelled first.
         var cts = _thumbCts = CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
