@@ -283,7 +283,7 @@ public static class Messages
         public static string UpdateStarted => GetString("UpdateService_UpdateStarted");
         public static string InstallError(string errorMessage) => Format("UpdateService_InstallError_Format", errorMessage);
         public static string FileTooLarge(long actualMb, long maxMb) =>
-            $"Файл слишком большой: {actualMb}MB (максимум: {maxMb}MB)";
+            Format("UpdateService_FileTooLarge_Format", actualMb, maxMb);
         public static string ChecksumMismatch => GetString("UpdateService_ChecksumMismatch");
         public static string UntrustedUrl => GetString("UpdateService_UntrustedUrl");
         public static string DownloadStalled(int seconds) => Format("UpdateService_DownloadStalled_Format", seconds);
