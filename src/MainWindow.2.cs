@@ -167,9 +167,10 @@ namespace pridevio
                 SyncPrintSpeedModeComboBox();
                 _ = RefreshTsplSupportAsync(false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore errors if printer enumeration fails
+                DiagLog.Error("UI.load-printers", ex);
+                StatusTextBlock.Text = FormatString("MainWindow_ErrorLoadingPrinters", ex.Message);
             }
         }
 
