@@ -211,7 +211,7 @@ public sealed partial class MainWindow
 
                         BitmapImage rawImage = await ConvertToBitmapImageAsync(bitmap);
                         BitmapImage processedImage = await ConvertToBitmapImageAsync(processed);
-                        if (processedImage == null)
+                        if (rawImage == null || processedImage == null)
                         {
                             await DialogHelper.ShowWarningAsync(GetString("MainWindow_PreviewCaptureErrorTitle"), GetString("MainWindow_PreviewConvertErrorMessage"), Content.XamlRoot);
                             return;
