@@ -238,6 +238,7 @@ public sealed partial class LabelEditorView
     private void ScheduleSampleCheck()
     {
         _checkCts?.Cancel();
+        _checkCts?.Dispose();
         _wideNumber = null;
         if (_ctx is null || _session is null || CurrentTile is not { } tile || !_session.Draft.HasEditsFor(tile.Variant)) return;
         // Linked to _life, so the cancel in Finish also stops the check.
