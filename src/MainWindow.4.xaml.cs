@@ -830,7 +830,7 @@ public sealed partial class MainWindow : Window
     [System.Diagnostics.DebuggerDisableUserUnhandledExceptions]
     private static string TryGetResource(string resourceKey)
     {
-        string value = qs(resourceKey);
+        string value = LookUpResource(resourceKey);
         if (!string.IsNullOrEmpty(value))
         {
             return value;
@@ -840,7 +840,7 @@ public sealed partial class MainWindow : Window
         // count as missing at each step.
         if (resourceKey.Contains('.'))
         {
-            value = qs(resourceKey.Replace('.', '/'));
+            value = LookUpResource(resourceKey.Replace('.', '/'));
             if (!string.IsNullOrEmpty(value))
             {
                 return value;

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumnSpan(card, columnSpan);
         Grid.SetRowSpan(card, rowSpan);
     }
-    internal static string? qs(string key)
+    internal static string? LookUpResource(string key)
     {
         try
         {

@@ -1149,9 +1149,9 @@ namespace pridevio
                             // ignored.
                             try
                             {
-                                nint wh = WindowNative.GetWindowHandle(this);
-                                if (wh != IntPtr.Zero)
-                                    SetWindowPos(wh, HWND_NOTOPMOST, 0, 0, 0, 0,
+                                nint hwnd = WindowNative.GetWindowHandle(this);
+                                if (hwnd != IntPtr.Zero)
+                                    SetWindowPos(hwnd, HWND_NOTOPMOST, 0, 0, 0, 0,
                                         SWP_NOMOVE | SWP_NOSIZE);
                             }
                             catch { }

@@ -63,13 +63,13 @@ internal static partial class LicenseWaitSelfTest
                 else slowB.SetResult(FromRpcError(HttpStatusCode.Unauthorized, "JWT expired", "PGRST301"));
                 await vB;
                 var snapB = fh.Service.Snapshot;
-                var hexB = ReadFile(file);
+                var fileB = ReadFile(file);
                 // Both the live snapshot and the file's rejected kind must read Revoked. A late
                 // answer could otherwise undo the revocation in memory, on disk, or in both.
                 r.Check(snapB.State.Kind == LicenseStateKind.Revoked
-                        && hexB?.KeyRejectedKind == LicenseStateKind.Revoked,
+                        && fileB?.KeyRejectedKind == LicenseStateKind.Revoked,
                     $"A: «отозван», затем B (ушёл до ответа A): {mode} — остаётся «отозван» (в памяти и в файле)",
-                    $"{snapB.State.Kind}; {FileInfoText(hexB)}");
+                    $"{snapB.State.Kind}; {FileInfoText(fileB)}");
             }
         }
 

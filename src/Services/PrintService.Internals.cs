@@ -219,9 +219,9 @@ public sealed partial class PrintService
 
         const int qrBorderModules = layoutQrBorder;
         var layoutQrExtent = qrExtentForLayout;
-        var pttQrOrigin = new Drawing.PointF(safe.X + (safe.Width - layoutQrExtent) / 2f, baseline + qrPrintGap);
+        var qrOrigin = new Drawing.PointF(safe.X + (safe.Width - layoutQrExtent) / 2f, baseline + qrPrintGap);
 
-        var qrPts = new[] { pttQrOrigin };
+        var qrPts = new[] { qrOrigin };
         // The top-left corner is rounded in device space and mapped back, through any rotation.
         // Together with whole-dot module sizes, this puts module edges on pixel boundaries.
         g.TransformPoints(Drawing2D.CoordinateSpace.Device, Drawing2D.CoordinateSpace.World, qrPts);

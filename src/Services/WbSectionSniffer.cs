@@ -212,7 +212,7 @@ public static class WbSectionSniffer
         var nodesWalked = 0;
         var complete = false;
         lock (s_lock) s_walkStartTicks = Environment.TickCount64;
-        var scrTotal = DiagLog.Enabled ? new ScreenCollector() : null;
+        var screenCollector = DiagLog.Enabled ? new ScreenCollector() : null;
         var published = false; // UIA может публиковать ранний маркер
         var budget = (long)BudgetMs;
         try
@@ -233,7 +233,7 @@ public static class WbSectionSniffer
                 string name;
                 try { name = el.Cached.Name ?? string.Empty; } catch { continue; }
 
-                scrTotal?.Add(name);
+                screenCollector?.Add(name);
                 if (screenView == WbScreenView.Unknown && name.Length >= 4)
                     screenView = WbUiText.FindView(name, out screenMarker);
                 if (!published && name.Length >= 4)
@@ -244,7 +244,7 @@ public static class WbSectionSniffer
                     {
                         // Acceptance публикуется сразу; Unknown его затем не сбрасывает.
                         result = WbSection.Acceptance; matched = m;
-                        if (scrTotal == null) break; // без диагностики дообход не нужен
+                        if (screenCollector == null) break; // без диагностики дообход не нужен
                         PublishSection(result, matched, hint, nodesWalked, sw, capped);
                         published = true; budget = Math.Min(BudgetMs, sw.ElapsedMilliseconds + 200);
                     }
@@ -275,14 +275,14 @@ public static class WbSectionSniffer
 
         lock (s_lock) { s_view = screenView; s_viewMarker = screenMarker; s_viewTicks = Environment.TickCount64; }
 
-        if (scrTotal != null)
+        if (screenCollector != null)
         {
-            var scrMs = sw.ElapsedMilliseconds;
-            try { LogUiTexts(scrTotal.Ui, complete, result, screenView, screenMarker);
-                if (scrTotal.UiFailures > 0)
-                    DiagLog.Event("WB.UI", new DiagFields().Add("event", "error").Add("failures", scrTotal.UiFailures).Add("type", scrTotal.UiLastError)); }
+            var walkMs = sw.ElapsedMilliseconds;
+            try { LogUiTexts(screenCollector.Ui, complete, result, screenView, screenMarker);
+                if (screenCollector.UiFailures > 0)
+                    DiagLog.Event("WB.UI", new DiagFields().Add("event", "error").Add("failures", screenCollector.UiFailures).Add("type", screenCollector.UiLastError)); }
             catch (Exception ex) { DiagLog.Event("WB.UI", new DiagFields().Add("event", "error").Add("type", ex.GetType().Name)); }
-            var nodeLine = scrTotal.Format(nodesWalked, scrMs, screenView, screenMarker, s_uiTracker.LastScreenFp);
+            var nodeLine = screenCollector.Format(nodesWalked, walkMs, screenView, screenMarker, s_uiTracker.LastScreenFp);
             lock (s_lock) { s_screen = nodeLine; s_screenTicks = Environment.TickCount64; }
         }
     }

@@ -180,12 +180,12 @@ public sealed partial class HotKeysConfigDialog : ContentDialog {
         // Both tuples are built in the (key, alt, ctrl, win) order used by
         // SystemReservedCombinations. For example, Alt+F4 gives (F4, true, false, false), which is
         // found in the set.
-        var rSS = ((VirtualKey)this.StartStopResult.KeyCode, this.StartStopResult.UseAlt,
+        var startStopCombo = ((VirtualKey)this.StartStopResult.KeyCode, this.StartStopResult.UseAlt,
             this.StartStopResult.UseCtrl, this.StartStopResult.UseWin);
-        var rR = ((VirtualKey)this.ReprintResult.KeyCode, this.ReprintResult.UseAlt,
+        var reprintCombo = ((VirtualKey)this.ReprintResult.KeyCode, this.ReprintResult.UseAlt,
             this.ReprintResult.UseCtrl, this.ReprintResult.UseWin);
 
-        if (SystemReservedCombinations.Contains(rSS) || SystemReservedCombinations.Contains(rR)) {
+        if (SystemReservedCombinations.Contains(startStopCombo) || SystemReservedCombinations.Contains(reprintCombo)) {
             this.ShowWarning(Messages.Translate("HotkeyDialog_Warning_SystemReserved"));
             this.IsPrimaryButtonEnabled = false;
             return;

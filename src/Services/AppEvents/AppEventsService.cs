@@ -53,7 +53,7 @@ public sealed class AppEventsService : IDisposable
     /// </summary>
     private static readonly string[] Names = ["activated", "first_print"];
 
-    private readonly AppEventsOptions _o;
+    private readonly AppEventsOptions _options;
     private readonly AppEventsStore _store;
     private readonly HttpClient _http;
     private readonly bool _ownsClient;
@@ -103,7 +103,7 @@ public sealed class AppEventsService : IDisposable
         if (!IsAllowedEndpoint(options.Endpoint, options.AllowLoopbackEndpoint))
             throw new ArgumentException("app-events endpoint is not allowed", nameof(options));
 
-        _o = options;
+        _options = options;
         _store = new AppEventsStore(options.Folder);
         _machineKey = new Lazy<string?>(options.MachineKey, LazyThreadSafetyMode.ExecutionAndPublication);
 
@@ -245,7 +245,7 @@ public sealed class AppEventsService : IDisposable
         _initTask = Task.Run(() => Initialize(newInstall));
 
         // The loop awaits _initTask itself, so starting both at once is harmless.
-        if (_o.RunLoop)
+        if (_options.RunLoop)
             _ = Task.Run(() => LoopAsync(_cts.Token));
     }
 
@@ -270,7 +270,7 @@ public sealed class AppEventsService : IDisposable
         lock (_sync)
         {
             // Taken once and used for every record below.
-            var now = _o.UtcNow();
+            var now = _options.UtcNow();
             // Any status not listed in the switch keeps the file returned by Load unchanged.
             var status = _store.Load(out var file);
             switch (status)
@@ -367,7 +367,7 @@ public sealed class AppEventsService : IDisposable
             return;
         // Checked before the flag is cleared, so an ignored print leaves the event armed for the
         // next one.
-        if (Array.IndexOf(_o.IgnoredFirstPrintSources, source) >= 0)
+        if (Array.IndexOf(_options.IgnoredFirstPrintSources, source) >= 0)
             return;
         // Two concurrent prints can both pass the read above; only the one that swaps 1 to 0
         // continues. If recording then fails, the flag stays cleared for this session.
@@ -453,14 +453,14 @@ public sealed class AppEventsService : IDisposable
     {
         // Truncated so the stored At string and the in-memory anchor agree to the second;
         // 10:15:42.7 becomes 10:15:42.
-        var at = TruncateToSeconds(_o.UtcNow());
+        var at = TruncateToSeconds(_options.UtcNow());
         // Works on a clone so _file changes only after the save succeeds.
         var next = _file!.Clone();
         next.Set(name, new AppEventRecord
         {
             S = "pending",
             At = AppEventsStore.FormatTime(at),
-            Ver = _o.AppVersion,
+            Ver = _options.AppVersion,
             K = key,
             N = 0,
         });
@@ -524,7 +524,7 @@ public sealed class AppEventsService : IDisposable
         {
             if (_file is null)
                 return 0;
-            var now = _o.UtcNow();
+            var now = _options.UtcNow();
 
             foreach (var name in Names)
             {
@@ -641,7 +641,7 @@ public sealed class AppEventsService : IDisposable
     {
         // Адрес проверяется не только при создании, но и перед каждой
         // отправкой.
-        if (!IsAllowedEndpoint(_o.Endpoint, _o.AllowLoopbackEndpoint))
+        if (!IsAllowedEndpoint(_options.Endpoint, _options.AllowLoopbackEndpoint))
             return (Outcome.Drop, "none", "endpoint", null);
 
         // A separate timeout linked with the caller's token, so the catches below can tell the two
@@ -651,7 +651,7 @@ public sealed class AppEventsService : IDisposable
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, _o.Endpoint)
+            using var request = new HttpRequestMessage(HttpMethod.Post, _options.Endpoint)
             {
                 Content = new ByteArrayContent(BuildBody(key, name, record.At, record.Ver)),
             };
@@ -680,7 +680,7 @@ public sealed class AppEventsService : IDisposable
             // Retry-After is honoured only for 408, 425 and 429; other codes, such as 500, follow
             // the schedule.
             if (code is 408 or 425 or 429)
-                retryAfter = ReadRetryAfter(response, _o.UtcNow());
+                retryAfter = ReadRetryAfter(response, _options.UtcNow());
 
             return (Outcome.Retry, http, $"http{http}", retryAfter);
         }
@@ -755,7 +755,7 @@ public sealed class AppEventsService : IDisposable
             if (!IsSameRecordLocked(name, record) || !_runtime.TryGetValue(name, out var runtime))
                 return;
 
-            var now = _o.UtcNow();
+            var now = _options.UtcNow();
             var offsets = Constants.AppEvents.AttemptOffsets;
             // Example: N 0 with now past Anchor plus offsets[1] and offsets[2] but not offsets[3]
             // gives step 3; a timely retry just moves to N plus 1.
@@ -856,7 +856,7 @@ public sealed class AppEventsService : IDisposable
                 {
                     // Example: due in 3 minutes gives a 3-minute wait, due in 20 minutes keeps 15,
                     // already due waits zero.
-                    var until = due - _o.UtcNow();
+                    var until = due - _options.UtcNow();
                     if (until < wait)
                         wait = until < TimeSpan.Zero ? TimeSpan.Zero : until;
                 }
@@ -879,7 +879,7 @@ public sealed class AppEventsService : IDisposable
     {
         try
         {
-            var key = _o.CurrentKey();
+            var key = _options.CurrentKey();
             // Trimmed, and a blank value counts as no key; a throwing delegate also gives null.
             return string.IsNullOrWhiteSpace(key) ? null : key.Trim();
         }
@@ -933,7 +933,7 @@ public sealed class AppEventsService : IDisposable
     private void Log(string name, string http, string step, string? reason,
         int? n = null, long? nextSeconds = null, string keyState = "-", bool? eligible = null)
     {
-        var sink = _o.Log;
+        var sink = _options.Log;
         if (sink is null)
             return;
 

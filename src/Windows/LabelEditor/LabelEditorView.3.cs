@@ -228,7 +228,7 @@ public sealed partial class LabelEditorView : UserControl
         if (_ctx is null || _session is null || _saving) return;
         var sample = CurrentSample;
         if (sample is null) return;
-        var sample_value = sample.Value;
+        var sampleValue = sample.Value;
         if (_ctx.LicenseProblem() is { } licenseProblem)
         {
             SetStatus(F("LabelEditor_TestFailed", licenseProblem), true);
@@ -236,7 +236,7 @@ public sealed partial class LabelEditorView : UserControl
         }
         // The QR payload is sent only when the sample asks for a QR code and the current tile's
         // variant has one. A null tile gives null, and null == true is false.
-        bool applyQr = sample_value.Qr && CurrentTile?.Variant.HasQr == true;
+        bool applyQr = sampleValue.Qr && CurrentTile?.Variant.HasQr == true;
         // Draft and revision are taken before the await, so edits made during printing don't
         // change what counts as tested. Example: the draft is printed at revision 4 and the user
         // edits to revision 5 before the result arrives. On success _testedRevision becomes 4 and
@@ -248,7 +248,7 @@ public sealed partial class LabelEditorView : UserControl
         // Clears any earlier status before the job is sent, so an old message isn't shown during
         // printing.
         SetStatus(null, false);
-        var result = await _ctx.Print.PrintEditorTest(sample_value.Number,
+        var result = await _ctx.Print.PrintEditorTest(sampleValue.Number,
             applyQr ? "NUMBERRIES:TEST" : null,
             drafted, _session.SetKey, _acceptedAt);
         // If the editor's lifetime was cancelled during the await, it returns before changing any
@@ -259,7 +259,7 @@ public sealed partial class LabelEditorView : UserControl
         if (result.Success) { _testedRevision = draftedRevision; _testedDraft = _session.Revision == draftedRevision ? _session.Draft : drafted; }
         // The second argument is true only for a failure, so a failure message is shown as an
         // error.
-        SetStatus(result.Success ? F("LabelEditor_TestSent", sample_value.Number)
+        SetStatus(result.Success ? F("LabelEditor_TestSent", sampleValue.Number)
                                  : F("LabelEditor_TestFailed", result.Error), !result.Success);
         // Runs after both success and failure, because either result follows a new test attempt.
         RecheckPrintMode();
