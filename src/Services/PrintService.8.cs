@@ -352,7 +352,7 @@ public sealed partial class PrintService
                 {
                     partDraft = draft.WithFrame(LabelFrame.Identity);
                 }
-                else if (draft is not null && draft.HasFrame && full.Placement.FrameK is { } frameK
+                else if (draft is not null && draft.HasFrame && full.Placement.FrameScalePercent is { } frameK
                          && frameK != draft.Frame.ScalePercent)
                 {
                     partDraft = draft.WithFrame(LabelFrame.Create(draft.Frame.DxTenthMm, draft.Frame.DyTenthMm, frameK));
@@ -482,7 +482,7 @@ public sealed partial class PrintService
         if (geometry.HasFrame && placement.ShiftDots is { } shift)
         {
             var (dxDots, dyDots) = shift;
-            scalePercent = placement.FrameK ?? geometry.FrameScalePercent;
+            scalePercent = placement.FrameScalePercent ?? geometry.FrameScalePercent;
             (left, top, right, bottom) = FrameBounds(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);
             shrunk = scalePercent <= 100 && IsFrameShrunk(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);
         }

@@ -245,7 +245,7 @@ public sealed partial class PrintService
         ApplyGdiFrame(g, frame, ref paperWidth, ref paperHeight);
         t_layoutShifted = true;
         placement.ShiftDots = (dotsX, dotsY);
-        placement.FrameK = frame.Value.ScalePercent == MaxFontCacheSize ? scale : frame.Value.ScalePercent;
+        placement.FrameScalePercent = frame.Value.ScalePercent == MaxFontCacheSize ? scale : frame.Value.ScalePercent;
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ public sealed partial class PrintService
 
         return new PreviewDrawing(pixels, pixelWidth, pixelHeight, placement, origin,
             new RectangleF(origin, new SizeF(bodyWidth, bodyHeight)), GdiUnitsPerMm, dpi / 25.4f, PointF.Empty, dpi, true,
-            placement.FrameK ?? MaxFontCacheSize, false);
+            placement.FrameScalePercent ?? MaxFontCacheSize, false);
     }
 
     /// <summary>
@@ -363,7 +363,7 @@ public sealed partial class PrintService
                 canvas.RotateFlip(RotateFlipType.Rotate180FlipNone);
 
             placement.ShiftDots = (dx, dy);
-            placement.FrameK = scale;
+            placement.FrameScalePercent = scale;
             placement.Layout = t_variant;
             placement.Edits = t_editOutcome;
             return BuildTsplCroppedBitmapPayload(ConvertToTsplMonochromePacked(canvas), canvas.Width, out x, out y, out widthBytes, out height);
@@ -424,7 +424,7 @@ public sealed partial class PrintService
             f.Add("variant", layout.ToString());
         if (p.Edits is { } edits)
             f.Add("edits", edits.Applied);
-        if (p.FrameK is { } k)
+        if (p.FrameScalePercent is { } k)
             f.Add("frame_k", k);
         if (p.FrameSkip != null)
             f.Add("frame_skip", p.FrameSkip);

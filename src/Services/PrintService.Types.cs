@@ -82,7 +82,7 @@ public sealed partial class PrintService
         public (int X, int Y, int WidthBytes, int Height) Bitmap;
         public LabelVariantKey? Layout;
         public EditOutcome? Edits;
-        public int? FrameK;
+        public int? FrameScalePercent;
         public string? FrameSkip;
         public string? FrameQr;
         public string? FrameClamp;
