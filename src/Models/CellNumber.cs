@@ -158,8 +158,7 @@ public readonly record struct CellNumber(string Prefix, string Core)
         {
             // Mark is an init property outside the positional pair and is set through with; it
             // still takes part in record equality.
-            var withMark = Parse(main) with { Mark = mark };
-            return withMark;
+            return Parse(main) with { Mark = mark };
         }
         return Parse(value);
     }

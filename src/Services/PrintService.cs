@@ -325,8 +325,7 @@ public sealed partial class PrintService
     {
         try
         {
-            var state = pridevio.Services.PrintService.DescribeDefaultPrinter(selectedPrinter, out _);
-            return state;
+            return DescribeDefaultPrinter(selectedPrinter, out _);
         }
         catch
         {
