@@ -22,9 +22,9 @@ public sealed partial class PrintService
         {
             // Two labels are equal only when both strings and the DateTime all match; DateTime
             // equality compares ticks and ignores Kind.
-            return EqualityComparer<string>.Default.Equals(cvu, other.cvu)
-                && EqualityComparer<string>.Default.Equals(cvv, other.cvv)
-                && EqualityComparer<DateTime>.Default.Equals(cvw, other.cvw);
+            return EqualityComparer<string>.Default.Equals(Number, other.Number)
+                && EqualityComparer<string>.Default.Equals(QrPayload, other.QrPayload)
+                && EqualityComparer<DateTime>.Default.Equals(AcceptedAt, other.AcceptedAt);
         }
 
         /// <summary>
