@@ -204,7 +204,7 @@ public sealed partial class PrintService
         return null;
     }
 
-    // A vertical two-line date in the column between the QR ink and the right edge, grown one device dot at a
+    // A vertical two-line date in the column over the QR ink, kept inside the right edge, grown one device dot at a
     // time while it still fits the column's width.
     private static AcceptanceDateBox? PlaceDateColumn(
         Graphics g, float unitsPerMm, float labelHeightMm, float right, float top, float bottom,
