@@ -220,7 +220,7 @@ namespace pridevio
             return false;
         }
 
-#if OLDER_REPEAT // older copy; the dialog that activates is in MainWindow.15.xaml.cs (README)
+#if OLDER_REPEAT // older copy; the dialog that activates is in MainWindow.ActivationAndUpdateDialogs.xaml.cs (README)
         [System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "PossiblyNullReferenceException")]
         private async Task<bool> ShowLicenseActivationDialogAsync(bool isRequired = false, bool quiet = false)
         {

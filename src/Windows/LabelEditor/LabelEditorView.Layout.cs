@@ -1,6 +1,6 @@
 /*
  * Builds the label editor's element tree in code: every layout field declared in
- * LabelEditorView.3.cs is assigned here, so there is no XAML copy of these controls. Rows from top
+ * LabelEditorView.Fields.cs is assigned here, so there is no XAML copy of these controls. Rows from top
  * to bottom: caption strip, info bars, step line, variant tiles, body (preview and side panel),
  * footer with the question strip over it. The move and size buttons carry the Tags their shared
  * handlers read. ApplyLayout later moves the panel and the footer's right block for the window

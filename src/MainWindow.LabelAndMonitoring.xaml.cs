@@ -803,7 +803,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("capture", n.StartStopCapture == 0 ? string.Empty : HotKeyService.ToInvariantString(n.StartStopCapture)).Add("print", n.PrintFoundNumber).Add("reprint", n.ReprintLastNumber == 0 ? string.Empty : HotKeyService.ToInvariantString(n.ReprintLastNumber)));
         }
 #else
-        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        // The dialogs of MainWindow.HotkeyDialogs.xaml.cs edit the HotKeyInfo model the settings hold.
         AskForHotKeys();
         await Task.CompletedTask;
 #endif
@@ -904,7 +904,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("capture", n.StartStopCapture == 0 ? string.Empty : HotKeyService.ToInvariantString(n.StartStopCapture)).Add("print", n.PrintFoundNumber));
         }
 #else
-        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        // The dialogs of MainWindow.HotkeyDialogs.xaml.cs edit the HotKeyInfo model the settings hold.
         AskForStartStopHotKey();
         await Task.CompletedTask;
 #endif
@@ -987,7 +987,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             if (DiagLog.Enabled) DiagLog.Event("UI.HOTKEYS", new DiagFields().Add("reprint", _settingsService.Settings.HotKeySettings.ReprintLastNumber == 0 ? string.Empty : HotKeyService.ToInvariantString(_settingsService.Settings.HotKeySettings.ReprintLastNumber)));
         }
 #else
-        // The dialogs of MainWindow.12.xaml.cs edit the HotKeyInfo model the settings hold.
+        // The dialogs of MainWindow.HotkeyDialogs.xaml.cs edit the HotKeyInfo model the settings hold.
         AskForHotKey();
         await Task.CompletedTask;
 #endif
@@ -1180,7 +1180,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetHelpText(ShelfReminderButton, enabled ? tooltip : ShelfReminderExample.Text);
     }
 
-#if OLDER_REPEAT // empty older copy; the handler is in MainWindow.14.xaml.cs (README)
+#if OLDER_REPEAT // empty older copy; the handler is in MainWindow.PreviewAndShelfReminder.xaml.cs (README)
     private void ShelfReminderButton_Click(object sender, RoutedEventArgs e)
     {
     }

@@ -865,7 +865,7 @@ namespace pridevio
             }
         }
 
-#if OLDER_REPEAT // older copy; the preview in use is in MainWindow.14.xaml.cs (README)
+#if OLDER_REPEAT // older copy; the preview in use is in MainWindow.PreviewAndShelfReminder.xaml.cs (README)
         /// <summary>
         /// Shows what the capture area sees. Capture is paused for the preview and resumed in
         /// finally, through the bridge path or screen capture depending on the profile at that
