@@ -225,8 +225,8 @@ public sealed partial class PrintService
         int dotsX = TenthMmToDots(job.FrameDxTenthMm, GdiUnitsPerMm, perUnit);
         int dotsY = TenthMmToDots(job.FrameDyTenthMm, GdiUnitsPerMm, perUnit);
         GdiFrame? frame = null;
-        int scale = MaxFontCacheSize;
-        if (job.FrameScalePercent > MaxFontCacheSize)
+        int scale = FullScalePercent;
+        if (job.FrameScalePercent > FullScalePercent)
         {
             using var page = g.Transform;
             var found = FindGdiFrameScale(page, g.DpiX, g.DpiY, number, options, paperWidth, paperHeight, perUnit, perUnit,
@@ -234,7 +234,7 @@ public sealed partial class PrintService
             frame = found.Frame;
             scale = found.Scale;
         }
-        frame ??= GdiFrameArea(paperWidth, paperHeight, perUnit, perUnit, dotsX, dotsY, MaxFontCacheSize);
+        frame ??= GdiFrameArea(paperWidth, paperHeight, perUnit, perUnit, dotsX, dotsY, FullScalePercent);
         if (frame is null)
         {
             if (dotsX != 0 || dotsY != 0)
@@ -245,7 +245,7 @@ public sealed partial class PrintService
         ApplyGdiFrame(g, frame, ref paperWidth, ref paperHeight);
         t_layoutShifted = true;
         placement.ShiftDots = (dotsX, dotsY);
-        placement.FrameScalePercent = frame.Value.ScalePercent == MaxFontCacheSize ? scale : frame.Value.ScalePercent;
+        placement.FrameScalePercent = frame.Value.ScalePercent == FullScalePercent ? scale : frame.Value.ScalePercent;
     }
 
     /// <summary>
@@ -305,7 +305,7 @@ public sealed partial class PrintService
 
         return new PreviewDrawing(pixels, pixelWidth, pixelHeight, placement, origin,
             new RectangleF(origin, new SizeF(bodyWidth, bodyHeight)), GdiUnitsPerMm, dpi / 25.4f, PointF.Empty, dpi, true,
-            placement.FrameScalePercent ?? MaxFontCacheSize, false);
+            placement.FrameScalePercent ?? FullScalePercent, false);
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public sealed partial class PrintService
         int dx = TenthMmToDots(job.FrameDxTenthMm, RawDotsPerMillimetre, 1f);
         int dy = TenthMmToDots(job.FrameDyTenthMm, RawDotsPerMillimetre, 1f);
         int scale = job.FrameScalePercent;
-        if (dx == 0 && dy == 0 && scale == MaxFontCacheSize)
+        if (dx == 0 && dy == 0 && scale == FullScalePercent)
             return null;
 
         var (left, top, right, bottom) = FrameBounds(canvasWidthDots, canvasHeightDots, dx, dy, scale);

@@ -50,9 +50,9 @@ public sealed partial class PrintService
                 return from - 1;
             }
 
-            // Walks down one percent at a time and stops above MaxFontCacheSize; a scale that
+            // Walks down one percent at a time and stops above FullScalePercent; a scale that
             // yields no frame is skipped.
-            for (int lower = from - 1; lower > MaxFontCacheSize; lower--)
+            for (int lower = from - 1; lower > FullScalePercent; lower--)
             {
                 GdiFrame? candidate = GdiFrameArea(paperWidth, paperHeight, perUnitX, perUnitY, dotsX, dotsY, lower);
                 if (candidate is null)
@@ -80,9 +80,9 @@ public sealed partial class PrintService
             }
 
             // No lower scale absorbs the overshoot: above 101 the search resumes at 101, otherwise
-            // MaxFontCacheSize is returned, which ends the outer loop because it runs only while
-            // scale exceeds MaxFontCacheSize.
-            return from > 101 ? 101 : MaxFontCacheSize;
+            // FullScalePercent is returned, which ends the outer loop because it runs only while
+            // scale exceeds FullScalePercent.
+            return from > 101 ? 101 : FullScalePercent;
         }
 
         // 1x1: only the page mapping is read off this surface.
@@ -105,7 +105,7 @@ public sealed partial class PrintService
             int ceiling = scalePercent + 1;
             int scale = scalePercent;
 
-            while (scale > MaxFontCacheSize)
+            while (scale > FullScalePercent)
             {
                 GdiFrame? frame = GdiFrameArea(paperWidth, paperHeight, perUnitX, perUnitY, dotsX, dotsY, scale);
                 if (frame is null)
@@ -159,9 +159,9 @@ public sealed partial class PrintService
                 scale = NextCandidate(outer, ink);
             }
 
-            // Nothing above MaxFontCacheSize fit: no frame, no QR decision, and MaxFontCacheSize
+            // Nothing above FullScalePercent fit: no frame, no QR decision, and FullScalePercent
             // as the scale.
-            return (null, MaxFontCacheSize, null, probes);
+            return (null, FullScalePercent, null, probes);
         }
         finally
         {
@@ -182,7 +182,7 @@ public sealed partial class PrintService
 
         // At this scale the frame is only the paper shifted by the dot offsets; FrameBounds is not
         // consulted.
-        if (scalePercent == MaxFontCacheSize)
+        if (scalePercent == FullScalePercent)
         {
             // Dot offsets converted to paper units; the usable size shrinks by the offset's
             // magnitude whichever way it points.
@@ -204,7 +204,7 @@ public sealed partial class PrintService
                 Math.Max(0f, translateY),
                 width,
                 height,
-                MaxFontCacheSize,
+                FullScalePercent,
                 false); // 100% is the base case, never an expansion
         }
 

@@ -158,9 +158,9 @@ public sealed partial class PrintService
         public bool Approximate { get; init; }          // true = legacy EMF fallback (dots are a /6 approximation)
         public float Dpi { get; init; }                 // dpiX
         /// <summary>
-        /// Defaults to MaxFontCacheSize unless the creator sets it in an initializer.
+        /// Defaults to FullScalePercent unless the creator sets it in an initializer.
         /// </summary>
-        public int FrameScale { get; init; } = MaxFontCacheSize; // area-representative factor used for cached frames
+        public int FrameScale { get; init; } = FullScalePercent; // area-representative factor used for cached frames
         public string? FrameSkip { get; init; }         // why one element kind never got a cache entry this run (or null)
         public string? FrameQr { get; init; }           // QR branch-gate summary, clamped- vs raw-derived side by side
         public string? FrameClamp { get; init; }        // Math.Clamp activity on raw vs effective QR geometry for the surviving key

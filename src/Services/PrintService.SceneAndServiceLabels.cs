@@ -139,7 +139,7 @@ namespace pridevio.Services
             return new RectangleF(date.Box.X, top - date.Box.Height, date.Box.Width, date.Box.Height);
         }
         /// <summary>
-        /// Refits the date for a font size. MaxFontCacheSize returns the date as is. Otherwise the
+        /// Refits the date for a font size. InkReferenceEmSize returns the date as is. Otherwise the
         /// digit height is scaled by size / InkReferenceEmSize and rounded to whole device pixels.
         /// The result is never below the smaller of the gap and the original digit height. The date
         /// is then refitted, centred on the old box, and snapped to a device pixel.
@@ -147,7 +147,7 @@ namespace pridevio.Services
         static AcceptanceDateBox? SizeAcceptanceDate(Graphics g, AcceptanceDateBox date, int size,
             float unitsPerMm, float devicePerUnit)
         {
-            if (size == MaxFontCacheSize)
+            if (size == InkReferenceEmSize)
             {
                 return date;
             }

@@ -70,6 +70,7 @@ public sealed partial class PrintService
     private const float NumberVerticalShiftMm = 3f;
     private const float SiteBandMinHi = 19.68504f;
     private const int MaxFontCacheSize = 100;
+    private const int FullScalePercent = 100;
     private const int FramedLayoutCacheSize = 64;
 
     private const int RawFailuresBeforeLongBackoff = 3;
