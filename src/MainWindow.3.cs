@@ -1,5 +1,0 @@
-namespace pridevio;
-
-public sealed partial class MainWindow
-    {
-    }

@@ -1,7 +1,0 @@
-#nullable enable
-
-namespace pridevio.Services.Usage;
-
-internal static partial class UsageSelfTest
-{
-}
