@@ -1,6 +1,7 @@
 /*
  * Members of PrintService that stand only in the older repeats kept out of the build
- * (PrintService.18.cs, PrintService.2.2.cs, PrintService.11.cs): the TSPL plain-number renderer,
+ * (PrintService.Core.Older.cs, PrintService.PrefixedLabelsAndSiteText.Older.cs,
+ * PrintService.LayoutStructs.Older.cs): the TSPL plain-number renderer,
  * the prefixed/QR label renderers for both paths and the GDI frame values. Copied as they stand;
  * the plain TSPL number now also takes part in the label scene (variant, measure, applied edit),
  * as the GDI body does.
