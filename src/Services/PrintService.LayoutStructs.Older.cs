@@ -29,14 +29,14 @@ public sealed partial class PrintService
         /// </summary>
         public FontStyle FontStyle
         {
-            get => cuu;
-            init => cuu = value;
+            get => _fontStyle;
+            init => _fontStyle = value;
         }
 
         public RectangleF NumberRect
         {
-            get => cuv;
-            init => cuv = value;
+            get => _numberRect;
+            init => _numberRect = value;
         }
 
         /// <summary>
@@ -44,14 +44,14 @@ public sealed partial class PrintService
         /// </summary>
         public AcceptanceDateBox? Date
         {
-            get => cuw;
-            init => cuw = value;
+            get => _date;
+            init => _date = value;
         }
 
         public SiteTextPlan SitePlan
         {
-            get => cux;
-            init => cux = value;
+            get => _sitePlan;
+            init => _sitePlan = value;
         }
     }
 
