@@ -23,10 +23,10 @@ namespace pridevio.Services
             public int FrameDyTenthMm =>
                 Set is { HasFrame: true } ? (Rotate180 ? -Set.Frame.DyTenthMm : Set.Frame.DyTenthMm) : 0;
             /// <summary>
-            /// Without a frame the scale is the neutral 100 percent.
+            /// Without a frame the scale is the neutral FullScalePercent.
             /// </summary>
             public int FrameScalePercent =>
-                Set is { HasFrame: true } ? Set.Frame.ScalePercent : 100;
+                Set is { HasFrame: true } ? Set.Frame.ScalePercent : FullScalePercent;
             public bool HasEdits =>
                 Set is { HasEdits: true };
         }

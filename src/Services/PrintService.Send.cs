@@ -484,7 +484,7 @@ public sealed partial class PrintService
             var (dxDots, dyDots) = shift;
             scalePercent = placement.FrameScalePercent ?? geometry.FrameScalePercent;
             (left, top, right, bottom) = FrameBounds(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);
-            shrunk = scalePercent <= 100 && IsFrameShrunk(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);
+            shrunk = scalePercent <= FullScalePercent && IsFrameShrunk(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);
         }
 
         return new PreviewDrawing(pixels, canvasWidth, canvasHeight, placement, new PointF(left, top),
@@ -498,10 +498,10 @@ public sealed partial class PrintService
     /// </summary>
     private static bool IsFrameShrunk(float canvasWidth, float canvasHeight, int dxDots, int dyDots, int scalePercent)
     {
-        var expectedWidth = scalePercent == 100
+        var expectedWidth = scalePercent == FullScalePercent
             ? canvasWidth
             : MathF.Round(canvasWidth * scalePercent / 100f, MidpointRounding.AwayFromZero);
-        var expectedHeight = scalePercent == 100
+        var expectedHeight = scalePercent == FullScalePercent
             ? canvasHeight
             : MathF.Round(canvasHeight * scalePercent / 100f, MidpointRounding.AwayFromZero);
         var (left, top, right, bottom) = FrameBounds(canvasWidth, canvasHeight, dxDots, dyDots, scalePercent);

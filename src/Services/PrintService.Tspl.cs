@@ -340,13 +340,13 @@ public sealed partial class PrintService
     /// </summary>
     private static (float Left, float Top, float Right, float Bottom) FrameBounds(float width, float height, int dxDots, int dyDots, int scalePercent)
     {
-        float frameWidth = scalePercent == 100 ? width : MathF.Round(width * scalePercent / 100f, MidpointRounding.AwayFromZero);
-        float frameHeight = scalePercent == 100 ? height : MathF.Round(height * scalePercent / 100f, MidpointRounding.AwayFromZero);
+        float frameWidth = scalePercent == FullScalePercent ? width : MathF.Round(width * scalePercent / 100f, MidpointRounding.AwayFromZero);
+        float frameHeight = scalePercent == FullScalePercent ? height : MathF.Round(height * scalePercent / 100f, MidpointRounding.AwayFromZero);
         float left = (width - frameWidth) / 2f + dxDots;
         float top = (height - frameHeight) / 2f + dyDots;
         float right = left + frameWidth;
         float bottom = top + frameHeight;
-        if (scalePercent <= 100)
+        if (scalePercent <= FullScalePercent)
         {
             left = Math.Max(0f, left);
             top = Math.Max(0f, top);

@@ -84,7 +84,7 @@ public sealed partial class PrintService
         {
             warnings.Add("frame-shrunk");
         }
-        if (label.FrameScale > 100)
+        if (label.FrameScale > FullScalePercent)
         {
             warnings.Add("frame-crop");
         }
