@@ -556,7 +556,7 @@ public sealed partial class LabelEditorView
 
         if (_gesture is { Started: true })
         {
-            GestureEnd(commit: true);
+            GestureEnd(commit: false);
             ReleaseCapture();
             return;
         }
